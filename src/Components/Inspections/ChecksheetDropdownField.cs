@@ -1,0 +1,205 @@
+using CommunityToolkit.Mvvm.Messaging;
+using LorraTix.Inspection.Manager.Models.Workpack;
+using LorraTix.Inspection.Manager.Models.Workpack.Data;
+using LorraTix.Messages.Inspection;
+using LorraTix.Models.UI;
+using LorraTix.Utilities.Workpack;
+
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
+
+namespace LorraTix.Components.Inspections;
+
+public class ChecksheetDropdownField : ComponentBase, IDisposable
+{
+    private List<string> _protectionTypes = ProtectionTypeConverters.GetProtectionTypes();
+    private string? _previousValue = null!;
+    private bool[] _selectedOptions = null!;
+    private bool IsSelectorVisible = false;
+
+    [Parameter]
+    public LorraTix.Inspection.Manager.Models.Workpack.Data.DataField Data { get; set; } = null!;
+
+    [Parameter]
+    public LorraTix.Inspection.Manager.Models.Workpack.Checksheet Checksheet { get; set; } = null!;
+
+    [Parameter]
+    public EventCallback<InspectionHistoryData> HistoryButtonClicked { get; set; } = default!;
+
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    {
+        var fieldId = $"icsField{Data.ItemNo}";
+        // Any initial value other than "Y", null included, shows as "No".
+        var initialText = Data.InitialValue == "Y" ? "Yes" : "No";
+
+        __builder.OpenElement(0, "div");
+        __builder.AddAttribute(1, "class", $"mb-3 col-12 col-md-6 col-lg-{Data.ColSpan}");
+
+        __builder.OpenElement(2, "label");
+        __builder.AddAttribute(3, "for", fieldId);
+        __builder.AddAttribute(4, "class", "form-label");
+        __builder.AddContent(5, Data.Name);
+        __builder.CloseElement();
+        __builder.AddMarkupContent(6, "\r\n    ");
+
+        __builder.OpenElement(7, "input");
+        __builder.AddAttribute(8, "class", "form-control");
+        __builder.AddAttribute(9, "id", fieldId);
+        __builder.AddAttribute(10, "tabindex", "-1");
+        __builder.AddAttribute(11, "value", initialText);
+        __builder.AddAttribute(12, "readonly");
+        __builder.CloseElement();
+        __builder.AddMarkupContent(13, "\r\n    ");
+
+        __builder.OpenElement(14, "div");
+        __builder.AddAttribute(15, "class", "input-group");
+
+        __builder.OpenElement(16, "select");
+        __builder.AddAttribute(17, "class", $"form-control {GetIsChangedClass()}");
+        __builder.AddAttribute(18, "id", fieldId);
+        __builder.AddAttribute(19, "value", Data.Value);
+        __builder.AddAttribute(20, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnDropdownChanged));
+        __builder.AddAttribute(21, "disabled", "disabled");
+        __builder.AddAttribute(22, "readonly");
+
+        __builder.OpenElement(23, "option");
+        __builder.AddAttribute(24, "value", "1");
+        __builder.AddContent(25, "Yes");
+        __builder.CloseElement();
+        __builder.AddMarkupContent(26, "\r\n            ");
+        __builder.OpenElement(27, "option");
+        __builder.AddAttribute(28, "value", "0");
+        __builder.AddContent(29, "No");
+        __builder.CloseElement();
+
+        __builder.CloseElement();
+
+        // The history button appears only when the review changed the value.
+        if (IsChangedInReview())
+        {
+            __builder.OpenElement(30, "button");
+            __builder.AddAttribute(31, "class", "btn btn-outline-secondary");
+            __builder.AddAttribute(32, "type", "button");
+            __builder.AddAttribute(33, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ShowHistory));
+            __builder.AddContent(34, "History");
+            __builder.CloseElement();
+        }
+
+        __builder.CloseElement();
+        __builder.CloseElement();
+    }
+
+    protected override void OnInitialized()
+    {
+        // _selectedOptions matches _protectionTypes index for index; a null ProtectionType leaves
+        // every entry false.
+        _selectedOptions = new bool[_protectionTypes.Count];
+        if (Checksheet.ProtectionType is not null)
+        {
+            for (int i = 0; i < _protectionTypes.Count; i++)
+            {
+                _selectedOptions[i] = Checksheet.ProtectionType.Contains(_protectionTypes[i]);
+            }
+        }
+
+        // Only the "is_simple" field follows the broadcast simple device setting.
+        if (Data.FieldName == "is_simple")
+        {
+            WeakReferenceMessenger.Default.Register<SimpleDeviceChangedMessage>(this, OnSimpleDeviceChanged);
+        }
+    }
+
+    private void OnSimpleDeviceChanged(object recipient, SimpleDeviceChangedMessage message)
+    {
+        Data.Value = message.Value;
+        // The message can arrive off the renderer's context, so the re-render is marshalled
+        // through InvokeAsync.
+        InvokeAsync(StateHasChanged);
+    }
+
+    public void Dispose()
+    {
+        // This removes every registration for the component, and does nothing for fields that
+        // never registered.
+        WeakReferenceMessenger.Default.UnregisterAll(this);
+    }
+
+    private async Task OnDropdownChanged(ChangeEventArgs e)
+    {
+        // The old value is kept before it is overwritten so that cancelling the protection type
+        // selector can restore it.
+        _previousValue = Data.Value;
+        // A null event value is stored as "0".
+        Data.Value = e.Value?.ToString() ?? "0";
+
+        if (Data.Value == "1")
+        {
+            for (int i = 0; i < _protectionTypes.Count; i++)
+            {
+                // Choosing "1" resets the selection to just the type equal to "i" before the
+                // selector opens.
+                _selectedOptions[i] = _protectionTypes[i] == "i";
+            }
+            IsSelectorVisible = true;
+        }
+    }
+
+    private void OnProtectionTypeConfirm()
+    {
+        List<string> selectedSelections = [];
+        for (var i = 0; i < _selectedOptions.Length; i++)
+        {
+            if (_selectedOptions[i])
+            {
+                selectedSelections.Add(_protectionTypes[i]);
+            }
+        }
+        // The list is replaced in place, so anything holding the same list sees the new selection
+        // before the message goes out.
+        Checksheet.ProtectionType.Clear();
+        Checksheet.ProtectionType.AddRange(selectedSelections);
+        WeakReferenceMessenger.Default.Send(new ProtectionTypeChangedMessage(selectedSelections));
+        IsSelectorVisible = false;
+    }
+
+    private void OnProtectionTypeCancel()
+    {
+        // Cancel reverts only a switch to "1" from another value; any other change is kept.
+        if (Data.Value == "1" && _previousValue != "1")
+        {
+            Data.Value = _previousValue;
+        }
+        IsSelectorVisible = false;
+    }
+
+    public string GetIsChangedClass()
+    {
+        if (!IsChangedInReview())
+        {
+            return "";
+        }
+        return "tw-text-red-500";
+    }
+
+    public bool IsChangedInReview()
+    {
+        if (Data.ValueHistory.Count == 0)
+        {
+            return false;
+        }
+        // The value counts as changed in review when it differs from the last history entry; an
+        // empty history always means unchanged.
+        return Data.Value != Data.ValueHistory.Last().Value;
+    }
+
+    private void ShowHistory()
+    {
+        HistoryButtonClicked.InvokeAsync(new InspectionHistoryData()
+        {
+            Title = Data.Name,
+            InitialValue = Data.InitialValue,
+            History = Data.ValueHistory
+        });
+    }
+}

@@ -1,0 +1,12 @@
+namespace LorraTix.Inspection.Manager.Models.Workpack.Misc;
+
+/// <summary>
+/// Single-letter grade codes. ContinuousSupervision uses X, not its initial.
+/// </summary>
+public static class InspectionGrade
+{
+    public const string Detailed = "D";
+    public const string Close = "C";
+    public const string Visual = "V";
+    public const string ContinuousSupervision = "X";
+}
