@@ -1,12 +1,9 @@
 using CommunityToolkit.Maui;
 using LorraTix.Inspection;
 using LorraTix.Inspection.Manager.IO;
-using LorraTix.Inspection.Manager.Data.Models;
 using LorraTix.ViewModels;
 using LorraTix.Legacy;
-using LorraTix.Migrations;
 using LorraTix.Services.Navigation;
-using LorraTix.Services.Sharing;
 using LorraTix.Services.UI;
 using LorraTix.Services.Camera;
 using LorraTix.Services.Workpack;

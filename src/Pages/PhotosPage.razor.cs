@@ -2,8 +2,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using LorraTix.Inspection.Manager.Data;
 using LorraTix.Inspection.Manager.Models.Workpack;
 using LorraTix.Inspection.Manager.Models.Workpack.Misc;
-using LorraTix.Inspection.Manager.Services;
-using LorraTix.Inspection.Manager.Utils;
 using LorraTix.Messages;
 using LorraTix.Services.IO;
 using LorraTix.Shared;

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components;
 using System.Threading.Tasks;
-using LorraTix.Misc.Helpers;
 using Microsoft.AspNetCore.Components.Web;
 using Telerik.Blazor.Components;
 

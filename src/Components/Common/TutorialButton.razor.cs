@@ -3,11 +3,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using System.Text.Json;
 using System.Threading.Tasks;
-using LorraTix.Inspection.Manager.Models.Tutorial;
-using LorraTix.Inspection.Manager.Interfaces.Services;
-using LorraTix.Inspection.Manager.Services;
 using LorraTix.Services.UI;
-using LorraTix.Misc.Helpers;
 using Telerik.Blazor.Components;
 using Telerik.FontIcons;
 

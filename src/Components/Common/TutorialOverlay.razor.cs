@@ -1,8 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using LorraTix.Services.UI;
-using LorraTix.Services.Observer;
-using LorraTix.Services.Settings;
 using System.Threading.Tasks;
 
 namespace LorraTix.Components.Common;

@@ -1,6 +1,5 @@
 using LorraTix.Inspection.Manager.Data;
 using LorraTix.Inspection.Manager.Models.Workpack.ADHD;
-using LorraTix.Shared.Blazor.Components;
 using Microsoft.AspNetCore.Components;
 using Microsoft.EntityFrameworkCore;
 using Telerik.FontIcons;

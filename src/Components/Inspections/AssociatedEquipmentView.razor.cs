@@ -1,7 +1,6 @@
 using LorraTix.Inspection.Manager.Data;
 using LorraTix.Inspection.Manager.Models.Workpack;
 using LorraTix.Services.Workpack;
-using LorraTix.Utils;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;

@@ -1,9 +1,7 @@
 using LorraTix.Helpers;
-using LorraTix.Inspection.Manager.Models.Images;
 using LorraTix.Inspection.Manager.Models.Workpack;
 using LorraTix.Inspection.Manager.Models.Workpack.ADHD;
 using LorraTix.Inspection.Manager.Models.Workpack.Data;
-using LorraTix.Inspection.Manager.Models.Workpack.Input;
 using LorraTix.Models;
 using LorraTix.Models.UI;
 using Microsoft.AspNetCore.Components;

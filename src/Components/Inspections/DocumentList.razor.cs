@@ -1,4 +1,3 @@
-using LorraTix.Components.Dialogs;
 using LorraTix.Inspection.Manager.Data;
 using LorraTix.Inspection.Manager.Models.Workpack;
 using LorraTix.Messages;

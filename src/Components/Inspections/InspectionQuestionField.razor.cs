@@ -1,11 +1,8 @@
 using CommunityToolkit.Mvvm.Messaging;
 using LorraTix.Components.Common;
-using LorraTix.Inspection.Manager.Models.Activities;
-using LorraTix.Inspection.Manager.Models.UI;
 using LorraTix.Inspection.Manager.Models.Workpack.ADHD;
 using LorraTix.Inspection.Manager.Models.Workpack.Data;
 using LorraTix.Messages.UI;
-using LorraTix.Misc.Helpers;
 using LorraTix.Models.UI;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.Messaging;
 using LorraTix.Inspection.Manager.Data;
-using LorraTix.Inspection.Manager.Models.Sample;
 using LorraTix.Inspection.Manager.Models.Workpack;
 using LorraTix.Inspection.Manager.Models.Workpack.Data;
 using LorraTix.Messages.Inspection;

@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using LorraTix.Inspection.Manager.Helpers.Extensions;
 using LorraTix.Inspection.Manager.Models.Workpack.Data;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -1,5 +1,4 @@
 using LorraTix.Inspection.Manager.Models.Workpack;
-using LorraTix.Inspection.Manager.Workpack;
 using Telerik.Blazor.Components;
 
 namespace LorraTix.Components.Inspections;

@@ -1,6 +1,5 @@
 using LorraTix.Inspection.Manager.Data;
 using LorraTix.Inspection.Manager.Extensions;
-using LorraTix.Inspection.Manager.Models.Organization;
 using LorraTix.Inspection.Manager.Models.Workpack;
 using LorraTix.Inspection.Manager.Models.Workpack.Misc;
 using LorraTix.Services.Navigation;

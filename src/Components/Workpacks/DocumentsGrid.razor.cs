@@ -1,10 +1,7 @@
 using System.Threading;
-using LorraTix.Components.SharedComponents.Shared;
-using LorraTix.Components.Template;
 using LorraTix.Inspection.Manager.Data;
 using LorraTix.Inspection.Manager.Models.Workpack;
 using LorraTix.Models.UI;
-using LorraTix.Models.Util;
 using LorraTix.Services.IO;
 using LorraTix.Services.Navigation;
 using LorraTix.Services.UI;

@@ -5,7 +5,6 @@ using Telerik.Blazor.Components;
 using Telerik.DataSource;
 using Telerik.FontIcons;
 
-using LorraTix.Components.Main;
 using LorraTix.Inspection.Manager.Models.Workpack;
 using LorraTix.Inspection.Manager.Models.Workpack.Misc;
 using LorraTix.Inspection.Manager.Extensions;

@@ -7,11 +7,9 @@ using System.Threading.Tasks;
 
 using CommunityToolkit.Maui.Storage;
 
-using LorraTix.Extensions;
 using LorraTix.Inspection.Manager.Data;
 using LorraTix.Inspection.Manager.Models.Workpack;
 using LorraTix.Inspection.Manager.Models.Workpack.Misc;
-using LorraTix.Inspection.Manager.Services.Checksheet;
 using LorraTix.Services.Navigation;
 using LorraTix.Services.Workpack;
 

@@ -1,5 +1,4 @@
 using CommunityToolkit.Maui.Views;
-using LorraTix.Services.Export;
 using Microsoft.Maui.Graphics;
 using SkiaSharp;
 using System;

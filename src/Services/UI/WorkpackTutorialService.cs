@@ -1,129 +1,156 @@
-using System.Collections.Generic;
+using LorraTix.Services.Navigation;
 
-namespace LorraTix.Services.UI
+namespace LorraTix.Services.UI;
+
+/// <summary>
+/// Supplies the steps of the workpack screen tour. TutorialId names the tour, GetFinalStepId marks
+/// its last step, and GetCompletionKey is the key for its completion flag.
+/// </summary>
+public class WorkpackTutorialService : ITutorialContentProvider
 {
-    using System.Collections.Generic;
+    public string TutorialId => "workpack";
+    public string DisplayName => "Workpack Management Tutorial";
 
-    /// <summary>
-    /// Tutorial content provider for workpack-related tutorials (settings)
-    /// </summary>
-    public class WorkpackTutorialService : ITutorialContentProvider
+    public List<TutorialStep> GetTutorialSteps()
     {
-        /// <summary>
-        /// Registry key and the id passed to StartTutorialAsync. It must stay unique across
-        /// providers, because a duplicate silently replaces the earlier registration.
-        /// </summary>
-        public string TutorialId => "workpack";
-        /// <summary>
-        /// Display label only; lookups and stored progress never use it.
-        /// </summary>
-        public string DisplayName => "Workpack Tutorial";
-
-        /// <summary>
-        /// Gets the complete list of tutorial steps for workpack operations
-        /// </summary>
-        public List<TutorialStep> GetTutorialSteps()
-        {
-            // A new list is built on every call, so each load gives TutorialService fresh step
-            // objects. The order here is the order Next and Previous walk. The last two steps are
-            // a Center summary, then a step showing no buttons at all. That step is reached only
-            // by Next from the summary or by Skip, and leaving it takes navigation, which
-            // completes the tour.
-            return new List<TutorialStep>
+        // Builds a new list on every call, in display order. A non-empty TargetSelector must match
+        // a data-tutorial attribute on the workpack page. Steps with no target pair an empty
+        // selector with Center. The last step shows no Next, Previous or Skip buttons.
+        return
+        [
+            new TutorialStep
             {
-                // Settings Dialog Tutorial Steps
-                new TutorialStep
-                {
-                    // Ids must be unique within this list, because resuming and skipping find
-                    // steps by id. The first step hides Previous and uses an empty selector with
-                    // Center position. The last step highlights the same show-drawings element as
-                    // an earlier step.
-                    Id = "settings-welcome",
-                    Title = "Welcome to Workpack Settings!",
-                    Description = "Let's explore the settings available for your workpack. From here you can customize inspection questions, manage nameplate data, and configure reporting options.",
-                    TargetSelector = "", // Center dialog
-                    Position = TutorialPosition.Center,
-                    ShowNext = true,
-                    ShowPrevious = false,
-                    ShowSkip = true
-                },
-                new TutorialStep
-                {
-                    Id = "allow-free-text",
-                    Title = "Allow Free Text",
-                    Description = "Toggle this setting to allow inspectors to enter free text responses for questions that offer multiple choice options. When enabled, users can provide custom answers beyond the predefined options.",
-                    TargetSelector = "[data-tutorial='allow-free-text']",
-                    Position = TutorialPosition.Bottom,
-                    ShowNext = true,
-                    ShowPrevious = true,
-                    ShowSkip = true
-                },
-                new TutorialStep
-                {
-                    Id = "show-drawings",
-                    Title = "Show Drawings",
-                    Description = "Control the visibility of drawing sections in inspection forms. This setting determines whether technical drawings and diagrams are displayed during inspections.",
-                    TargetSelector = "[data-tutorial='show-drawings']",
-                    Position = TutorialPosition.Bottom,
-                    ShowNext = true,
-                    ShowPrevious = true,
-                    ShowSkip = true
-                },
-                new TutorialStep
-                {
-                    Id = "ip-code-requirements",
-                    Title = "IP Code Requirements",
-                    Description = "Define the Ingress Protection (IP) code requirements for this workpack. These ratings indicate the protection levels against dust, water, and other environmental factors that must be verified during inspections.",
-                    TargetSelector = "[data-tutorial='ip-code-requirements']",
-                    Position = TutorialPosition.Bottom,
-                    ShowNext = true,
-                    ShowPrevious = true,
-                    ShowSkip = true
-                },
-                new TutorialStep
-                {
-                    Id = "nameplate-config",
-                    Title = "Nameplate Configuration",
-                    Description = "Set up nameplate data collection requirements. Define which nameplate fields are mandatory for inspectors to capture, ensuring consistent equipment identification across all inspections.",
-                    TargetSelector = "[data-tutorial='nameplate-config']",
-                    Position = TutorialPosition.Left,
-                    ShowNext = true,
-                    ShowPrevious = true,
-                    ShowSkip = true
-                },
-                new TutorialStep
-                {
-                    Id = "settings-tutorial-complete",
-                    Title = "Settings Mastery Complete!",
-                    Description = "You now understand all the workpack settings and their impact on the inspection process. These configurations help customize the inspection experience for your specific requirements.",
-                    TargetSelector = "",
-                    Position = TutorialPosition.Center,
-                    ShowNext = true,
-                    ShowPrevious = true,
-                    ShowSkip = false
-                },
-                new TutorialStep
-                {
-                    Id = "settings-tutorial-restart-info",
-                    Title = "Need Help Later?",
-                    Description = "You can restart this settings tutorial anytime from the workpack menu. Proper configuration ensures inspectors have all the information and tools they need!",
-                    TargetSelector = "[data-tutorial='show-drawings']",
-                    Position = TutorialPosition.Bottom,
-                    ShowNext = false,
-                    ShowPrevious = false,
-                    ShowSkip = false
-                }
-            };
+                // Step Ids are plain strings that other members compare against, so keep each one
+                // unique.
+                Id = "workpack-welcome",
+                Title = "Welcome to Workpack View!",
+                Description = "Let's explore the complete inspection workflow: from creating checksheets to bulk operations, transfers, and approval processes.",
+                TargetSelector = "", // Center screen
+                Position = TutorialPosition.Center,
+                ShowNext = true,
+                ShowPrevious = false,
+                ShowSkip = true
+            },
+            new TutorialStep
+            {
+                Id = "workpack-menu-button",
+                Title = "Workpack Menu",
+                Description = "This menu contains powerful bulk operations for signing, transferring, and managing multiple checksheets at once. We'll explore these in detail.",
+                TargetSelector = "[data-tutorial='workpack-menu-button']",
+                Position = TutorialPosition.Bottom,
+                ShowNext = true,
+                ShowPrevious = true,
+                ShowSkip = true
+            },
+            new TutorialStep
+            {
+                Id = "add-checksheet",
+                Title = "Add New Checksheet",
+                Description = "Create new inspection checksheets or copy existing checksheets for this workpack. Each checksheet follows a specific workflow from creation to approval.",
+                TargetSelector = "[data-tutorial='add-checksheet']",
+                Position = TutorialPosition.Bottom,
+                ShowNext = true,
+                ShowPrevious = true,
+                ShowSkip = true
+            },
+            new TutorialStep
+            {
+                Id = "filter-buttons",
+                Title = "Smart Filtering",
+                Description = "Filter checksheets by selected documents or equipment. First select items in the Documents or Equipment tabs, then use these filters to show only related checksheets.",
+                TargetSelector = "[data-tutorial='filter-buttons']",
+                Position = TutorialPosition.Bottom,
+                ShowNext = true,
+                ShowPrevious = true,
+                ShowSkip = true
+            },
+            new TutorialStep
+            {
+                Id = "view-tabs",
+                Title = "View Tabs",
+                Description = "Use the tabs to switch between checksheets, documents, and associated equipment. The checksheets tab shows all checksheets for this workpack, while the documents and equipment tabs show related items.",
+                TargetSelector = "[data-tutorial='view-tabs']",
+                Position = TutorialPosition.Bottom,
+                ShowNext = true,
+                ShowPrevious = true,
+                ShowSkip = true
+            },
+            new TutorialStep
+            {
+                Id = "equipment-filter-bar",
+                Title = "Filtering",
+                Description = "A text filter is provided on top of each column allowing you to search for items.",
+                TargetSelector = "", // Center screen
+                Position = TutorialPosition.Center,
+                ShowNext = true,
+                ShowPrevious = true,
+                ShowSkip = true
+            },
+            new TutorialStep
+            {
+                Id = "documents-window",
+                Title = "Documents Viewer",
+                Description = "Open selected documents in a separate window for easy reference during inspections. Select documents first, then click to open them.",
+                TargetSelector = "[data-tutorial='documents-window']",
+                Position = TutorialPosition.Bottom,
+                ShowNext = true,
+                ShowPrevious = true,
+                ShowSkip = true
+            },
+            new TutorialStep
+            {
+                Id = "bulk-signing",
+                Title = "Bulk Signing Rules",
+                Description = "Sign as Reviewer: Available when checksheets are 'Completed'. Sign as Approver: Available when checksheets are 'Review Completed'. All selected checksheets must be in the same status.",
+                TargetSelector = "", // Center screen explanation
+                Position = TutorialPosition.Center,
+                ShowNext = true,
+                ShowPrevious = true,
+                ShowSkip = true
+            },
+            new TutorialStep
+            {
+                Id = "transfer-operations",
+                Title = "Transfer Operations",
+                Description = "Transfer checksheets to send them to the BelsaNo database for processing. Transferred checksheets can be untransferred if needed. Use the grid filters to view transferred items.",
+                TargetSelector = "", // Center screen explanation
+                Position = TutorialPosition.Center,
+                ShowNext = true,
+                ShowPrevious = true,
+                ShowSkip = true
+            },
+            new TutorialStep
+            {
+                Id = "workpack-tutorial-complete",
+                Title = "Workpack Mastery Complete!",
+                Description = "You now understand the complete inspection workflow: creation, completion, review, approval, transfer, and management. Remember: bulk operations depend on checksheet status!",
+                TargetSelector = "",
+                Position = TutorialPosition.Center,
+                ShowNext = true,
+                ShowPrevious = true,
+                ShowSkip = false
+            },
+            new TutorialStep
+            {
+                Id = "workpack-tutorial-restart-info",
+                Title = "Need Help Later?",
+                Description = "You can restart this workpack tutorial anytime from the menu. The workflow can be complex, so don't hesitate to review these steps!",
+                TargetSelector = "[data-tutorial='workpack-menu-button']",
+                Position = TutorialPosition.Bottom,
+                ShowNext = false,
+                ShowPrevious = false,
+                ShowSkip = false
             }
-
-        /// <summary>
-        /// Gets the final step ID where users will be redirected after skipping
-        /// </summary>
-        public string GetFinalStepId() => "range-tutorial-restart-info";
-
-        /// <summary>
-        /// Gets the preference key used to store tutorial completion status
-        /// </summary>
-        public string GetCompletionKey() => "workpack_tutorial_completed";
+        ];
     }
+    /// <summary>
+    /// Must equal the Id of the last step in GetTutorialSteps; renaming one without the other
+    /// breaks the match.
+    /// </summary>
+    public string GetFinalStepId() => "workpack-tutorial-restart-info";
+    /// <summary>
+    /// Kept distinct from TutorialId; changing this string changes which completion flag is read
+    /// and written.
+    /// </summary>
+    public string GetCompletionKey() => "workpack_tutorial_completed";
 }

@@ -4,7 +4,7 @@ namespace LorraTix.Services.Workpack;
 
 public static class EntityCloner
 {
-    public static List<T> CloneLinkedEntities<T>(IEnumerable<T> entities, Guid workpackId)
+    public static List<T> CloneLinkedEntities<T>(this IEnumerable<T> entities, Guid workpackId)
     {
         // Deep copy by JSON round trip, so only serialisable public properties carry over. Both
         // WorkpackId and CatalogId, where present, get the workpack id.

@@ -1,8 +1,8 @@
-using LorraTix.Utils;
 using LorraTix.Inspection.Manager.Compatibility;
 using LorraTix.Inspection.Manager.Data;
 using LorraTix.Inspection.Manager.Models.Workpack;
 using LorraTix.Inspection.Manager.Models.Workpack.Data;
+using LorraTix.Services.Device;
 using Microsoft.Extensions.Logging;
 
 namespace LorraTix.Services.Workpack;
@@ -15,6 +15,14 @@ public partial class LoadOldWorkpackService : LoadWorkpackService
 {
     private readonly OldChecksheetConverter _checksheetConverter;
     private readonly OldWorkpackDataImporter _dataImporter;
+
+    public LoadOldWorkpackService(InspectionContext db, IKeepAwakeService keepAwake,
+        OldChecksheetConverter checksheetConverter, OldWorkpackDataImporter dataImporter)
+        : base(db, keepAwake)
+    {
+        _checksheetConverter = checksheetConverter;
+        _dataImporter = dataImporter;
+    }
 
     /// <summary>
     /// Every step adds to Db, and nothing is stored until the single SaveChangesAsync at the end.

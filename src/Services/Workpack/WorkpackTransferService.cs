@@ -1,7 +1,6 @@
 using System.Buffers;
 using System.Net.Http.Headers;
 using LorraTix.Inspection.Manager.Data;
-using LorraTix.Inspection.Manager.Models.Models;
 using LorraTix.Inspection.Manager.Models.Workpack;
 using LorraTix.Inspection.Manager.Models.Workpack.Data;
 using LorraTix.Inspection.Manager.Serialization;

@@ -15,6 +15,12 @@ public enum ChecksheetStatus
     [ColorCode("#404040")]
     [EnumMember(Value = "Not Started")] NotStarted,
 
+    /// <summary>
+    /// Second name of the untouched state, NotStarted.
+    /// </summary>
+    [ColorCode("#404040")]
+    [EnumMember(Value = "Not Started")] CRIT = NotStarted,
+
     [ColorCode("#d6742a")]
     [EnumMember(Value = "In Progress")] InProgress,
 
