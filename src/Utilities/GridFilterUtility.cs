@@ -51,7 +51,7 @@ public static class GridFilterUtility
                 if (searchValue == null) return query;
                     
                 // Both sides are lowercased so the search ignores case. The DisplayedTagNo column
-                // is searched on TagNo, while sorting uses DisplayedTagNo itself.
+                // is searched on TagNo, the field sorting uses too.
                 return filter.Member switch
                 {
                     "DisplayedTagNo" => query.Where(cs => cs.TagNo.ToLower().Contains(searchValue.ToLower())),
@@ -268,13 +268,13 @@ public static class GridFilterUtility
     }
         
     // Apply sorting to the query (first level - determines the dataset window)
-    public static IQueryable<Checksheet> ApplySortAscending(IQueryable<Checksheet> query, string field)
+    public static IQueryable<Checksheet> ApplySortAscending(this IQueryable<Checksheet> query, string field)
     {
         // An unknown field falls back to DossierId, so the result is always ordered and can be
         // passed to the ThenBy helpers. Photos sorts by the number of photos on a checksheet.
         return field switch
         {
-            "DisplayedTagNo" => query.OrderBy(cs => cs.DisplayedTagNo),
+            "TagNo" => query.OrderBy(cs => cs.TagNo),
             "Description" => query.OrderBy(cs => cs.Description),
             "DossierId" => query.OrderBy(cs => cs.DossierId),
             "Area" => query.OrderBy(cs => cs.Area),
@@ -287,11 +287,11 @@ public static class GridFilterUtility
         };
     }
         
-    public static IQueryable<Checksheet> ApplySortDescending(IQueryable<Checksheet> query, string field)
+    public static IQueryable<Checksheet> ApplySortDescending(this IQueryable<Checksheet> query, string field)
     {
         return field switch
         {
-            "DisplayedTagNo" => query.OrderByDescending(cs => cs.DisplayedTagNo),
+            "TagNo" => query.OrderByDescending(cs => cs.TagNo),
             "Description" => query.OrderByDescending(cs => cs.Description),
             "DossierId" => query.OrderByDescending(cs => cs.DossierId),
             "Area" => query.OrderByDescending(cs => cs.Area),
@@ -304,7 +304,7 @@ public static class GridFilterUtility
         };
     }
         
-    public static IQueryable<Checksheet> ApplyThenByAscending(IQueryable<Checksheet> query, string field)
+    public static IQueryable<Checksheet> ApplyThenByAscending(this IQueryable<Checksheet> query, string field)
     {
         // The cast needs a query returned by ApplySortAscending or ApplySortDescending. Any other
         // IQueryable throws InvalidCastException here, so call this only for the second and later
@@ -313,7 +313,7 @@ public static class GridFilterUtility
         
         return field switch
         {
-            "DisplayedTagNo" => orderedQuery.ThenBy(cs => cs.DisplayedTagNo),
+            "TagNo" => orderedQuery.ThenBy(cs => cs.TagNo),
             "Description" => orderedQuery.ThenBy(cs => cs.Description),
             "DossierId" => orderedQuery.ThenBy(cs => cs.DossierId),
             "Area" => orderedQuery.ThenBy(cs => cs.Area),
@@ -326,13 +326,13 @@ public static class GridFilterUtility
         };
     }
         
-    public static IQueryable<Checksheet> ApplyThenByDescending(IQueryable<Checksheet> query, string field)
+    public static IQueryable<Checksheet> ApplyThenByDescending(this IQueryable<Checksheet> query, string field)
     {
         var orderedQuery = (IOrderedQueryable<Checksheet>)query;
         
         return field switch
         {
-            "DisplayedTagNo" => orderedQuery.ThenByDescending(cs => cs.DisplayedTagNo),
+            "TagNo" => orderedQuery.ThenByDescending(cs => cs.TagNo),
             "Description" => orderedQuery.ThenByDescending(cs => cs.Description),
             "DossierId" => orderedQuery.ThenByDescending(cs => cs.DossierId),
             "Area" => orderedQuery.ThenByDescending(cs => cs.Area),
