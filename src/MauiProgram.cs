@@ -19,6 +19,51 @@ namespace LorraTix;
 
 public static class MauiProgram
 {
+    public static MauiApp CreateMauiApp()
+    {
+        var builder = MauiApp.CreateBuilder();
+        builder
+            .UseMauiApp<App>()
+            .UseMauiCommunityToolkit()
+            .UseMauiCommunityToolkitCamera()
+            .UseMauiCameraView()
+            .ConfigureFonts(fonts =>
+            {
+                fonts.AddFont("OpenSans-Regular.ttf", "OpenSansRegular");
+                fonts.AddFont("fa-solid-900.ttf", "FASolid");
+                fonts.AddFont("fa-regular-400.ttf", "FARegular");
+            });
+
+        builder.Services.AddMauiBlazorWebView();
+        builder.Services.AddTelerikBlazor();
+
+        // Singleton factory plus a scoped InspectionContext; the database lives beside the app's
+        // other files.
+        builder.Services.AddDbContextFactory<InspectionContext>(options => options
+            .UseSqlite($"Data Source={Path.Combine(FileSystem.AppDataDirectory, "inspection.db")}")
+            .AddInterceptors(new SentryCommandInterceptor()));
+
+        builder.Services.AddSingleton<IPathService, PathService>();
+        // Singleton: the reference count must be shared by every caller.
+        builder.Services.AddSingleton<IKeepAwakeService, KeepAwakeService>();
+        builder.Services.AddTransient<IFileValidationService, FileValidationService>();
+        builder.Services.AddTransient<OldChecksheetConverter>();
+        builder.Services.AddTransient<OldWorkpackDataImporter>();
+        builder.Services.LoadExOnlineServices();
+        builder.Services.LoadWindowsManagementServices();
+
+        // An empty DSN (the setting unset) leaves Sentry off.
+        SentrySdk.Init(options =>
+        {
+            options.Dsn = Environment.GetEnvironmentVariable("LORRATIX_SENTRY_DSN") ?? "";
+            options.SetBeforeSend(FilterSentryEvent);
+        });
+
+        CleanUpCache();
+
+        return builder.Build();
+    }
+
     /// <summary>
     /// Registers workpack, checksheet and session services, and returns the same collection so
     /// calls can be chained.
