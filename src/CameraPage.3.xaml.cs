@@ -8,7 +8,7 @@ namespace LorraTix;
 
 public partial class CameraPage : ContentPage,IDisposable
 {
-    private sealed partial class ZoomPresetTemplate
+    private sealed partial class ZoomPresetTemplate(CameraPage root)
     {
         internal object LoadDataTemplate()
         {

@@ -23,6 +23,15 @@ public partial class LegacyCameraBarcodeReaderPage : ContentPage
     /// </summary>
     public event Action<string> OnQrCodeScanned;
 
+    public LegacyCameraBarcodeReaderPage()
+    {
+        InitializeComponent();
+        _camerasLoadedTcs = new TaskCompletionSource<bool>();
+        CameraView.CamerasLoaded += CameraView_CamerasLoaded;
+        CameraView.BarcodeDetected += CameraView_BarcodeDetected;
+        EnableBarcodeDecoder();
+    }
+
     protected override async void OnAppearing()
     {
         base.OnAppearing();

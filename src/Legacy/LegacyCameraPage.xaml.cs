@@ -9,6 +9,7 @@ using LorraTix.Services.IO;
 using Microsoft.EntityFrameworkCore;
 using Sentry;
 using SkiaSharp;
+using ImageFormat = Camera.MAUI.ImageFormat;
 
 namespace LorraTix.Legacy;
 
@@ -190,6 +191,7 @@ public partial class LegacyCameraPage : ContentPage, IDisposable
     /// </summary>
     private static void MaximizeWindow(Window window)
     {
+#if WINDOWS
         if (window.Handler?.PlatformView is not Microsoft.UI.Xaml.Window windowPlatform)
         {
             return;
@@ -201,16 +203,19 @@ public partial class LegacyCameraPage : ContentPage, IDisposable
         );
 
         winuiAppWindow.SetPresenter(Microsoft.UI.Windowing.AppWindowPresenterKind.FullScreen);
+#endif
     }
 
     private static void BringToForeground(Window window)
     {
+#if WINDOWS
         if (window.Handler?.PlatformView is not Microsoft.UI.Xaml.Window windowPlatform)
         {
             return;
         }
 
         windowPlatform.Activate();
+#endif
     }
 
     private void CameraView_CamerasLoaded(object sender, EventArgs e)
@@ -694,7 +699,9 @@ public partial class LegacyCameraPage : ContentPage, IDisposable
     {
         try
         {
+#if WINDOWS
             await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-settings:privacy-webcam"));
+#endif
         }
         catch (Exception ex)
         {
