@@ -93,6 +93,9 @@ public partial class CameraPage : ContentPage, IDisposable
     /// </summary>
     private async Task StartCameraAsync()
     {
+        if (_isDisposed)
+            return;
+
         _vm.IsLoading = true;
         try
         {
