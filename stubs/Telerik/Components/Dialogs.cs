@@ -98,6 +98,7 @@ namespace Telerik.Blazor.Components
                 builder.AddAttribute(17, "class", "k-input-inner");
                 builder.AddAttribute(18, "value", request.Input);
                 builder.AddAttribute(19, "oninput", _host.Callback<ChangeEventArgs>(e => { request.Input = e.Value as string; return Task.CompletedTask; }));
+                builder.SetUpdatesAttributeName("value");
                 builder.AddAttribute(20, "autofocus", true);
                 builder.CloseElement();
                 builder.CloseElement();

@@ -55,6 +55,7 @@ public class TelerikTextBox : TelerikInputBase<string>
         builder.AddAttribute(6, "value", Value);
         builder.AddAttribute(7, "disabled", !Enabled);
         builder.AddAttribute(8, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => SetValueAsync(e.Value as string)));
+        builder.SetUpdatesAttributeName("value");
         builder.AddAttribute(9, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => OnChange.InvokeAsync(e.Value as string)));
         builder.CloseElement();
         builder.CloseElement();
@@ -80,6 +81,7 @@ public class TelerikTextArea : TelerikInputBase<string>
         builder.AddAttribute(6, "placeholder", Placeholder);
         builder.AddAttribute(7, "value", Value);
         builder.AddAttribute(8, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => SetValueAsync(e.Value as string)));
+        builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.CloseElement();
     }
@@ -99,6 +101,7 @@ public class TelerikCheckBox<TValue> : TelerikInputBase<TValue>
         builder.AddAttribute(3, "class", "k-checkbox k-checkbox-md k-rounded-md" + (isChecked ? " k-checked" : "") + (Class is null ? "" : " " + Class));
         builder.AddAttribute(4, "checked", isChecked);
         builder.AddAttribute(5, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, Changed));
+        builder.SetUpdatesAttributeName("checked");
         builder.CloseElement();
     }
 
@@ -137,6 +140,7 @@ public class TelerikComboBox<TItem, TValue> : TelerikInputBase<TValue>
         builder.AddAttribute(3, "class", "k-input-inner");
         builder.AddAttribute(4, "value", _text);
         builder.AddAttribute(5, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => { _text = e.Value as string; _open = true; }));
+        builder.SetUpdatesAttributeName("value");
         builder.AddAttribute(6, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, Commit));
         builder.AddAttribute(7, "onfocusout", EventCallback.Factory.Create<FocusEventArgs>(this, () => _open = false));
         builder.CloseElement();

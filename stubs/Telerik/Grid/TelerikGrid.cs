@@ -54,7 +54,7 @@ public class TelerikGrid<TItem> : ComponentBase, IGridOwner
     private Region? _region;
     private readonly Dictionary<string, CompositeFilterDescriptor> _prepared = new();
     private readonly Dictionary<string, string?> _filterTexts = new();
-    private CancellationTokenSource? _debounce;
+    private readonly Dictionary<string, CancellationTokenSource> _debounce = new();
 
     private bool Paged => ScrollMode == GridScrollMode.Virtual && PageSize > 0;
 
@@ -211,8 +211,8 @@ public class TelerikGrid<TItem> : ComponentBase, IGridOwner
     {
         var field = column.Field!;
         _filterTexts[field] = text;
-        _debounce?.Cancel();
-        var debounce = _debounce = new CancellationTokenSource();
+        if (_debounce.TryGetValue(field, out var pending)) pending.Cancel();
+        var debounce = _debounce[field] = new CancellationTokenSource();
         try { await Task.Delay(300, debounce.Token); }
         catch (OperationCanceledException) { return; }
         var type = Member.TypeOf(typeof(TItem), field);
@@ -429,6 +429,7 @@ public class TelerikGrid<TItem> : ComponentBase, IGridOwner
                 builder.AddAttribute(7, "aria-label", "Filter " + (c.Title ?? field));
                 builder.AddAttribute(8, "value", FilterText(field));
                 builder.AddAttribute(9, "oninput", _region!.Callback<ChangeEventArgs>(e => FilterInputAsync(c, e.Value as string)));
+                builder.SetUpdatesAttributeName("value");
                 builder.CloseElement();
                 builder.CloseElement();
             }
@@ -513,6 +514,7 @@ public class TelerikGrid<TItem> : ComponentBase, IGridOwner
                 builder.AddAttribute(9, "class", "k-checkbox k-grid-checkbox k-checkbox-md k-rounded-md");
                 builder.AddAttribute(10, "checked", IsSelected(row));
                 builder.AddAttribute(11, "onchange", _region!.Callback<ChangeEventArgs>(_ => SelectAsync(row, toggle: true)));
+                builder.SetUpdatesAttributeName("checked");
                 builder.CloseElement();
                 break;
             case GridCommandColumn c:
