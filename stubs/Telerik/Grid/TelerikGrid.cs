@@ -156,9 +156,10 @@ public class TelerikGrid<TItem> : ComponentBase, IGridOwner
         }
         else
         {
-            // Groups show as header rows, so the rows are ordered by the group members first.
+            // Groups show as header rows of the flat rows, which are ordered by the group members first.
             request.Sorts = _groups.Select(g => new SortDescriptor { Member = g.Member, SortDirection = g.SortDirection })
                 .Concat(_sorts).ToList();
+            request.Groups = new List<GroupDescriptor>();
             var result = (Data ?? []).ToDataSourceResult(request);
             (data, total) = (result.Data, result.Total);
         }
