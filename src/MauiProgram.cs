@@ -1,4 +1,5 @@
 using CommunityToolkit.Maui;
+using Camera.MAUI;
 using LorraTix.Inspection;
 using LorraTix.Inspection.Manager.IO;
 using LorraTix.ViewModels;

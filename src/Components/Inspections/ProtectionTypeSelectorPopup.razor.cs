@@ -647,7 +647,7 @@ namespace LorraTix.Components.Inspections
         private async Task StartTutorial()
         {
             await TutorialService.ResetTutorialAsync("protection-type");
-            await TutorialService.StartTutorialAsync("protection-type", force: true);
+            await TutorialService.StartTutorialAsync("protection-type", ignoreDisabledState: true);
         }
     }
 }

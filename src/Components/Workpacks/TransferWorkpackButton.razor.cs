@@ -384,7 +384,7 @@ public class TransferWorkpackButton : ComponentBase
             }
             else
             {
-                await Dialogs.AlertAsync($"Upload failed: {result.Message}", "Upload Failed");
+                await Dialogs.AlertAsync($"Upload failed: {result.ErrorMessage}", "Upload Failed");
             }
         }
         catch (Exception ex)
