@@ -12,9 +12,9 @@ public static class ChecksheetNavigationHelper
     ];
 
     /// <summary>
-    /// The CSS class of a section in the side panel: complete when every visible field of the
-    /// section has a value, in progress when some have, not started when none has. A section
-    /// without visible fields gets no class.
+    /// The CSS class of a section in the side panel: complete when no visible field of the section
+    /// is open, in progress when some are, not started when all are. A section without visible
+    /// fields gets no class.
     /// </summary>
     public static string GetSectionColorCode(ChecksheetSection section, Checksheet checksheet)
     {
@@ -24,19 +24,25 @@ public static class ChecksheetNavigationHelper
         if (fields.Count == 0)
             return "";
 
-        var filled = fields.Count(field => !string.IsNullOrEmpty(field.Value));
+        var filled = fields.Count(field => !IsOpen(field));
         return filled == fields.Count ? "section-complete"
             : filled > 0 ? "section-in-progress"
             : "section-not-started";
     }
 
     /// <summary>
-    /// The first visible check item, in section order, that has no result yet; null when none is
+    /// The first visible check item, in section order, that is not checked yet; null when none is
     /// left.
     /// </summary>
     public static DataField? GetNextTodoInspection(List<ChecksheetSection>? sections, string grade)
         => InspectionQuestionHelper.AllFields(sections)
-            .FirstOrDefault(field => field.InputType == InputType.CheckItem && !field.IsHidden && string.IsNullOrEmpty(field.Value));
+            .FirstOrDefault(field => field.InputType == InputType.CheckItem && !field.IsHidden && IsOpen(field));
+
+    /// <summary>
+    /// A field without a value, or a check item still "NC" (not checked).
+    /// </summary>
+    private static bool IsOpen(DataField field)
+        => string.IsNullOrEmpty(field.Value) || (field.InputType == InputType.CheckItem && field.Value == "NC");
 
     /// <summary>
     /// D, C, V, X and back to D; an unknown grade starts the cycle at D.
