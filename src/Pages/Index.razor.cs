@@ -746,10 +746,12 @@ public class Index : ComponentBase, IDisposable
     private void OnFileActivationReceived(string[] files)
     {
         // The event can be raised off the renderer's thread, so the import is run through
-        // InvokeAsync. Errors inside it are caught and shown by ProcessWorkpackFilesAsync.
+        // InvokeAsync. Errors inside it are caught and shown by ProcessWorkpackFilesAsync. The
+        // raised batch is also queued, so it is taken from the queue: imported here, and not
+        // again when a workpack list starts later.
         InvokeAsync(async () =>
         {
-            await ProcessWorkpackFilesAsync(files);
+            await DrainPendingFileActivationsAsync();
         });
     }
 

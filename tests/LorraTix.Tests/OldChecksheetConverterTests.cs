@@ -46,7 +46,7 @@ public class OldChecksheetConverterTests : IDisposable
     }
 
     /// <summary>A one-page PDF whose AcroForm holds one text field with that value.</summary>
-    private static void WritePdfForm(string path, string fieldName, string value)
+    internal static void WritePdfForm(string path, string fieldName, string value)
     {
         string[] objects =
         [

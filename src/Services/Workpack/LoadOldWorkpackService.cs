@@ -47,6 +47,8 @@ public partial class LoadOldWorkpackService : LoadWorkpackService
         await _checksheetConverter.ConvertChecksheetAsync(catalog, iqs);
         await _dataImporter.ReplaceAssociatedDevicesAsync(Db, catalog, id);
         await AddIfNotExists(catalog);
+        // ADHD rows refer to the catalog, so they are saved once the catalog is stored.
+        await _dataImporter.ImportAdhdAsync(Db, path, id);
         await _checksheetConverter.CreateHeaderFileAsync(catalog);
 
         await Db.SaveChangesAsync();
@@ -63,15 +65,15 @@ public partial class LoadOldWorkpackService : LoadWorkpackService
         // The converted catalog carries version 6, though the v4 source had no version.
         catalog.Version = 6;
 
-        // Points every checksheet at the new catalog id.
+        // Points every checksheet and its photos at the new catalog id.
         catalog.Checksheets.ForEach(ics => ics.WorkpackId = id);
+        catalog.Checksheets.SelectMany(ics => ics.Photos ?? []).ToList().ForEach(photo => photo.WorkpackId = id);
 
         return catalog;
     }
 
     private async Task ImportWorkpackDataAsync(InspectionContext db, string path, Guid catalogId)
     {
-        await _dataImporter.ImportAdhdAsync(db, path, catalogId);
         await _dataImporter.ImportAssociatedEquipmentAsync(db, path, catalogId);
     }
 }
