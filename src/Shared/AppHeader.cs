@@ -35,7 +35,7 @@ public class AppHeader : ComponentBase
         builder.CloseElement();
 
         builder.OpenElement(9, "h1");
-        builder.AddAttribute(10, "class", "tw-flex-1 tw-min-w-0 tw-truncate tw-text-lg tw-font-semibold tw-m-0");
+        builder.AddAttribute(10, "class", "tw-flex-1 tw-min-w-0 tw-truncate tw-text-lg tw-font-semibold tw-m-0 focus:tw-outline-none");
         builder.AddContent(11, Title);
         builder.CloseElement();
 
