@@ -239,6 +239,7 @@ public class PhotosPage : ComponentBase
             db.Remove(photoToRemove);
             await db.SaveChangesAsync();
         }
+        File.Delete(PathService.GetPhotoPath(WorkpackId, curPhoto));
 
         // Notify dashboard the photocard changed
         WeakReferenceMessenger.Default.Send(new PhotoTakenMessage(Checksheet));

@@ -1443,12 +1443,10 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
 
         if (cs != null)
         {
-            Db.Entry(cs).Reload();
-            var photos = Db.Entry(cs).Collection(ics => ics.Photos)
-                          .Query()
-                          .AsNoTracking()
+            // Read without attaching cs: the context may already track another instance of it.
+            cs.Photos = Db.Photos.OfType<ChecksheetPhoto>().AsNoTracking()
+                          .Where(p => p.ChecksheetId == checksheetId)
                           .ToList();
-            cs.Photos = photos;
         }
 
         if (_lastPreview != null && _lastPreview.Id == checksheetId)
