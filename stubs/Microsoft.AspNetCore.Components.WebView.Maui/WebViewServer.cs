@@ -168,8 +168,10 @@ internal sealed class WebViewServer : WebViewManager
 
     protected override async ValueTask DisposeAsyncCore()
     {
+        // The page stays connected while the components are disposed, as a platform web view stays
+        // alive until its handler is gone: their last JS calls (DisposeAsync) get their answers.
+        await base.DisposeAsyncCore();
         _listener.Close();
         _socket?.Abort();
-        await base.DisposeAsyncCore();
     }
 }
