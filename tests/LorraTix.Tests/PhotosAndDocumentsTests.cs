@@ -1,0 +1,197 @@
+using Bunit;
+using CommunityToolkit.Mvvm.Messaging;
+using LorraTix.Host;
+using LorraTix.Inspection.Manager.Data;
+using LorraTix.Inspection.Manager.Models.Workpack;
+using LorraTix.Inspection.Manager.Models.Workpack.Misc;
+using LorraTix.Messages;
+using LorraTix.Pages;
+using LorraTix.Services.IO;
+using LorraTix.Services.Navigation;
+using Microsoft.AspNetCore.Components;
+using Microsoft.EntityFrameworkCore;
+using SkiaSharp;
+using Telerik.Blazor.Components;
+
+namespace LorraTix.Tests;
+
+/// <summary>
+/// Jobs 12-14: the camera window as the host opens it, the photos page and the document page with
+/// the app's own services, as CreateMauiApp joins them.
+/// </summary>
+public class PhotosAndDocumentsTests : IDisposable
+{
+    private readonly BunitContext _context = new();
+    private readonly Guid _catalogId = Guid.NewGuid();
+    private readonly Checksheet _checksheet;
+    private MauiApp _app = null!;
+
+    public PhotosAndDocumentsTests()
+    {
+        _checksheet = new Checksheet { Id = Guid.NewGuid(), WorkpackId = _catalogId, TagNo = "P-101", DossierId = 7, Sections = [] };
+        _context.JSInterop.Mode = JSRuntimeMode.Loose;
+    }
+
+    public void Dispose() => _context.Dispose();
+
+    [Fact]
+    public async Task CameraWindow_TakePhotoPressed_SavesThePhotoWithItsRowAndSendsPhotoTaken_AndCloseClosesIt()
+    {
+        var image = Path.Combine(Directory.CreateTempSubdirectory("lorratix-camera").FullName, "camera.png");
+        using (var bitmap = new SKBitmap(64, 48))
+        {
+            bitmap.Erase(SKColors.SteelBlue);
+            File.WriteAllBytes(image, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        }
+        Environment.SetEnvironmentVariable("LORRATIX_CAMERA_IMAGE", image);
+        Essentials.Install(Directory.CreateTempSubdirectory("lorratix-camera").FullName, new ConsoleInput());
+        var ui = new UiDispatcher();
+        DispatcherProvider.SetCurrent(ui);
+        var closed = new TaskCompletionSource();
+        WindowHost host = null!;
+        var started = new TaskCompletionSource();
+        new Thread(() => ui.Run(() =>
+        {
+            _app = MauiProgram.CreateMauiApp();
+            host = new WindowHost(_app, 5390, () => closed.TrySetResult());
+            Seed(ChecksheetStatus.InProgress);
+            _app.Services.GetRequiredService<IWindowsManagementService>().StartCamera(_checksheet, "/");
+            started.SetResult();
+        })) { IsBackground = true }.Start();
+        var taken = new TaskCompletionSource<Checksheet>();
+        WeakReferenceMessenger.Default.Register<PhotoTakenMessage>(this, (_, m) => taken.TrySetResult(m.Value));
+
+        try
+        {
+            await started.Task.WaitAsync(TimeSpan.FromSeconds(60));
+            // The page starts its camera once the camera list is loaded; until then a press does nothing.
+            for (var i = 0; i < 40 && !taken.Task.IsCompleted; i++)
+            {
+                ui.Dispatch(() => host.Press("TakePhotoButton"));
+                await Task.WhenAny(taken.Task, Task.Delay(500));
+            }
+            Assert.Equal(_checksheet.Id, (await taken.Task.WaitAsync(TimeSpan.FromSeconds(5))).Id);
+
+            using var db = NewContext();
+            var photo = db.Photos.OfType<ChecksheetPhoto>().Single(p => p.ChecksheetId == _checksheet.Id);
+            Assert.Equal(_catalogId, photo.WorkpackId);
+            var file = _app.Services.GetRequiredService<IPathService>().GetPhotoPath(_catalogId, photo);
+            using var saved = SKBitmap.Decode(file);
+            Assert.Equal((64, 48), (saved.Width, saved.Height));
+
+            ui.Dispatch(() => host.Press("Close"));
+            await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            WeakReferenceMessenger.Default.UnregisterAll(this);
+            ui.Quit();
+        }
+    }
+
+    [Fact]
+    public void PhotosPage_Delete_RemovesThePhotosRowAndFile()
+    {
+        StartApp();
+        Seed(ChecksheetStatus.InProgress);
+        var pathService = _app.Services.GetRequiredService<IPathService>();
+        var photos = new[] { "a", "b" }.Select((name, i) => new ChecksheetPhoto
+        {
+            Id = Guid.NewGuid(), WorkpackId = _catalogId, ChecksheetId = _checksheet.Id, Filename = $"{name}.jpg", TakenDt = DateTime.Now.AddMinutes(i)
+        }).ToList();
+        using (var db = NewContext())
+        {
+            db.Photos.AddRange(photos);
+            db.SaveChanges();
+        }
+        photos.ForEach(photo => File.WriteAllBytes(pathService.GetPhotoPath(_catalogId, photo), [1, 2, 3]));
+
+        var page = Render<PhotosPage>(p => p.Add(x => x.WorkpackId, _catalogId).Add(x => x.ChecksheetId, _checksheet.Id));
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("img.demo").Count), TimeSpan.FromSeconds(10));
+        page.FindAll("button").Single(b => b.InnerHtml.Contains("k-i-trash")).Click();
+        ClickOk(page);
+
+        page.WaitForAssertion(() => Assert.Single(page.FindAll("img.demo")), TimeSpan.FromSeconds(10));
+        using var check = NewContext();
+        Assert.Equal(photos[1].Id, check.Photos.Single().Id);
+        Assert.False(File.Exists(pathService.GetPhotoPath(_catalogId, photos[0])));
+        Assert.True(File.Exists(pathService.GetPhotoPath(_catalogId, photos[1])));
+    }
+
+    [Theory]
+    [InlineData(ChecksheetStatus.InProgress, true)]
+    [InlineData(ChecksheetStatus.Completed, false)]
+    public void DocumentPage_ListsTheFilteredDocuments_AndDeletesAnAttachmentOnlyWhileItsChecksheetIsInspected(ChecksheetStatus status, bool deletable)
+    {
+        StartApp();
+        Seed(status);
+        var attachment = new Document { Id = "att_1", WorkpackId = _catalogId, Type = "external_doc", NoIssued = "AT-1", Filename = "scan.pdf" };
+        using (var db = NewContext())
+        {
+            db.Documents.AddRange(attachment,
+                new Document { Id = "501", WorkpackId = _catalogId, Type = "Drawing", NoIssued = "LD-1", Filename = "loop.pdf" },
+                new Document { Id = "502", WorkpackId = _catalogId, Type = "Drawing", NoIssued = "LD-2", Filename = "loop2.pdf" },
+                new Document { Id = "501", WorkpackId = Guid.NewGuid(), Type = "Drawing", NoIssued = "XX-9", Filename = "other.pdf" });
+            db.SaveChanges();
+        }
+        var file = _app.Services.GetRequiredService<IPathService>().GetDocumentPath(_catalogId, attachment);
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllBytes(file, "%PDF-1.4"u8.ToArray());
+
+        _context.Services.GetRequiredService<NavigationManager>()
+            .NavigateTo($"/document/{_catalogId}/att_1?filters=501,att_1&csId={_checksheet.Id}");
+        var page = Render<DocumentPage>(p => p.Add(x => x.WorkpackId, _catalogId).Add(x => x.DocumentId, "att_1"));
+
+        page.WaitForAssertion(() => Assert.Contains("AT-1", page.Find("h1").TextContent), TimeSpan.FromSeconds(10));
+        var buttons = page.FindAll("button").Select(b => b.TextContent.Trim()).ToList();
+        Assert.Contains("LD-1", buttons);
+        Assert.DoesNotContain("LD-2", buttons);
+        Assert.DoesNotContain("XX-9", buttons);
+        var delete = page.FindAll("button").Single(b => b.TextContent.Trim() == "Delete");
+        Assert.Equal(!deletable, delete.HasAttribute("disabled"));
+        if (!deletable)
+            return;
+
+        delete.Click();
+        ClickOk(page);
+        page.WaitForAssertion(() => Assert.Contains("LD-1", page.Find("h1").TextContent), TimeSpan.FromSeconds(10));
+        using var check = NewContext();
+        Assert.DoesNotContain(check.Documents, d => d.Id == "att_1");
+        Assert.False(File.Exists(file));
+    }
+
+    /// <summary>Confirms the dialog the page opened (it shows once the page's handler has run).</summary>
+    private static void ClickOk(IRenderedComponent<CascadingValue<DialogService>> page) =>
+        page.WaitForElement(".k-dialog-actions button", TimeSpan.FromSeconds(10)).Click();
+
+    private void StartApp()
+    {
+        Essentials.Install(Directory.CreateTempSubdirectory("lorratix-photos").FullName, new ConsoleInput());
+        _app = MauiProgram.CreateMauiApp();
+        _context.Services.AddFallbackServiceProvider(_app.Services);
+    }
+
+    private IRenderedComponent<CascadingValue<DialogService>> Render<TPage>(Action<ComponentParameterCollectionBuilder<TPage>> parameters)
+        where TPage : IComponent =>
+        _context.Render<CascadingValue<DialogService>>(p => p
+            .Add(c => c.Value, _app.Services.GetRequiredService<DialogService>())
+            .AddChildContent<TelerikRootComponent>(root => root.AddChildContent<TPage>(parameters)));
+
+    private InspectionContext NewContext() =>
+        _app.Services.GetRequiredService<IDbContextFactory<InspectionContext>>().CreateDbContext();
+
+    private void Seed(ChecksheetStatus status)
+    {
+        using var db = NewContext();
+        db.Database.Migrate();
+        _checksheet.Status = status;
+        db.Catalogs.Add(new Catalog
+        {
+            Id = _catalogId, Name = "Plant", MetaData = new Metadata(), AreaPhotos = [],
+            Project = new Project { JobNo = "J1", Description = "Unit", Client = "Client" },
+            Checksheets = [_checksheet]
+        });
+        db.SaveChanges();
+        db.ChangeTracker.Clear();
+    }
+}
