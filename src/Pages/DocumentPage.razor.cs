@@ -375,17 +375,20 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
     }
     #endregion
 
-    #region OnInitialized
+    #region OnParametersSet
 
     [CascadingParameter] public DialogFactory Dialogs {get; set;}
 
-    protected override async Task OnInitializedAsync()
+    // Runs again when the window is sent to another document (WindowsManagementService.OpenWindow
+    // reuses an open window).
+    protected override async Task OnParametersSetAsync()
     {
         // Parse optional source-checksheet context from query string
         NavManager.TryGetQueryString("filters", out string filter);
         NavManager.TryGetQueryString("csId", out string? csIdParam);
         // A missing or malformed csId leaves the source checksheet unset, and deleting stays
         // disabled.
+        _sourceChecksheetId = null;
         if (Guid.TryParse(csIdParam, out var parsedCsId))
         {
             _sourceChecksheetId = parsedCsId;
@@ -439,7 +442,7 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
             await InvokeAsync(StateHasChanged);
         }
         
-        await base.OnInitializedAsync();
+        await base.OnParametersSetAsync();
     }
     #endregion
 
