@@ -234,7 +234,7 @@ namespace LorraTix.Components
 
             db.ChangeTracker.LazyLoadingEnabled = false;
             
-            var catalog = db.Catalogs.First(cat => cat.Id == catalogId);
+            var catalog = db.Catalogs.Include(cat => cat.Adhd).First(cat => cat.Id == catalogId);
             db.Entry(catalog).State = EntityState.Detached;
 
             catalog.Checksheets = new List<Checksheet>();

@@ -628,6 +628,9 @@ public class Index : ComponentBase, IDisposable
             // First throws if the row is gone; the catch below shows that as an error.
             var cat = Db.Catalogs.First(c => c.Id == SelectedCatalog.Id);
             Db.Catalogs.Remove(cat);
+            // Documents and devices have no foreign key to the catalog, so no cascade removes them.
+            Db.Documents.RemoveRange(Db.Documents.Where(doc => doc.WorkpackId == cat.Id));
+            Db.AssociatedDevices.RemoveRange(Db.AssociatedDevices.Where(device => device.CatalogId == cat.Id));
             await Db.SaveChangesAsync();
 
             // This must run before ReloadCatalogAsync, because the reload replaces SelectedCatalog

@@ -449,7 +449,8 @@ public class MergeWorkpackPage : ComponentBase
 			(option.Checksheet1Id == entry.ChecksheetId && entry.ChecksheetNumber == 1) ||
 			(option.Checksheet2Id == entry.ChecksheetId && entry.ChecksheetNumber == 2));
 
-		if (originalOption != null)
+		// A one-sided option (shown with the auto entries) has nothing to compare.
+		if (originalOption is { Checksheet1: not null, Checksheet2: not null })
 		{
 			_selectedOption = originalOption;
 

@@ -210,6 +210,8 @@ public class ExampleWorkpackPreloadService
                 // The folder path is rebuilt from the catalog id, matching the layout used by
                 // PreloadExampleWorkpackAsync.
                 context.Catalogs.Remove(existingWorkpack);
+                context.Documents.RemoveRange(context.Documents.Where(doc => doc.WorkpackId == existingWorkpack.Id));
+                context.AssociatedDevices.RemoveRange(context.AssociatedDevices.Where(device => device.CatalogId == existingWorkpack.Id));
                 await context.SaveChangesAsync();
                 
                 var workpackDir = Path.Combine(FileSystem.AppDataDirectory, "Workpacks", existingWorkpack.Id.ToString());
