@@ -1,9 +1,13 @@
 using Bunit;
+using System.Net;
+using System.Text;
 using LorraTix.Components;
+using LorraTix.Components.Workpacks;
 using LorraTix.Host;
 using LorraTix.Inspection.Manager.Data;
 using LorraTix.Inspection.Manager.IO;
 using LorraTix.Pages;
+using LorraTix.Services.Navigation;
 using LorraTix.Services.Workpack;
 using Microsoft.AspNetCore.Components;
 using Microsoft.EntityFrameworkCore;
@@ -104,6 +108,107 @@ public class WorkpackJobsTests(AppFixture app) : IClassFixture<AppFixture>
         var folder = Path.Combine(FileSystem.AppDataDirectory, "Workpacks", merged.Id.ToString());
         Assert.True(File.Exists(Path.Combine(folder, "photos", "front.jpg")) && File.Exists(Path.Combine(folder, "other_doc", "loop.pdf")));
         Assert.Contains("\"dossier_id\":\"2001\"", await File.ReadAllTextAsync(Path.Combine(folder, "adhd.json")));
+    }
+
+    [Fact]
+    public async Task SelectAndRemove_ShowTheProjectAndChart_ThenDeleteTheRowsAndFolder()
+    {
+        var id = await app.ImportAsync(app.Package("Yard.iwp", new(3001, "Completed"), new(3002, "Not Started")));
+        using var ui = app.Ui();
+        var index = ui.Render<TelerikRootComponent>(root => root.AddChildContent<Pages.Index>());
+        index.WaitForAssertion(() => index.FindAll("td").Single(td => td.TextContent == "Yard").Click(), Wait);
+        index.WaitForAssertion(() => Assert.Contains("Total Checksheets 2", index.Markup), Wait);
+        Assert.Equal("Northsea Ltd", index.Find("#client").GetAttribute("value"));
+
+        index.Find("button:has(.k-i-minus)").Click();
+        index.FindAll("button").Single(b => b.TextContent.Trim() == "OK").Click();
+        index.WaitForAssertion(() => Assert.Contains("Yard removed", index.Markup), Wait);
+
+        using var db = app.Db();
+        Assert.False(await db.Checksheets.AnyAsync(cs => cs.WorkpackId == id));
+        Assert.False(await db.Documents.AnyAsync(d => d.WorkpackId == id) || await db.AssociatedDevices.AnyAsync(d => d.CatalogId == id));
+        Assert.False(Directory.Exists(Path.Combine(FileSystem.AppDataDirectory, "Workpacks", id.ToString())));
+    }
+
+    [Fact]
+    public async Task Transfer_SavesAnIwtOfTheSelectedSheets_MarksThemTransferred_AndTheFileImports()
+    {
+        var id = await app.ImportAsync(app.Package("Pier.iwp", new(4001, "Completed"), new(4002, "Completed"), new(4003, "Completed")));
+        using var db = app.Db();
+        var selected = await db.Checksheets.AsNoTracking().Where(cs => cs.WorkpackId == id && cs.DossierId != 4003).ToListAsync();
+        using var ui = app.Ui();
+        var button = ui.Render<TelerikRootComponent>(root => root.AddChildContent<TransferWorkpackButton>(p => p
+            .Add(b => b.CatalogId, id).Add(b => b.SelectedChecksheets, selected).Add(b => b.Enabled, true)
+            .AddChildContent("Transfer")));
+
+        button.FindAll("button").Single(b => b.TextContent.Trim() == "Transfer").Click();
+        button.WaitForAssertion(() => button.FindAll("button").Single(b => b.TextContent.Contains("Create .iwpt File")).Click(), Wait);
+        button.WaitForAssertion(() => Assert.Contains("Workpack transferred", button.Markup), Wait);
+        button.FindAll("button").Single(b => b.TextContent.Trim() == "OK").Click();
+
+        button.WaitForAssertion(() => Assert.Equal(2, db.Checksheets.Count(cs => cs.WorkpackId == id && cs.IsTransferred)), Wait);
+        var imported = await app.ImportAsync(Assert.Single(Directory.GetFiles(app.SaveFolder, "transfer_Pier_*.iwt")));
+        var snapshot = await Snapshot(imported);
+        Assert.StartsWith("4001 Completed Zone 1 front.jpg 0loop.pdf PTB 01 ATEX 1001", snapshot);
+        Assert.Contains("\n4002 Completed", snapshot);
+        Assert.DoesNotContain("4003", snapshot);
+    }
+
+    [Theory]
+    [InlineData(200, "", null)]
+    [InlineData(403, "<Error><Code>AccessDenied</Code>storage.objects.delete</Error>", "This QR code has already been used. Please generate a new QR code and try again.")]
+    public async Task Upload_PutsTheTransferToTheEndpointWithProgress(int status, string reply, string? error)
+    {
+        var id = await app.ImportAsync(app.Package($"Upload{status}.iwp", new TestWorkpack.Sheet(5001, "Completed")));
+        using var db = app.Db();
+        var transfer = app.App.Services.GetRequiredService<WorkpackTransferService>();
+        await using var stream = await transfer.TransferAsync(id, db.Checksheets.Where(cs => cs.WorkpackId == id).ToList());
+        var length = stream.Length;
+        using var listener = new HttpListener();
+        var endpoint = $"http://127.0.0.1:{FreePort()}/upload/";
+        listener.Prefixes.Add(endpoint);
+        listener.Start();
+        var received = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            var body = new MemoryStream();
+            await context.Request.InputStream.CopyToAsync(body);
+            context.Response.StatusCode = status;
+            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply));
+            context.Response.Close();
+            return (context.Request.HttpMethod, body.Length);
+        });
+        var reports = new List<double>();
+        var done = new TaskCompletionSource();
+
+        var result = await transfer.UploadToEndpointAsync(endpoint + "pack.iwt?X-Goog-Signature=1", stream, new Progress<double>(p =>
+        {
+            lock (reports) reports.Add(p);
+            if (p >= 100) done.TrySetResult();
+        }));
+
+        Assert.Equal((status == 200, error), (result.Success, result.ErrorMessage));
+        Assert.Equal(("PUT", length), await received);
+        await done.Task.WaitAsync(Wait);
+        Assert.Equal(0, reports.Min());
+    }
+
+    [Theory]
+    [InlineData("https://storage.googleapis.com/workpacks/pack.iwp?X-Goog-Credential=service-runner%40sample-project-000000.iam.gserviceaccount.com%2F20240501%2Fauto%2Fstorage%2Fgoog4_request&X-Goog-Date={0}&X-Goog-Expires=900", 0, true, true)]
+    [InlineData("https://storage.googleapis.com/workpacks/pack.iwp?X-Goog-Credential=service-runner%40sample-project-000000.iam.gserviceaccount.com%2F20240501%2Fauto%2Fstorage%2Fgoog4_request&X-Goog-Date={0}&X-Goog-Expires=900", 60, false, false)]
+    [InlineData("https://storage.googleapis.com/sample-distribution-bucket/example.iwp", 0, true, false)]
+    public void TagBrowserUriValidator_AcceptsSignedUnexpiredAndTestBucketUrls(string url, int minutesAgo, bool download, bool upload)
+    {
+        var signed = string.Format(url, DateTime.UtcNow.AddMinutes(-minutesAgo).ToString("yyyyMMdd'T'HHmmss'Z'"));
+
+        Assert.Equal((download, upload), (TagBrowserUriValidator.ValidateUrlForWorkpackDownload(signed), TagBrowserUriValidator.ValidateUrl(signed)));
+    }
+
+    private static int FreePort()
+    {
+        using var socket = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        socket.Start();
+        return ((IPEndPoint)socket.LocalEndpoint).Port;
     }
 
     /// <summary>Opens a conflict from its row and presses a button of one side.</summary>
