@@ -116,7 +116,9 @@ public class WorkpackJobsTests(AppFixture app) : IClassFixture<AppFixture>
         var id = await app.ImportAsync(app.Package("Yard.iwp", new(3001, "Completed"), new(3002, "Not Started")));
         using var ui = app.Ui();
         var index = ui.Render<TelerikRootComponent>(root => root.AddChildContent<Pages.Index>());
-        index.WaitForAssertion(() => index.FindAll("td").Single(td => td.TextContent == "Yard").Click(), Wait);
+        // The list starts by importing and selecting the example workpack.
+        index.WaitForState(() => index.FindComponent<Pages.Index>().Instance.SelectedCatalog.Name == "Example Workpack (Tutorial)", Wait);
+        index.FindAll("td").Single(td => td.TextContent == "Yard").Click();
         index.WaitForAssertion(() => Assert.Contains("Total Checksheets 2", index.Markup), Wait);
         Assert.Equal("Northsea Ltd", index.Find("#client").GetAttribute("value"));
 
