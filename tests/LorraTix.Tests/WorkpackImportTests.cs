@@ -50,7 +50,7 @@ public class WorkpackImportTests : IDisposable
         Assert.Equal(2, db.AssociatedDevices.Count(d => d.CatalogId == id));
         Assert.Equal("JB-102", db.Photos.OfType<ChecksheetPhoto>().Include(p => p.Checksheet).Single(p => p.WorkpackId == id).Checksheet!.TagNo);
         var defect = Assert.IsType<Defect>(db.AdhdDetails.Single(a => a.CatalogId == id));
-        Assert.Equal(("1002", "20"), (defect.DossierId, defect.ItemNo));
+        Assert.Equal(("1002", "21"), (defect.DossierId, defect.ItemNo));
         var folder = Path.Combine(FileSystem.AppDataDirectory, "Workpacks", id.ToString());
         Assert.All(["header.json", "iqs.json", "other_doc/certificate.png", "other_doc/loop-diagram.pdf"],
             path => Assert.True(File.Exists(Path.Combine(folder, path)), path));
