@@ -25,7 +25,7 @@ public partial class LoadOldWorkpackService : LoadWorkpackService
     }
 
     /// <summary>
-    /// Every step adds to Db, and nothing is stored until the single SaveChangesAsync at the end.
+    /// Every step adds to Db; the questions, devices, catalog and ADHD rows are saved as they are added.
     /// </summary>
     public override async Task<Catalog> LoadAsync(Guid id, string name, string path)
     {
