@@ -288,7 +288,7 @@ public class AssociatedDevicesSelector : ComponentBase
                 _newDevice = new AssociatedDevice();
                 GridToRefresh.Rebind();
                 _assocEqGrid.Rebind();
-                IsVisible = false;
+                await IsVisibleChanged.InvokeAsync(IsVisible = false);
             }
         }
         else
@@ -320,7 +320,7 @@ public class AssociatedDevicesSelector : ComponentBase
 
                 // A fresh model is created so the saved instance is no longer bound to the form.
                 _newDevice = new AssociatedDevice();
-                IsVisible = false;
+                await IsVisibleChanged.InvokeAsync(IsVisible = false);
             }
         }
     }

@@ -17,7 +17,7 @@ export function clickFirstPanelBarItem() {
 }
 
 export function clickInspectionQuestionsItem() {
-    open(panelBarLinks().find(link => link.textContent.trim() === 'Inspection Questions'));
+    open(panelBarLinks().find(link => link.querySelector('.k-panelbar-item-text')?.textContent.trim() === 'Inspection Questions'));
 }
 
 // The main form area is re-rendered at times, so scrolls are caught on the document.
