@@ -1,0 +1,228 @@
+using Bunit;
+using LorraTix.Components.Inspections;
+using LorraTix.Data;
+using LorraTix.Host;
+using LorraTix.Inspection;
+using LorraTix.Inspection.Manager.Data;
+using LorraTix.Inspection.Manager.Models.Workpack;
+using LorraTix.Inspection.Manager.Models.Workpack.ADHD;
+using LorraTix.Inspection.Manager.Models.Workpack.Data;
+using LorraTix.Inspection.Manager.Models.Workpack.Misc;
+using LorraTix.Models.UI;
+using LorraTix.Services.Navigation;
+using LorraTix.Services.Workpack;
+using LorraTix.Utilities.IO;
+using LorraTix.Utilities.Workpack;
+using Microsoft.EntityFrameworkCore;
+using Telerik.Blazor.Components;
+
+namespace LorraTix.Tests;
+
+/// <summary>
+/// The checksheet page's jobs through its services as CreateMauiApp joins them (one scope stands
+/// for the page's circuit), then the rules they rest on.
+/// </summary>
+public class ChecksheetPageTests : IDisposable
+{
+    private readonly BunitContext _context = new();
+    private readonly ConsoleInput _console = new();
+    private readonly MauiApp _app;
+    private readonly IServiceScope _scope;
+    private readonly Guid _catalogId = Guid.NewGuid();
+    private readonly Guid _checksheetId = Guid.NewGuid();
+
+    public ChecksheetPageTests()
+    {
+        Essentials.Install(Directory.CreateTempSubdirectory("lorratix-checksheet").FullName, _console);
+        _app = MauiProgram.CreateMauiApp();
+        _scope = _app.Services.CreateScope();
+        Seed();
+    }
+
+    public void Dispose()
+    {
+        _scope.Dispose();
+        _context.Dispose();
+    }
+
+    private T Get<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
+
+    private Task<Checksheet> OpenAsync() => Get<ChecksheetStateManager>().LoadChecksheetAsync(_checksheetId);
+
+    private Checksheet ReadBack()
+    {
+        using var db = _app.Services.GetRequiredService<IDbContextFactory<InspectionContext>>().CreateDbContext();
+        return db.Checksheets.IncludeForms().Include(cs => cs.Documents).AsNoTracking().Single(cs => cs.Id == _checksheetId);
+    }
+
+    private static IEnumerable<DataField> Fields(Checksheet checksheet) =>
+        checksheet.Sections!.SelectMany(s => s.Fields.Concat(s.Sections?.SelectMany(sub => sub.Fields) ?? []));
+
+    [Fact]
+    public async Task Job9_FieldEditAndQuestionResult_AreSavedAndReadBack()
+    {
+        var checksheet = await OpenAsync();
+        var tagNo = Fields(checksheet).Single(f => f.FieldName == "tag_no");
+        tagNo.Value = checksheet.TagNo = "T-1A";
+        var question = Fields(checksheet).Single(f => f.ItemNo == 101);
+        question.Value = "N";
+        question.DropdownValue = "Damaged";
+        question.Comment = "Cracked cover";
+
+        await Get<ChecksheetSaveManager>().SaveAsync(checksheet);
+
+        var saved = ReadBack();
+        Assert.Equal("T-1A", saved.TagNo);
+        Assert.Equal("T-1A", Fields(saved).Single(f => f.FieldName == "tag_no").Value);
+        var savedQuestion = Fields(saved).Single(f => f.ItemNo == 101);
+        Assert.Equal(("N", "Damaged", "Cracked cover"), (savedQuestion.Value, savedQuestion.DropdownValue, savedQuestion.Comment));
+    }
+
+    [Fact]
+    public async Task Job10_SigningLocksAndStoresTheSignature_UnsigningClearsIt()
+    {
+        var checksheet = await OpenAsync();
+        var auditor = Get<ChecksheetAuditorService>();
+
+        await auditor.SignChecksheetAsync(checksheet, new Inspector { Name = "Jane", Signature = "data:image/png;base64,AAAA" });
+        var signed = ReadBack();
+        var inspector = Fields(signed).Single(f => f.FieldName == "inspector");
+        Assert.True(signed.IsLocked);
+        Assert.Equal(ChecksheetStatus.Completed, signed.Status);
+        Assert.Equal(("data:image/png;base64,AAAA", "Jane"), (inspector.Value, inspector.Description));
+
+        await auditor.UnsignChecksheetAsync(checksheet);
+        var unsigned = ReadBack();
+        Assert.False(unsigned.IsLocked);
+        Assert.Equal(ChecksheetStatus.InProgress, unsigned.Status);
+        Assert.Equal("", Fields(unsigned).Single(f => f.FieldName == "inspector").Value);
+    }
+
+    [Fact]
+    public async Task Job11_PickedDocument_IsStoredUnderTheWorkpackAndLinked()
+    {
+        var pdf = Path.Combine(Directory.CreateTempSubdirectory("lorratix-pick").FullName, "loop drawing.pdf");
+        File.WriteAllText(pdf, "%PDF-1.4\n1 0 obj << >> endobj\ntrailer << >>\n%%EOF\n");
+        var checksheet = await OpenAsync();
+
+        // The host's picker asks on the console; the answer is typed once the question is out.
+        var attach = Get<ChecksheetAttachmentService>().AttachDocumentFromFilesAsync(checksheet);
+        Console.SetIn(new StringReader(pdf + "\n"));
+        _console.Start();
+        var result = await attach;
+
+        Assert.True(result.IsSuccess, result.ErrorMessage);
+        var document = Assert.Single(ReadBack().Documents!);
+        Assert.Equal(("loop drawing.pdf", "external_doc", _catalogId), (document.Filename, document.Type, document.WorkpackId));
+        Assert.True(File.Exists(Path.Combine(Paths.Documents(_catalogId), "loop drawing.pdf")));
+    }
+
+    [Theory]
+    [InlineData("D", new[] { "d" }, new[] { 101, 103 })]
+    [InlineData("V", new[] { "d" }, new[] { 101 })]
+    [InlineData("D", new[] { "e" }, new[] { 101, 102 })]
+    [InlineData("C", new string[0], new[] { 101, 102 })]
+    public async Task QuestionVisibility_FollowsGradeAndProtectionType(string grade, string[] protectionTypes, int[] visible)
+    {
+        var checksheet = await OpenAsync();
+        checksheet.Grade = grade;
+        checksheet.ProtectionType = [.. protectionTypes];
+
+        InspectionQuestionHelper.UpdateFieldVisibility(checksheet);
+
+        Assert.Equal(visible, Fields(checksheet).Where(f => f.InputType == InputType.CheckItem && !f.IsHidden).Select(f => f.ItemNo));
+    }
+
+    [Theory]
+    [InlineData("d", true)]
+    [InlineData("e", false)]
+    public async Task ProtectionTypePopup_KeepsATypeWithAnOpenDefect(string type, bool kept)
+    {
+        _context.Services.AddFallbackServiceProvider(_app.Services);
+        _context.JSInterop.Mode = JSRuntimeMode.Loose;
+        var popup = _context.Render<TelerikRootComponent>(root => root.AddChildContent<ProtectionTypeSelectorPopup>(p => p
+            .Add(x => x.AvailableProtectionTypes, ["d", "e"])
+            .Add(x => x.MasterProtectionTypes, ["d", "e"])
+            .Add(x => x.InitialSelectedOptions, [true, true])
+            .Add(x => x.CatalogId, _catalogId)
+            .Add(x => x.ChecksheetDossierId, 7))).FindComponent<ProtectionTypeSelectorPopup>();
+        await popup.InvokeAsync(popup.Instance.Open);
+
+        popup.WaitForElement("[data-tutorial='protection-toggles'] button");
+        await popup.FindAll("[data-tutorial='protection-toggles'] button").Single(b => b.TextContent.Trim() == type).ClickAsync(new());
+        Assert.Equal(kept, popup.Markup.Contains($"Protection type '{type}' cannot be deactivated because item no. 103 contains a defect"));
+        await popup.FindAll("button").Single(b => b.TextContent.Trim() == "Confirm").ClickAsync(new());
+
+        var result = (ProtectionTypeResult)(await popup.Instance.ResultTask)!;
+        Assert.Equal(kept, result.SelectedProtectionTypes!.Contains(type));
+    }
+
+    [Theory]
+    [InlineData("value", ChecksheetStatus.InProgress)]
+    [InlineData("comment", ChecksheetStatus.InProgress)]
+    [InlineData("grade", ChecksheetStatus.InProgress)]
+    [InlineData("description", ChecksheetStatus.NotStarted)]
+    public async Task FirstEdit_MovesNotStartedToInProgress(string edit, ChecksheetStatus expected)
+    {
+        var checksheet = await OpenAsync();
+        var question = Fields(checksheet).Single(f => f.ItemNo == 101);
+        switch (edit)
+        {
+            case "value": question.Value = "Y"; break;
+            case "comment": question.Comment = "ok"; break;
+            case "grade": checksheet.Grade = "V"; break;
+            case "description": checksheet.Description = "renamed"; break;
+        }
+
+        await Get<ChecksheetSaveManager>().SaveAsync(checksheet);
+
+        Assert.Equal(expected, ReadBack().Status);
+    }
+
+    private void Seed()
+    {
+        using var db = _app.Services.GetRequiredService<IDbContextFactory<InspectionContext>>().CreateDbContext();
+        db.Database.Migrate();
+        InspectionQuestion Question(int itemNo, string grade, Action<InspectionQuestion> prot)
+        {
+            var question = new InspectionQuestion { Id = Guid.NewGuid(), IqsId = 9, ItemNo = itemNo, InspGrade = grade, ExGroup = "g", ExGroupLabel = "General", Inspection = $"Question {itemNo}" };
+            prot(question);
+            return question;
+        }
+        List<InspectionQuestion> questions =
+        [
+            Question(101, "DCV", q => { q.ProtD = 1; q.ProtE = 1; }),
+            Question(102, "DC", q => q.ProtE = 1),
+            Question(103, "D", q => q.ProtD = 1),
+            Question(104, "D", q => q.ProtE = 1)
+        ];
+        db.InspectionQuestions.AddRange(questions);
+        db.Catalogs.Add(new Catalog
+        {
+            Id = _catalogId, Name = "Plant", IqsId = 9, MetaData = new Metadata(), AreaPhotos = [],
+            Project = new Project { JobNo = "J1", Description = "Unit", Client = "Client" },
+            Checksheets =
+            [
+                new Checksheet
+                {
+                    Id = _checksheetId, TagNo = "T-1", DossierId = 7, Grade = "D", Status = ChecksheetStatus.NotStarted, Documents = [], Photos = [],
+                    Sections =
+                    [
+                        new ChecksheetSection { ItemNo = 1, FieldName = "equipment_data", Name = "Equipment Data", Sections = [],
+                            Fields = [new DataField { ItemNo = 1, FieldName = "tag_no", Name = "Tag No", InputType = InputType.TextInput, Editable = true }] },
+                        new ChecksheetSection { ItemNo = 2, FieldName = "iqs", Name = "Inspection Questions", Fields = [],
+                            Sections = [new ChecksheetSection { ItemNo = 101, FieldName = "ex_group_g", Name = "General", Sections = [],
+                                Fields = [.. questions.Take(3).Select(q => new DataField { ItemNo = q.ItemNo, InputType = InputType.CheckItem, Value = "NC", Editable = true, InspectionQuestionId = q.Id })] }] },
+                        InspectionBuilder.CreateSignOff(InspectionBuilder.DefaultSignatureFields)
+                    ]
+                }
+            ],
+            Adhd =
+            [
+                new Defect { DefectsId = 1, DossierId = "7", ItemNo = "103", Status = "Open", Priority = "1", ActionedDt = "", ActionType = "", Name = "Flamepath" },
+                new Defect { DefectsId = 2, DossierId = "7", ItemNo = "104", Status = "Closed", Priority = "1", ActionedDt = "", ActionType = "", Name = "Terminals" }
+            ]
+        });
+        db.SaveChanges();
+    }
+}
