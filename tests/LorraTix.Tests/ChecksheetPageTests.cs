@@ -9,7 +9,6 @@ using LorraTix.Inspection.Manager.Models.Workpack.ADHD;
 using LorraTix.Inspection.Manager.Models.Workpack.Data;
 using LorraTix.Inspection.Manager.Models.Workpack.Misc;
 using LorraTix.Models.UI;
-using LorraTix.Services.Navigation;
 using LorraTix.Services.Workpack;
 using LorraTix.Utilities.IO;
 using LorraTix.Utilities.Workpack;
