@@ -48,11 +48,12 @@ namespace LorraTix.Services.Workpack
             // Throttle concurrent saves using the sync manager
             await _syncManager.SaveSemaphore.WaitAsync();
             
-            // The context is shared through the state manager, so the semaphore is what keeps two
-            // saves from using it at once.
-            var db = _stateManager.Context;
             try
             {
+                // The context is shared through the state manager, so the semaphore is what keeps
+                // two saves from using it at once. Read inside the try: a disposed state manager
+                // throws here, and the semaphore must still be released.
+                var db = _stateManager.Context;
                 // Normalize associated devices before saving
                 ChecksheetAuditorService.NormalizeAssociatedDevices(checksheet, db);
                 // The change tracker must see the normalized devices before they are inspected
