@@ -50,3 +50,17 @@ window.telerikGridSafariFix = function (selector) {
     void body.offsetHeight;
     body.style.transform = '';
 };
+
+// The select-all checkbox that ChecksheetsGrid.razor.js injects into the grid header. Its state is
+// kept here, so the grid can report it before that module is loaded.
+window.checksheetsSelectAll = { checked: false, indeterminate: false };
+
+window.updateCustomSelectAllCheckbox = function (isAllSelected, isIndeterminate) {
+    window.checksheetsSelectAll.checked = isAllSelected;
+    window.checksheetsSelectAll.indeterminate = isIndeterminate;
+    const box = document.querySelector('#checksheets-grid-root .grid-select-all');
+    if (box) {
+        box.checked = isAllSelected;
+        box.indeterminate = isIndeterminate;
+    }
+};

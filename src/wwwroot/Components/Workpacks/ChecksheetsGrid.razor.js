@@ -1,7 +1,7 @@
 // ChecksheetsGrid: a status-filter button and a select-all checkbox in the header of the grid in
 // #checksheets-grid-root (first and second column), put back whenever a render drops them.
 // Its functions are reached by name, so they are set on window.
-const selectAll = { checked: false, indeterminate: false };
+const selectAll = window.checksheetsSelectAll;
 let observer = null;
 
 function headerCells() {
@@ -43,15 +43,5 @@ window.injectButtons = function () {
     if (!observer) {
         observer = new MutationObserver(inject);
         observer.observe(document.body, { childList: true, subtree: true });
-    }
-};
-
-window.updateCustomSelectAllCheckbox = function (isAllSelected, isIndeterminate) {
-    selectAll.checked = isAllSelected;
-    selectAll.indeterminate = isIndeterminate;
-    const box = document.querySelector('#checksheets-grid-root .grid-select-all');
-    if (box) {
-        box.checked = isAllSelected;
-        box.indeterminate = isIndeterminate;
     }
 };
