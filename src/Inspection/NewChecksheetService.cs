@@ -68,12 +68,13 @@ public class NewChecksheetService(IPathService pathService, InspectionContext db
         
         // Questions are ordered by ItemNo before grouping. CreateIqsGroup takes each group's
         // number from its first question, so this order matters.
-        var iqsList = await db.InspectionQuestions
+        var iqsList = (await db.InspectionQuestions
             .AsNoTracking()
             .Where(iqs => iqs.IqsId == catalog.IqsId)
             .OrderBy(iqs => iqs.ItemNo)
+            .ToListAsync())
             .GroupBy(iqs => iqs.ExGroup)
-            .ToListAsync();
+            .ToList();
 
         // Each ExGroup key appears once after grouping, so this yields one section per group, in
         // the order the groups were returned.
