@@ -10,6 +10,8 @@ public class OldChecksheetConverterTests : IDisposable
 {
     private const string Transport = """
         {"equipment_data": {"tag_no": {"label": "Tag No", "org": "P-101"},
+                            "is_simple": {"label": "Simple Apparatus", "org": "Y"},
+                            "exr_prot": {"label": "Protection", "org": "Ex d IIB T4"},
                             "other_1": {"label": "Gland", "org": "M20"},
                             "other_assoc_eq_details": {"label": "", "org": "2x M20 plugs"}},
          "sign_off": {"inspector": {"label": "Inspector"}},
@@ -38,6 +40,8 @@ public class OldChecksheetConverterTests : IDisposable
         var fields = checksheet.Sections!.Where(s => s.Fields != null).SelectMany(s => s.Fields!).ToDictionary(f => f.FieldName);
         Assert.Equal("X", checksheet.Grade);
         Assert.Equal("P-101", fields["tag_no"].InitialValue);
+        Assert.Equal("1", fields["is_simple"].Value);
+        Assert.Equal(["i"], checksheet.ProtectionType);
         Assert.Equal(("Gland", "M20"), (fields["other_1"].Name, fields["other_1"].InitialValue));
         Assert.Equal("2x M20 plugs", fields["other_assoc_eq_details"].InitialValue);
         Assert.Equal("Inspector", fields["inspector"].Name);

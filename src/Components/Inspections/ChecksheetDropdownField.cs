@@ -30,8 +30,9 @@ public class ChecksheetDropdownField : ComponentBase, IDisposable
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         var fieldId = $"icsField{Data.ItemNo}";
-        // Any initial value other than "Y", null included, shows as "No".
-        var initialText = Data.InitialValue == "Y" ? "Yes" : "No";
+        // "Y" (V4 packages) and "1" (the value the dropdown stores) show as "Yes"; anything else,
+        // null included, as "No".
+        var initialText = Data.InitialValue is "Y" or "1" ? "Yes" : "No";
 
         __builder.OpenElement(0, "div");
         __builder.AddAttribute(1, "class", $"mb-3 col-12 col-md-6 col-lg-{Data.ColSpan}");

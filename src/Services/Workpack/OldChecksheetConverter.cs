@@ -184,7 +184,8 @@ public class OldChecksheetConverter
 				{
 					if (transport.Data.TryGetValue(key, out EquipmentData data))
 					{
-						field.Value = data.DefaultValue;
+						// The transport says "Y"/"N"; the field and the popup work with "1"/"0".
+						field.Value = data.DefaultValue?.Trim() == "Y" ? "1" : "0";
 					}				
 				}
 				break;
