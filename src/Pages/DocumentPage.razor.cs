@@ -7,7 +7,6 @@ using LorraTix.Messages;
 using LorraTix.Services.IO;
 using LorraTix.Services.Navigation;
 using LorraTix.Shared;
-using LorraTix.Utilities.Web;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -379,24 +378,26 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
 
     [CascadingParameter] public DialogFactory Dialogs {get; set;}
 
-    // Runs again when the window is sent to another document (WindowsManagementService.OpenWindow
-    // reuses an open window).
+    // Read from the address; a change of the query alone also sets the parameters again.
+    [SupplyParameterFromQuery(Name = "filters")] public string? Filters { get; set; }
+    [SupplyParameterFromQuery(Name = "csId")] public string? CsId { get; set; }
+
+    // Runs again when the window is sent to another document or only to another query
+    // (WindowsManagementService.OpenWindow reuses an open window).
     protected override async Task OnParametersSetAsync()
     {
         // Parse optional source-checksheet context from query string
-        NavManager.TryGetQueryString("filters", out string filter);
-        NavManager.TryGetQueryString("csId", out string? csIdParam);
         // A missing or malformed csId leaves the source checksheet unset, and deleting stays
         // disabled.
         _sourceChecksheetId = null;
-        if (Guid.TryParse(csIdParam, out var parsedCsId))
+        if (Guid.TryParse(CsId, out var parsedCsId))
         {
             _sourceChecksheetId = parsedCsId;
         }
 
         // Query the DB for all document IDs from '?filters='
         // Skip any null, empty or duplicate results
-        var ids = (filter ?? string.Empty)
+        var ids = (Filters ?? string.Empty)
             .Split(',', StringSplitOptions.RemoveEmptyEntries)
             .Select(s => s.Trim())
             .Where(s => !string.IsNullOrWhiteSpace(s))

@@ -32,7 +32,7 @@ public class PhotosPage : ComponentBase
     /// finishes.
     /// </summary>
     private Checksheet Checksheet { get; set; } = new();
-    private Dictionary<Photo, string> PhotoCache { get; } = new();
+    private Dictionary<Photo, string> PhotoCache { get; set; } = new();
     private bool _isJsLoaded;
 
     private decimal ZoomLevel { get; set; } = 1;
@@ -164,9 +164,14 @@ public class PhotosPage : ComponentBase
         builder.CloseElement();
     }
 
-    protected override async Task OnInitializedAsync()
+    // Runs again when the window is sent to another checksheet (WindowsManagementService.OpenWindow
+    // reuses an open window), so the page starts over from an empty cache and the first photo.
+    protected override async Task OnParametersSetAsync()
     {
-        await base.OnInitializedAsync();
+        await base.OnParametersSetAsync();
+        PhotoCache = new();
+        PhotoIndex = 0;
+        _isChangingPhoto = true;
 
         await using var db = await DbFactory.CreateDbContextAsync();
         // The filtered Include orders photos by TakenDt, so PhotoIndex and the thumbnail strip
@@ -186,10 +191,12 @@ public class PhotosPage : ComponentBase
     /// </summary>
     private async Task LoadImages()
     {
+        // A load still running for the previous checksheet fills its own cache, not the new one.
+        var photoCache = PhotoCache;
         foreach (var photo in Checksheet.Photos)
         {
             var imgString = await GetImageBaseString(photo);
-            PhotoCache.Add(photo, imgString);
+            photoCache.Add(photo, imgString);
             // LoadImages runs outside a render event, so the re-render is requested through
             // InvokeAsync.
             await InvokeAsync(StateHasChanged);

@@ -16,9 +16,9 @@ internal sealed class ConsoleInput
     {
         if (_closed)
             return Task.FromResult<string?>(null);
-        Console.WriteLine(question);
         var answer = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
         Interlocked.Exchange(ref _answer, answer)?.TrySetResult(null);
+        Console.WriteLine(question);
         return answer.Task;
     }
 

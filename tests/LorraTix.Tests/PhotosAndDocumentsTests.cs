@@ -99,21 +99,28 @@ public class PhotosAndDocumentsTests : IDisposable
         {
             Id = Guid.NewGuid(), WorkpackId = _catalogId, ChecksheetId = _checksheet.Id, Filename = $"{name}.jpg", TakenDt = DateTime.Now.AddMinutes(i)
         }).ToList();
+        var other = new Checksheet { Id = Guid.NewGuid(), WorkpackId = _catalogId, TagNo = "JB-102", DossierId = 8, Sections = [] };
+        var otherPhoto = new ChecksheetPhoto { Id = Guid.NewGuid(), WorkpackId = _catalogId, ChecksheetId = other.Id, Filename = "c.jpg", TakenDt = DateTime.Now };
         using (var db = NewContext())
         {
-            db.Photos.AddRange(photos);
+            db.Checksheets.Add(other);
+            db.Photos.AddRange([.. photos, otherPhoto]);
             db.SaveChanges();
         }
-        photos.ForEach(photo => File.WriteAllBytes(pathService.GetPhotoPath(_catalogId, photo), [1, 2, 3]));
+        photos.Append(otherPhoto).ToList().ForEach(photo => File.WriteAllBytes(pathService.GetPhotoPath(_catalogId, photo), [1, 2, 3]));
 
-        var page = Render<PhotosPage>(p => p.Add(x => x.WorkpackId, _catalogId).Add(x => x.ChecksheetId, _checksheet.Id));
+        // The window opened for JB-102 is sent to P-101: the router sets the page's parameters again.
+        var page = Render<PhotosPage>(p => p.Add(x => x.WorkpackId, _catalogId).Add(x => x.ChecksheetId, other.Id));
+        page.WaitForAssertion(() => Assert.Single(page.FindAll("img.demo")), TimeSpan.FromSeconds(10));
+        page.FindComponent<PhotosPage>().Render(p => p.Add(x => x.ChecksheetId, _checksheet.Id));
         page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("img.demo").Count), TimeSpan.FromSeconds(10));
+        Assert.Equal("P-101", page.Find("h1").TextContent);
         page.FindAll("button").Single(b => b.InnerHtml.Contains("k-i-trash")).Click();
         ClickOk(page);
 
         page.WaitForAssertion(() => Assert.Single(page.FindAll("img.demo")), TimeSpan.FromSeconds(10));
         using var check = NewContext();
-        Assert.Equal(photos[1].Id, check.Photos.Single().Id);
+        Assert.Equal(new[] { photos[1].Id, otherPhoto.Id }.Order(), check.Photos.Select(photo => photo.Id).ToList().Order());
         Assert.False(File.Exists(pathService.GetPhotoPath(_catalogId, photos[0])));
         Assert.True(File.Exists(pathService.GetPhotoPath(_catalogId, photos[1])));
     }
@@ -147,18 +154,27 @@ public class PhotosAndDocumentsTests : IDisposable
         Assert.Contains("LD-1", buttons);
         Assert.DoesNotContain("LD-2", buttons);
         Assert.DoesNotContain("XX-9", buttons);
-        var delete = page.FindAll("button").Single(b => b.TextContent.Trim() == "Delete");
-        Assert.Equal(!deletable, delete.HasAttribute("disabled"));
+        Assert.Equal(!deletable, DeleteButton(page).HasAttribute("disabled"));
         if (!deletable)
             return;
 
-        delete.Click();
+        // The same window sent to the document from the Documents grid (no csId) may not delete it.
+        var navigation = _context.Services.GetRequiredService<NavigationManager>();
+        navigation.NavigateTo($"/document/{_catalogId}/att_1?filters=501,att_1");
+        page.WaitForAssertion(() => Assert.True(DeleteButton(page).HasAttribute("disabled")), TimeSpan.FromSeconds(10));
+        navigation.NavigateTo($"/document/{_catalogId}/att_1?filters=501,att_1&csId={_checksheet.Id}");
+        page.WaitForAssertion(() => Assert.False(DeleteButton(page).HasAttribute("disabled")), TimeSpan.FromSeconds(10));
+
+        DeleteButton(page).Click();
         ClickOk(page);
         page.WaitForAssertion(() => Assert.Contains("LD-1", page.Find("h1").TextContent), TimeSpan.FromSeconds(10));
         using var check = NewContext();
         Assert.DoesNotContain(check.Documents, d => d.Id == "att_1");
         Assert.False(File.Exists(file));
     }
+
+    private static AngleSharp.Dom.IElement DeleteButton(IRenderedComponent<CascadingValue<DialogService>> page) =>
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Delete");
 
     /// <summary>Confirms the dialog the page opened (it shows once the page's handler has run).</summary>
     private static void ClickOk(IRenderedComponent<CascadingValue<DialogService>> page) =>

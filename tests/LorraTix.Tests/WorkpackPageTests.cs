@@ -75,6 +75,19 @@ public class WorkpackPageTests : IDisposable
         Assert.Contains("P-101", page.Find("#checksheets-grid-root").InnerHtml);
     }
 
+    [Fact]
+    public void SwitchToTrashcan_ClearsTheSelection_SoTheMenuCannotDeleteARowItDoesNotShow()
+    {
+        var page = RenderPage();
+        page.WaitForAssertion(() => Assert.Contains("P-101", page.Markup), TimeSpan.FromSeconds(10));
+        page.Find("#checksheets-grid-root tbody input[type=checkbox]").Change(true);
+        page.FindAll("button").Single(b => b.TextContent.EndsWith("Trashcan")).Click();
+        page.Find("header button").Click();
+
+        Assert.Null(_app.Services.GetRequiredService<InspectionStateService>().SelectedChecksheetIds);
+        page.WaitForAssertion(() => Assert.True(page.FindAll("button").Single(b => b.TextContent.Trim() == "Delete").HasAttribute("disabled")), TimeSpan.FromSeconds(10));
+    }
+
     private IRenderedComponent<CascadingValue<DialogService>> RenderPage() =>
         _context.Render<CascadingValue<DialogService>>(p => p
             .Add(c => c.Value, _app.Services.GetRequiredService<DialogService>())

@@ -1475,7 +1475,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
         // BuildFilteredQuery matches IsDeleted to this flag, so the trash view shows only deleted
         // rows.
         IsViewingTrashcan = isViewingTrashcan;
-        SelectedChecksheets = [];
+        await CheckAll(false);
 
         if (GridRef is not null)
         {
@@ -1487,7 +1487,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
     private async Task UpdateTransferredView(bool isViewingTransferred)
     {
         IsViewingTransferred = isViewingTransferred;
-        SelectedChecksheets = [];
+        await CheckAll(false);
 
         if (GridRef is not null)
         {
