@@ -35,6 +35,17 @@ public class ChecksheetComparisonServiceTests
             options.Select(o => $"{o.Checksheet1?.DossierId.ToString() ?? "-"}/{o.Checksheet2?.DossierId.ToString() ?? "-"} {o.Checksheet1ResolveAction}/{o.Checksheet2ResolveAction}"));
     }
 
+    [Theory]
+    [InlineData(0, 9, "0/- Unchanged/Remove", "-/9 Remove/Unchanged")]
+    [InlineData(9, 0, "9/- Unchanged/Remove", "-/0 Remove/Unchanged")]
+    public void BlankSheet_AndADossierSheetWithItsBlankId_AreEachReportedOnce(long dossier1, long dossier2, string option1, string option2)
+    {
+        var options = Compare([Sheet(dossier1, ChecksheetStatus.Completed, "Zone 1", "b-1")], [Sheet(dossier2, ChecksheetStatus.Completed, "Zone 1", "b-1")]);
+
+        Assert.Equal([option1, option2],
+            options.Select(o => $"{o.Checksheet1?.DossierId.ToString() ?? "-"}/{o.Checksheet2?.DossierId.ToString() ?? "-"} {o.Checksheet1ResolveAction}/{o.Checksheet2ResolveAction}"));
+    }
+
     private static List<ChecksheetResolveOption> Compare(List<Checksheet> sheets1, List<Checksheet> sheets2, params BuMapEntry[] buMap) =>
         new ChecksheetComparisonService().CompareCatalogs(new Catalog { Checksheets = sheets1 }, new Catalog { Checksheets = sheets2 },
             DossierEquivalenceMap.Build([.. buMap], []), new Progress<string>());

@@ -13,6 +13,7 @@ using LorraTix.Services.Workpack;
 using LorraTix.Utilities.IO;
 using LorraTix.Utilities.Workpack;
 using Microsoft.EntityFrameworkCore;
+using SkiaSharp;
 using Telerik.Blazor.Components;
 
 namespace LorraTix.Tests;
@@ -98,22 +99,62 @@ public class ChecksheetPageTests : IDisposable
     }
 
     [Fact]
-    public async Task Job11_PickedDocument_IsStoredUnderTheWorkpackAndLinked()
+    public async Task Job10_ResetAfterSigning_KeepsAnAdditionalFieldThatKeepsNoHistoryVisible()
     {
-        var pdf = Path.Combine(Directory.CreateTempSubdirectory("lorratix-pick").FullName, "loop drawing.pdf");
-        File.WriteAllText(pdf, "%PDF-1.4\n1 0 obj << >> endobj\ntrailer << >>\n%%EOF\n");
+        var checksheet = await OpenAsync();
+        checksheet.Sections!.Add(new ChecksheetSection { ItemNo = 3, FieldName = "additional_remark", Name = "Remarks", InputType = InputType.AdditionalItem, IsAdditional = true, Sections = [],
+            Fields = [new DataField { ItemNo = 1, FieldName = "additional_remark_1", InputType = InputType.Review, Value = "Seen", Editable = true }] });
+        var auditor = Get<ChecksheetAuditorService>();
+        await auditor.SignChecksheetAsync(checksheet, new Inspector { Name = "Jane", Signature = "data:image/png;base64,AAAA" });
+
+        await auditor.ResetFormAsync(checksheet);
+
+        Assert.False(Fields(ReadBack()).Single(f => f.FieldName == "additional_remark_1").IsHidden);
+    }
+
+    [Theory]
+    [InlineData("loop drawing.pdf")]
+    [InlineData("turned photo.jpg")]
+    public async Task Job11_PickedFile_IsStoredUnderTheWorkpackAndLinked(string name)
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory("lorratix-pick").FullName, name);
+        if (name.EndsWith(".pdf"))
+            File.WriteAllText(file, "%PDF-1.4\n1 0 obj << >> endobj\ntrailer << >>\n%%EOF\n");
+        else
+            File.WriteAllBytes(file, TransverseJpeg());
         var checksheet = await OpenAsync();
 
         // The host's picker asks on the console; the answer is typed once the question is out.
         var attach = Get<ChecksheetAttachmentService>().AttachDocumentFromFilesAsync(checksheet);
-        Console.SetIn(new StringReader(pdf + "\n"));
+        Console.SetIn(new StringReader(file + "\n"));
         _console.Start();
         var result = await attach;
 
         Assert.True(result.IsSuccess, result.ErrorMessage);
         var document = Assert.Single(ReadBack().Documents!);
-        Assert.Equal(("loop drawing.pdf", "external_doc", _catalogId), (document.Filename, document.Type, document.WorkpackId));
-        Assert.True(File.Exists(Path.Combine(Paths.Documents(_catalogId), "loop drawing.pdf")));
+        Assert.Equal((name, "external_doc", _catalogId), (document.Filename, document.Type, document.WorkpackId));
+        Assert.True(File.Exists(Path.Combine(Paths.Documents(_catalogId), name)));
+        if (name.EndsWith(".jpg"))
+        {
+            // Stored upright: the picture's left (red) half is now its bottom half.
+            using var stored = SKBitmap.Decode(Path.Combine(Paths.Documents(_catalogId), name));
+            Assert.Equal((20, 40), (stored.Width, stored.Height));
+            Assert.True(stored.GetPixel(10, 30).Red > 200 && stored.GetPixel(10, 10).Blue > 200);
+        }
+    }
+
+    /// <summary>A 40x20 JPEG, left half red and right half blue, whose EXIF orientation is 7 (transverse).</summary>
+    private static byte[] TransverseJpeg()
+    {
+        using var bitmap = new SKBitmap(40, 20);
+        using (var canvas = new SKCanvas(bitmap))
+        {
+            canvas.Clear(SKColors.Blue);
+            canvas.DrawRect(0, 0, 20, 20, new SKPaint { Color = SKColors.Red });
+        }
+        var jpeg = bitmap.Encode(SKEncodedImageFormat.Jpeg, 95).ToArray();
+        byte[] exif = [0xFF, 0xE1, 0, 34, .. "Exif\0\0"u8, .. "MM"u8, 0, 42, 0, 0, 0, 8, 0, 1, 0x01, 0x12, 0, 3, 0, 0, 0, 1, 0, 7, 0, 0, 0, 0, 0, 0];
+        return [.. jpeg[..2], .. exif, .. jpeg[2..]];
     }
 
     [Theory]

@@ -153,6 +153,29 @@ public class WorkpackImportTests : IDisposable
     }
 
     [Theory]
+    [InlineData("\"sections\":[]")]
+    [InlineData("\"associated_devices\":[]")]
+    public async Task NewFormatPackage_WithNullListsBesideFilledOnes_Imports(string emptyList)
+    {
+        var file = TestWorkpack.Write(Path.Combine(_data, "Nulls.iwp"), new(1, "Completed"), new(2, "Completed"));
+        using (var zip = ZipFile.Open(file, ZipArchiveMode.Update))
+        {
+            var entry = zip.GetEntry("iwp_catalog.json")!;
+            string json;
+            using (var reader = new StreamReader(entry.Open()))
+                json = reader.ReadToEnd();
+            entry.Delete();
+            using var writer = new StreamWriter(zip.CreateEntry("iwp_catalog.json").Open());
+            writer.Write(json.Replace(emptyList, emptyList.Replace("[]", "null")));
+        }
+
+        var id = await ImportAsync(file);
+
+        using var db = NewContext();
+        Assert.Equal(["PTB 01 ATEX 1001", ""], Load(db, id).Checksheets.OrderBy(c => c.DossierId).Select(c => string.Join(",", c.AssociatedDevices!.Select(d => d.Certificate))));
+    }
+
+    [Theory]
     [InlineData("notes.iwp", typeof(InvalidDataException))]
     [InlineData("no-catalog.iwp", typeof(FileNotFoundException))]
     public async Task PackageThatIsNoWorkpack_FailsTheImport_AndStoresNothing(string name, Type error)

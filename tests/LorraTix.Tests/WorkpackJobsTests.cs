@@ -156,6 +156,25 @@ public class WorkpackJobsTests(AppFixture app) : IClassFixture<AppFixture>
         Assert.DoesNotContain("4003", snapshot);
     }
 
+    [Fact]
+    public async Task CatalogLoader_LoadsTheQuestionOfAFieldDirectlyInASection()
+    {
+        var id = await app.ImportAsync(app.Package("Loader.iwp", new TestWorkpack.Sheet(6001, "Completed")));
+        var loader = app.App.Services.GetRequiredService<WorkpackCatalogLoader>();
+        var sections = (await loader.LoadCatalogAsync(id))!.Checksheets.Single().Sections!;
+        var item = sections.SelectMany(s => s.Sections!).SelectMany(s => s.Fields).Single();
+        var area = sections.SelectMany(s => s.Fields).Single(f => f.FieldName == "area");
+        using (var db = app.Db())
+        {
+            await db.DataFields.Where(f => f.Id == area.Id).ExecuteUpdateAsync(f => f.SetProperty(x => x.InspectionQuestionId, item.InspectionQuestionId));
+            await db.DataFields.Where(f => f.Id == item.Id).ExecuteUpdateAsync(f => f.SetProperty(x => x.InspectionQuestionId, (Guid?)null));
+        }
+
+        var loaded = (await loader.LoadCatalogAsync(id))!.Checksheets.Single().Sections!.SelectMany(s => s.Fields).Single(f => f.FieldName == "area");
+
+        Assert.Equal(101, loaded.InspectionQuestion?.ItemNo);
+    }
+
     [Theory]
     [InlineData(200, "", null)]
     [InlineData(403, "<Error><Code>AccessDenied</Code>storage.objects.delete</Error>", "This QR code has already been used. Please generate a new QR code and try again.")]
@@ -199,6 +218,7 @@ public class WorkpackJobsTests(AppFixture app) : IClassFixture<AppFixture>
     [InlineData("https://storage.googleapis.com/workpacks/pack.iwp?X-Goog-Credential=service-runner%40sample-project-000000.iam.gserviceaccount.com%2F20240501%2Fauto%2Fstorage%2Fgoog4_request&X-Goog-Date={0}&X-Goog-Expires=900", 0, true, true)]
     [InlineData("https://storage.googleapis.com/workpacks/pack.iwp?X-Goog-Credential=service-runner%40sample-project-000000.iam.gserviceaccount.com%2F20240501%2Fauto%2Fstorage%2Fgoog4_request&X-Goog-Date={0}&X-Goog-Expires=900", 60, false, false)]
     [InlineData("https://storage.googleapis.com/sample-distribution-bucket/example.iwp", 0, true, false)]
+    [InlineData("https://files.example.com/workpacks/pack.iwp?X-Goog-Credential=service-runner%40sample-project-000000.iam.gserviceaccount.com%2F20240501%2Fauto%2Fstorage%2Fgoog4_request&X-Goog-Date={0}&X-Goog-Expires=900", 0, false, false)]
     public void TagBrowserUriValidator_AcceptsSignedUnexpiredAndTestBucketUrls(string url, int minutesAgo, bool download, bool upload)
     {
         var signed = string.Format(url, DateTime.UtcNow.AddMinutes(-minutesAgo).ToString("yyyyMMdd'T'HHmmss'Z'"));

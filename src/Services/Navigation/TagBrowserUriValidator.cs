@@ -4,8 +4,8 @@ using System.Web;
 namespace LorraTix.Services.Navigation;
 
 /// <summary>
-/// Checks a signed Cloud Storage download URL from its query string: the X-Goog-Credential signer,
-/// and whether X-Goog-Date plus X-Goog-Expires is still in the future.
+/// Checks a signed Cloud Storage download URL: an https URL on the Cloud Storage host, the
+/// X-Goog-Credential signer, and whether X-Goog-Date plus X-Goog-Expires is still in the future.
 /// </summary>
 public class TagBrowserUriValidator
 {
@@ -14,6 +14,9 @@ public class TagBrowserUriValidator
 
     // Apple testing/debug URLs - downloaded directly from embedded blob attributes
     const string AppleTestingBaseUrl = "https://storage.googleapis.com/sample-distribution-bucket/";
+
+    // Host of the signed Cloud Storage URLs
+    const string StorageHost = "storage.googleapis.com";
 
     /// <summary>
     /// Returns false instead of throwing; a relative or malformed URL throws in the Uri
@@ -29,6 +32,13 @@ public class TagBrowserUriValidator
 
             // 2. Extract query parameters
             var queryParams = HttpUtility.ParseQueryString(uri.Query);
+
+            // 3. Validate scheme and host
+            if (uri.Scheme != Uri.UriSchemeHttps || !uri.Host.Equals(StorageHost, StringComparison.OrdinalIgnoreCase))
+            {
+                Console.WriteLine("Invalid host.");
+                return false;
+            }
 
             // 5. Validate service account
             if (!ValidateServiceAccount(queryParams["X-Goog-Credential"]))

@@ -111,7 +111,7 @@ public class ChecksheetAttachmentService
 
             // Validates the processed output, not the source, because every fallback in
             // ResizeImage copies the raw source bytes.
-            if (!await _fileValidationService.IsValidPdfOrImageAsync(tempPath))
+            if (!await _fileValidationService.IsValidPdfOrImageAsync(tempPath) || await _fileValidationService.GetFileTypeAsync(tempPath) == "PDF")
             {
                 var fileType = await _fileValidationService.GetFileTypeAsync(tempPath);
                 return AttachmentResult.Error($"The file appears to be a '{fileType}' file, which is not supported. Only image files (JPEG, PNG, GIF) are allowed.", "Invalid file type");
@@ -358,8 +358,9 @@ public class ChecksheetAttachmentService
                 canvas.Translate(newW, 0);
                 canvas.RotateDegrees(90);
                 break;
-            case SkiaSharp.SKEncodedOrigin.RightBottom:
-                canvas.Translate(newW, 0);
+            case SkiaSharp.SKEncodedOrigin.RightBottom: // Transverse
+                // Source (x, y) lands at (newW - y, newH - x).
+                canvas.Translate(newW, newH);
                 canvas.RotateDegrees(90);
                 canvas.Scale(-1, 1);
                 break;

@@ -269,7 +269,7 @@ namespace LorraTix.Services.Workpack
                 {
                     // We can assume a review section is named review
                     Name = "Review",
-                    ItemNo = checksheet.Sections.Where(section => section.ItemNo < 999).Max(section => section.ItemNo),
+                    ItemNo = checksheet.Sections.Where(section => section.ItemNo < 999).Max(section => section.ItemNo) + 1,
                     Fields = []
                 };
                 checksheet.Sections.Add(reviewSection);
@@ -468,8 +468,9 @@ namespace LorraTix.Services.Workpack
                     {
                         if (section.FieldsHistory[rKey].Contains(field.Id))
                         {
-                            // The field is hidden in the most recent history
-                            shouldHide = !field.ValueHistory.ContainsKey(rKey);
+                            // The field is hidden in the most recent history; a field whose input
+                            // type keeps no history is never snapshotted, so it stays visible
+                            shouldHide = !InputType.NoHistoryTypes.Contains(field.InputType) && !field.ValueHistory.ContainsKey(rKey);
                             break;
                         }
                     }

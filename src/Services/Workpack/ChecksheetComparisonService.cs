@@ -86,9 +86,9 @@ namespace LorraTix.Services.Workpack
             // Try to match by BlankCsId first for blank checksheets
             if (checksheet1.DossierId == 0)
             {
-                // Blank sheets (DossierId 0) pair only by BlankCsId, never through the equivalence
-                // map.
-                return catalog2.Checksheets.FirstOrDefault(cs => cs.BlankCsId == checksheet1.BlankCsId);
+                // Blank sheets (DossierId 0) pair only with blank sheets by BlankCsId, never through
+                // the equivalence map.
+                return catalog2.Checksheets.FirstOrDefault(cs => cs.DossierId == 0 && cs.BlankCsId == checksheet1.BlankCsId);
             }
 
             // Try to match by DossierId
@@ -176,7 +176,7 @@ namespace LorraTix.Services.Workpack
             return from checksheet2 in catalog2.Checksheets
                    // Additional path for blank checksheets to undercover checksheets that do not exist in any of the catalogs
                    let exists = checksheet2.DossierId == 0
-                        ? catalog1.Checksheets.Any(cs => cs.BlankCsId == checksheet2.BlankCsId)
+                        ? catalog1.Checksheets.Any(cs => cs.DossierId == 0 && cs.BlankCsId == checksheet2.BlankCsId)
                         : catalog1.Checksheets.Any(cs => cs.DossierId == checksheet2.DossierId || (cs.DossierId != 0 && equivalenceMap.AreSameDossier(cs.DossierId, checksheet2.DossierId)))
                    where !exists
                    select new ChecksheetResolveOption

@@ -102,7 +102,7 @@ public class LoadWorkpackService(InspectionContext db, IKeepAwakeService keepAwa
         if (!sections.Any(section => section.Sections is { Count: > 0 }))
             return;
 
-        RemoveSectionIds(sections.SelectMany(section => section.Sections).ToList());
+        RemoveSectionIds(sections.SelectMany(section => section.Sections ?? []).ToList());
     }
 
     /// <summary>
@@ -145,7 +145,7 @@ public class LoadWorkpackService(InspectionContext db, IKeepAwakeService keepAwa
         if (catalog.Checksheets.All(ics => ics.AssociatedDevices is not { Count: > 0 }))
             return;
 
-        var devices = catalog.Checksheets.SelectMany(ics => ics.AssociatedDevices).DistinctBy(device => device.Certificate).ToList();
+        var devices = catalog.Checksheets.SelectMany(ics => ics.AssociatedDevices ?? []).DistinctBy(device => device.Certificate).ToList();
 
         catalog.Checksheets.ForEach(ics => ReplaceAssociatedDevices(ics, devices, catalog.Id));
     }
@@ -153,7 +153,7 @@ public class LoadWorkpackService(InspectionContext db, IKeepAwakeService keepAwa
     private static void ReplaceAssociatedDevices(Checksheet ics, IReadOnlyCollection<AssociatedDevice> devices, Guid catalogId)
     {
         // Devices are matched by certificate, not by id.
-        var refAssociatedDevice = ics.AssociatedDevices.Select(device => device.Certificate)
+        var refAssociatedDevice = (ics.AssociatedDevices ?? []).Select(device => device.Certificate)
             .Select(certNo => devices.First(device => device.Certificate == certNo)).ToList();
 
         refAssociatedDevice.ForEach(device => device.CatalogId = catalogId);

@@ -35,6 +35,7 @@ public class WorkpackCatalogLoader
             .Include(c => c.Checksheets)
                 .ThenInclude(cs => cs.Sections.OrderBy(section => section.ItemNo))
                 .ThenInclude(section => section.Fields.OrderBy(field => field.ItemNo))
+                .ThenInclude(field => field.InspectionQuestion)
             .Include(c => c.Checksheets)
                 .ThenInclude(cs => cs.Sections.OrderBy(section => section.ItemNo))
                 .ThenInclude(section => section.Sections.OrderBy(subSection => subSection.ItemNo))
