@@ -156,6 +156,46 @@ public class ChecksheetPageTests : IDisposable
         Assert.Equal(kept, result.SelectedProtectionTypes!.Contains(type));
     }
 
+    [Fact]
+    public async Task FailedSave_StillEndsTheStartedSave_SoWaitingForPendingSavesReturns()
+    {
+        var checksheet = await OpenAsync();
+        Fields(checksheet).Single(f => f.ItemNo == 101).Value = "Y";
+        // The sheet is deleted meanwhile, so the save's update finds no row.
+        using (var db = _app.Services.GetRequiredService<IDbContextFactory<InspectionContext>>().CreateDbContext())
+            db.Checksheets.Where(cs => cs.Id == _checksheetId).ExecuteDelete();
+
+        await Assert.ThrowsAnyAsync<DbUpdateException>(() => Get<ChecksheetSaveManager>().SaveAsync(checksheet));
+        await Get<ChecksheetStateManager>().WaitForPendingSaves(_checksheetId).WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
+    public async Task WaitForPendingSaves_OnTheUiThreadWhileASaveHoldsTheSemaphore_ReturnsOnceItEnds()
+    {
+        var checksheet = await OpenAsync();
+        var ui = new UiDispatcher();
+        new Thread(() => ui.Run(() => { })) { IsBackground = true }.Start();
+        var semaphore = Get<ChecksheetSyncManager>().SaveSemaphore;
+        var waiting = new TaskCompletionSource<Task>();
+        try
+        {
+            // The save finishes on the UI thread, as an awaited write started there does.
+            ui.Dispatch(async () =>
+            {
+                await semaphore.WaitAsync();
+                await Task.Delay(200);
+                semaphore.Release();
+            });
+            ui.Dispatch(() => waiting.SetResult(Get<ChecksheetStateManager>().WaitForPendingSaves(checksheet.Id)));
+
+            await (await waiting.Task.WaitAsync(TimeSpan.FromSeconds(5))).WaitAsync(TimeSpan.FromSeconds(5));
+        }
+        finally
+        {
+            ui.Quit();
+        }
+    }
+
     [Theory]
     [InlineData("value", ChecksheetStatus.InProgress)]
     [InlineData("comment", ChecksheetStatus.InProgress)]

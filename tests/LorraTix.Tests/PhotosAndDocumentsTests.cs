@@ -5,6 +5,7 @@ using LorraTix.Inspection.Manager.Data;
 using LorraTix.Inspection.Manager.Models.Workpack;
 using LorraTix.Inspection.Manager.Models.Workpack.Misc;
 using LorraTix.Messages;
+using LorraTix.Messages.Navigation;
 using LorraTix.Pages;
 using LorraTix.Services.IO;
 using LorraTix.Services.Navigation;
@@ -85,6 +86,51 @@ public class PhotosAndDocumentsTests : IDisposable
         finally
         {
             WeakReferenceMessenger.Default.UnregisterAll(this);
+            ui.Quit();
+        }
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task PhotosWindow_AskedForAgainBeforeItsPageStarts_OrClosedBeforeThat_ShowsTheLatestUrl(bool closedFirst)
+    {
+        Essentials.Install(Directory.CreateTempSubdirectory("lorratix-windows").FullName, new ConsoleInput());
+        // The window's web view finds the app's files through the test host's static web assets manifest.
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "LorraTix.Host.staticwebassets.runtime.json"),
+            Path.Combine(AppContext.BaseDirectory, $"{System.Reflection.Assembly.GetEntryAssembly()!.GetName().Name}.staticwebassets.runtime.json"), true);
+        var ui = new UiDispatcher();
+        DispatcherProvider.SetCurrent(ui);
+        var navigation = _context.Services.GetRequiredService<NavigationManager>();
+        var started = new TaskCompletionSource();
+        new Thread(() => ui.Run(() =>
+        {
+            try
+            {
+                _app = MauiProgram.CreateMauiApp();
+                new WindowHost(_app, 6210, () => { });
+                var windows = _app.Services.GetRequiredService<IWindowsManagementService>();
+                windows.OpenWindow($"/photos/{_catalogId}/{Guid.NewGuid()}");
+                if (closedFirst)
+                    Application.Current!.CloseWindow(Application.Current.Windows.Last());
+                windows.OpenWindow($"/photos/{_catalogId}/{_checksheet.Id}");
+                // The open window's page starts, as its Index does after rendering.
+                WeakReferenceMessenger.Default.Send(new WindowStartedMessage(new Pages.Index { Navigation = navigation }));
+                started.SetResult();
+            }
+            catch (Exception e)
+            {
+                started.SetException(e);
+            }
+        })) { IsBackground = true }.Start();
+
+        try
+        {
+            await started.Task.WaitAsync(TimeSpan.FromSeconds(60));
+            Assert.EndsWith($"/photos/{_catalogId}/{_checksheet.Id}", navigation.Uri);
+        }
+        finally
+        {
             ui.Quit();
         }
     }

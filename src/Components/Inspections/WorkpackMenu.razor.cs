@@ -104,7 +104,7 @@ namespace LorraTix.Components.Inspections
 
             foreach (var selectedChecksheet in checksheetsToSign)
             {
-                var trackedChecksheet = StateManager.GetTrackedChecksheet(selectedChecksheet.Id) ?? 
+                var trackedChecksheet = await StateManager.GetTrackedChecksheet(selectedChecksheet.Id) ?? 
                                         await StateManager.LoadChecksheetAsync(selectedChecksheet.Id);
         
                 await Auditor.SignChecksheetAsync(trackedChecksheet, signature);
@@ -133,7 +133,7 @@ namespace LorraTix.Components.Inspections
 
                 foreach (var selectedChecksheet in SelectedChecksheets)
                 {
-                    var trackedChecksheet = StateManager.GetTrackedChecksheet(selectedChecksheet.Id) ?? 
+                    var trackedChecksheet = await StateManager.GetTrackedChecksheet(selectedChecksheet.Id) ?? 
                                            await StateManager.LoadChecksheetAsync(selectedChecksheet.Id);
                     await Auditor.UnsignChecksheetAsync(trackedChecksheet);
         
@@ -209,7 +209,7 @@ namespace LorraTix.Components.Inspections
         
                 foreach (var selectedChecksheet in SelectedChecksheets)
                 {
-                    var trackedChecksheet = StateManager.GetTrackedChecksheet(selectedChecksheet.Id) ?? 
+                    var trackedChecksheet = await StateManager.GetTrackedChecksheet(selectedChecksheet.Id) ?? 
                                            await StateManager.LoadChecksheetAsync(selectedChecksheet.Id);
                     trackedChecksheet.IsDeleted = isDeleted;
                     selectedChecksheet.IsDeleted = isDeleted;

@@ -97,6 +97,7 @@ public class BarcodeScannerService : IBarcodeScannerService, IDisposable
         if (mediaStream == null)
             return null;
 
+        using var capturedStream = mediaStream;
         using var bitmap = SKBitmap.Decode(mediaStream);
         if (bitmap is null)
             return null;

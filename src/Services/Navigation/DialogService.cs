@@ -30,6 +30,6 @@ public class DialogService
 
     public void Unregister<TDialog>(TDialog dialog) where TDialog : IDialog
     {
-        _dialogs.Remove(typeof(TDialog));
+        _dialogs.Remove(dialog.GetType());
     }
 }

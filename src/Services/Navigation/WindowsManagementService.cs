@@ -28,6 +28,11 @@ public class WindowsManagementService : IWindowsManagementService
     private readonly Dictionary<Window, NavigationManager> _windows = new Dictionary<Window, NavigationManager>();
     private readonly IServiceProvider _serviceProvider;
     private Window _cameraWindow = null;
+    /// <summary>
+    /// The url that the window still opening shows once its page starts; null while no window is
+    /// opening.
+    /// </summary>
+    private string _pendingUrl = null;
     #endregion
 
 
@@ -61,7 +66,8 @@ public class WindowsManagementService : IWindowsManagementService
     // If there already exists an open window, open the url in the existing window
     public void OpenWindow(string url)
     {
-        // Any url goes to the first tracked window; a new window opens only when none is tracked.
+        // Any url goes to the first tracked window; a new window opens only when none is tracked or
+        // opening.
         if (_windows.Count > 0)
         {
             NavigationManager navManager = _windows[_windows.First().Key];
@@ -69,10 +75,16 @@ public class WindowsManagementService : IWindowsManagementService
             WeakReferenceMessenger.Default.Send(new LocationChangedMessage(new LocationChangedEventArgs(url, false)));
             return;
         }
+        else if (_pendingUrl != null)
+        {
+            // A window is still opening: it shows the latest url once its page starts.
+            _pendingUrl = url;
+        }
         else
         {
             Window newWindow = new Window(new MainPage());
             newWindow.Destroying += WindowOnDestroying;
+            _pendingUrl = url;
 
             try
             {
@@ -82,13 +94,14 @@ public class WindowsManagementService : IWindowsManagementService
                 {
                     NavigationManager navigation = (m.Value as LorraTix.Pages.Index).Navigation;
                     navigation.LocationChanged += NavigationOnLocationChanged;
-                   navigation.NavigateTo(url);
+                   navigation.NavigateTo(_pendingUrl);
+                    _pendingUrl = null;
                     _windows.Add(newWindow, navigation);
 
                     WeakReferenceMessenger.Default.Unregister<WindowStartedMessage>(this);
                 });
-                // Register throws InvalidOperationException while an earlier window's start is
-                // still pending; the window is then not opened.
+                // Register throws InvalidOperationException if an earlier registration is still
+                // there; the window is then not opened.
                 Microsoft.Maui.Controls.Application.Current.OpenWindow(newWindow);
             } catch(System.InvalidOperationException e) { }
         }
@@ -174,10 +187,15 @@ public class WindowsManagementService : IWindowsManagementService
     }
 
     /// <summary>
-    /// Once the last window is removed, the next OpenWindow creates a new one.
+    /// Once the last window is removed, the next OpenWindow creates a new one. A window closed
+    /// before its page started drops its start registration and url.
     /// </summary>
     private void WindowOnDestroying(object sender, EventArgs e)
     {
-        _windows.Remove((Window) sender);
+        if (!_windows.Remove((Window) sender))
+        {
+            WeakReferenceMessenger.Default.Unregister<WindowStartedMessage>(this);
+            _pendingUrl = null;
+        }
     }
 }

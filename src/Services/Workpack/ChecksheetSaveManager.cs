@@ -79,14 +79,20 @@ namespace LorraTix.Services.Workpack
                 // Save to database
                 await db.SaveChangesAsync();
             }
+            catch
+            {
+                // A failed save still ends the started one, so its waiters go on.
+                _saveNotifier.NotifySaveCompleted(false);
+                throw;
+            }
             finally
             {
                 // Release the semaphore
                 _syncManager.SaveSemaphore.Release();
             }
             
-            // This is reached only when SaveChangesAsync succeeds; an exception skips it, leaving
-            // no completed notice after the started one.
+            // This is reached only when SaveChangesAsync succeeds; an exception is signalled as a
+            // failed save in the catch above.
             _saveNotifier.NotifySaveCompleted(true);
         }
 

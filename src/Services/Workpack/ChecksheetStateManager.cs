@@ -62,7 +62,7 @@ public class ChecksheetStateManager : IDisposable
 
         try
         {
-            var checksheet = GetTrackedChecksheet(checksheetId);
+            var checksheet = await GetTrackedChecksheet(checksheetId);
             if (checksheet != null)
             {
                 // Awaits the notifier's single shared completion source, not one per checksheet,
@@ -92,12 +92,13 @@ public class ChecksheetStateManager : IDisposable
         return null;
     }
 
-    public Checksheet? GetTrackedChecksheet(Guid checksheetId)
+    public async Task<Checksheet?> GetTrackedChecksheet(Guid checksheetId)
     {
         if (_disposed) return null;
 
-        // Blocks the calling thread until no save or load holds the semaphore.
-        _syncManager.SaveSemaphore.Wait();
+        // Waits without blocking the calling thread, which a save or load holding the semaphore
+        // may need in order to finish.
+        await _syncManager.SaveSemaphore.WaitAsync();
         try
         {
             return GetTrackedChecksheetInternal(checksheetId);
@@ -191,12 +192,13 @@ public class ChecksheetStateManager : IDisposable
     {
         if (_disposed) return;
         
-        // The save runs whether or not the semaphore was obtained within 5 seconds. It is released
-        // only when acquired, because releasing an unheld SemaphoreSlim(1,1) throws
-        // SemaphoreFullException.
+        // The save runs only when the semaphore was obtained within 5 seconds; otherwise a save or
+        // load still holds the context. It is released only when acquired, because releasing an
+        // unheld SemaphoreSlim(1,1) throws SemaphoreFullException.
         var acquired = _syncManager.SaveSemaphore.Wait(TimeSpan.FromSeconds(5));
         try
         {
+            if (!acquired) return;
             _db.ChangeTracker.DetectChanges();
             // Saves only when tracked entities differ from their snapshots.
             if (_db.ChangeTracker.HasChanges())
