@@ -29,9 +29,11 @@ public class KeepAwakeService : IKeepAwakeService
         lock (_lock)
         {
             _refCount++;
-            // Only the 0→1 transition calls Windows; later requests just count.
+            // Only the 0→1 transition calls Windows; later requests just count. The state belongs
+            // to the calling thread, so each change is queued, in order, to the UI thread, which
+            // lives as long as the app: a handle disposed on another thread still clears it.
             if (_refCount == 1)
-                SetThreadExecutionState(ES_CONTINUOUS | ES_SYSTEM_REQUIRED);
+                Application.Current?.Dispatcher.Dispatch(() => SetThreadExecutionState(ES_CONTINUOUS | ES_SYSTEM_REQUIRED));
         }
 
         return new Handle(this);
@@ -44,7 +46,7 @@ public class KeepAwakeService : IKeepAwakeService
             // Clamped so the count never goes below zero.
             _refCount = Math.Max(0, _refCount - 1);
             if (_refCount == 0)
-                SetThreadExecutionState(ES_CONTINUOUS);
+                Application.Current?.Dispatcher.Dispatch(() => SetThreadExecutionState(ES_CONTINUOUS));
         }
     }
 

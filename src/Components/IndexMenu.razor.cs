@@ -156,7 +156,7 @@ namespace LorraTix.Components
 
                 LoadingText = "Waiting for user to save...";
                 await InvokeAsync(StateHasChanged);
-                var result = await FileSaver.Default.SaveAsync($"backup_{catalog.Name}_{DateTime.Now:yy-MM-dd_hh-mm-ff}.iwb", workpackZipStream, token);
+                var result = await FileSaver.Default.SaveAsync($"backup_{catalog.Name}_{DateTime.Now:yy-MM-dd_HH-mm-ss-ff}.iwb", workpackZipStream, token);
                 if (result.IsSuccessful)
                 {
                     IsLoading = false;

@@ -366,7 +366,8 @@ public partial class LegacyCameraPage : ContentPage, IDisposable
         // Uses the display rotation at save time, which matches the preview rotation applied on
         // display changes.
         using var rotatedImage = RotateImage(originalImage, RotationDegree);
-        rotatedImage.Encode(SKEncodedImageFormat.Jpeg, 100).SaveTo(fileStream);
+        using var encoded = rotatedImage.Encode(SKEncodedImageFormat.Jpeg, 100);
+        encoded.SaveTo(fileStream);
     }
 
     /// <summary>
@@ -376,14 +377,14 @@ public partial class LegacyCameraPage : ContentPage, IDisposable
     {
         var rotatedRect = SKRect.Create(originalImage.Width, originalImage.Height);
         var matrix = SKMatrix.CreateRotationDegrees(degrees, originalImage.Width / 2f, originalImage.Height / 2f);
-        matrix.MapRect(rotatedRect);
+        rotatedRect = matrix.MapRect(rotatedRect);
 
-        var surface = SKSurface.Create(new SKImageInfo((int)rotatedRect.Width, (int)rotatedRect.Height));
+        using var surface = SKSurface.Create(new SKImageInfo((int)rotatedRect.Width, (int)rotatedRect.Height));
         var canvas = surface.Canvas;
 
         canvas.Translate(-rotatedRect.Left, -rotatedRect.Top);
-        canvas.SetMatrix(matrix);
-        canvas.DrawBitmap(originalImage, (rotatedRect.Width - originalImage.Width) / 2f, (rotatedRect.Height - originalImage.Height) / 2f);
+        canvas.Concat(matrix);
+        canvas.DrawBitmap(originalImage, 0, 0);
         canvas.Flush();
 
         return surface.Snapshot();
@@ -624,7 +625,7 @@ public partial class LegacyCameraPage : ContentPage, IDisposable
 
             await SafeStartCameraAsync();
         }
-        catch (TaskCanceledException)
+        catch (OperationCanceledException)
         {
             // Resize operation was cancelled, ignore
         }

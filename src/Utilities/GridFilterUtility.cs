@@ -209,7 +209,7 @@ public static class GridFilterUtility
             switch (filter.Operator)
             {
                 case FilterOperator.Contains:
-                    if (filter.Member is "TagNo" or "Description" or "Area" or "Location")
+                    if (filter.Member is "DisplayedTagNo" or "TagNo" or "Description" or "Area" or "Location")
                     {
                         var toLowerCall = Expression.Call(memberExpression, ToLowerMethod);
                         // The constant must be a string for this call. Any other runtime type of

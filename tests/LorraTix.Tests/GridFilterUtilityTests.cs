@@ -112,6 +112,17 @@ public class GridFilterUtilityTests : IDisposable
         Assert.Equal(expected, Tags(result));
     }
 
+    [Fact]
+    public async Task DisplayedTagNoTextFilter_IsSearchedOnTagNo_InTheBulkActionsRead()
+    {
+        // ChecksheetsGrid.GetAllFilteredChecksheets: the filtered query without paging.
+        using var db = NewContext();
+        var sheets = await BuildFilteredQuery(db, [StatusFilter(AllStatuses), ColumnFilter("DisplayedTagNo", "p-10")])
+            .OrderBy(cs => cs.TagNo).ToListAsync();
+
+        Assert.Equal("P-100 P-101%2FA", string.Join(" ", sheets.Select(cs => cs.TagNo)));
+    }
+
     [Theory]
     [InlineData("Type", "loop", "LD-001 LD-002")]
     [InlineData("NoIssued", "-001", "HU-001 LD-001")]

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Bunit;
 using CommunityToolkit.Mvvm.Messaging;
 using LorraTix.Host;
@@ -34,8 +35,10 @@ public class PhotosAndDocumentsTests : IDisposable
 
     public void Dispose() => _context.Dispose();
 
-    [Fact]
-    public async Task CameraWindow_TakePhotoPressed_SavesThePhotoWithItsRowAndSendsPhotoTaken_AndCloseClosesIt()
+    [Theory]
+    [InlineData(DisplayRotation.Rotation0, 64, 48)]
+    [InlineData(DisplayRotation.Rotation90, 48, 64)]
+    public async Task CameraWindow_TakePhotoPressed_SavesThePhotoWithItsRowAndSendsPhotoTaken_AndCloseClosesIt(DisplayRotation rotation, int width, int height)
     {
         var image = Path.Combine(Directory.CreateTempSubdirectory("lorratix-camera").FullName, "camera.png");
         using (var bitmap = new SKBitmap(64, 48))
@@ -45,6 +48,7 @@ public class PhotosAndDocumentsTests : IDisposable
         }
         Environment.SetEnvironmentVariable("LORRATIX_CAMERA_IMAGE", image);
         Essentials.Install(Directory.CreateTempSubdirectory("lorratix-camera").FullName, new ConsoleInput());
+        typeof(DeviceDisplay).GetMethod("SetCurrent", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [new RotatedDisplay(rotation)]);
         var ui = new UiDispatcher();
         DispatcherProvider.SetCurrent(ui);
         var closed = new TaskCompletionSource();
@@ -77,7 +81,10 @@ public class PhotosAndDocumentsTests : IDisposable
             Assert.Equal(_catalogId, photo.WorkpackId);
             var file = _app.Services.GetRequiredService<IPathService>().GetPhotoPath(_catalogId, photo);
             using var saved = SKBitmap.Decode(file);
-            Assert.Equal((64, 48), (saved.Width, saved.Height));
+            Assert.Equal((width, height), (saved.Width, saved.Height));
+            // The whole picture fills the photo, turned with the display: no corner is left blank.
+            Assert.All(new[] { saved.GetPixel(0, 0), saved.GetPixel(width - 1, 0), saved.GetPixel(0, height - 1), saved.GetPixel(width - 1, height - 1) },
+                pixel => Assert.True(Math.Abs(pixel.Blue - SKColors.SteelBlue.Blue) < 16, pixel.ToString()));
 
             ui.Dispatch(() => host.Press("Close"));
             await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
@@ -209,5 +216,12 @@ public class PhotosAndDocumentsTests : IDisposable
         });
         db.SaveChanges();
         db.ChangeTracker.Clear();
+    }
+
+    private sealed class RotatedDisplay(DisplayRotation rotation) : IDeviceDisplay
+    {
+        public bool KeepScreenOn { get; set; }
+        public DisplayInfo MainDisplayInfo { get; } = new(1920, 1080, 1, DisplayOrientation.Landscape, rotation);
+        public event EventHandler<DisplayInfoChangedEventArgs>? MainDisplayInfoChanged { add { } remove { } }
     }
 }

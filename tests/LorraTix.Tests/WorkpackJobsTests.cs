@@ -1,4 +1,5 @@
 using Bunit;
+using System.Globalization;
 using System.Net;
 using System.Text;
 using LorraTix.Components;
@@ -6,6 +7,7 @@ using LorraTix.Components.Workpacks;
 using LorraTix.Host;
 using LorraTix.Inspection.Manager.Data;
 using LorraTix.Inspection.Manager.IO;
+using LorraTix.Models.DateTimes;
 using LorraTix.Pages;
 using LorraTix.Services.Navigation;
 using LorraTix.Services.Workpack;
@@ -72,6 +74,9 @@ public class WorkpackJobsTests(AppFixture app) : IClassFixture<AppFixture>
         menu.WaitForAssertion(() => Assert.Contains("Backup created at", menu.Markup), Wait);
 
         var backup = Assert.Single(Directory.GetFiles(app.SaveFolder, "backup_Plant_*.iwb"));
+        // Stamped on the 24-hour clock to the second, so a morning and an afternoon backup differ.
+        var stamp = Path.GetFileNameWithoutExtension(backup)["backup_Plant_".Length..];
+        Assert.InRange(DateTime.Now - DateTime.ParseExact(stamp, DateTimeFormats.WorkpackTimestamp, CultureInfo.InvariantCulture), TimeSpan.Zero, TimeSpan.FromMinutes(5));
         var restoredId = await app.ImportAsync(backup);
         var original = await Snapshot(id);
         Assert.Equal(original, await Snapshot(restoredId));
