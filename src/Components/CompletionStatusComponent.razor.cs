@@ -20,8 +20,8 @@ namespace LorraTix.Components
 		[Inject] private IDbContextFactory<InspectionContext> DbFactory { get; set; } = null!;
 
 		/// <summary>
-		/// The same list instance is handed to the chart and is refilled in place on each parameter
-		/// change.
+		/// Each parameter change fills a new list, so a call still awaiting its queries fills a list
+		/// the chart no longer shows.
 		/// </summary>
 		public List<ModelData> Data = [];
 
@@ -83,8 +83,9 @@ namespace LorraTix.Components
 
 		protected override async Task OnParametersSetAsync()
 		{
-			// Cleared before the empty-id return, so an empty CatalogId shows no slices.
-			Data.Clear();
+			// Replaced before the empty-id return, so an empty CatalogId shows no slices and no total.
+			var data = Data = [];
+			_totalChecksheets = 0;
 			if (CatalogId == Guid.Empty)
 				return;
 
@@ -93,7 +94,11 @@ namespace LorraTix.Components
 
 			var query = db.Checksheets.Where(ics => ics.WorkpackId == CatalogId);
 
-			_totalChecksheets = await query.CountAsync();
+			var totalChecksheets = await query.CountAsync();
+			// A later parameter change has replaced the list, and its own call sets the total.
+			if (data != Data)
+				return;
+			_totalChecksheets = totalChecksheets;
 			var groupedQuery = await query
 				.Where(ics => !ics.IsDeleted && !ics.IsTransferred)
 				.GroupBy(ics => ics.Status)
@@ -104,14 +109,14 @@ namespace LorraTix.Components
 					Color = group.Key.GetColorCode()
 				}).ToListAsync();
 
-			Data.AddRange(groupedQuery);
+			data.AddRange(groupedQuery);
 
 
 			// Counts transferred checksheets whether or not they are also deleted.
 			var transferredQuery = await query
 				.CountAsync(ics => ics.IsTransferred);
 
-			Data.Add(new ModelData
+			data.Add(new ModelData
 			{
 				Category = "Transferred",
 				Value = transferredQuery,
@@ -121,7 +126,7 @@ namespace LorraTix.Components
 			var deletedQuery = await query
 				.CountAsync(ics => ics.IsDeleted);
 
-			Data.Add(new ModelData
+			data.Add(new ModelData
 			{
 				Category = "Deleted",
 				Value = deletedQuery,

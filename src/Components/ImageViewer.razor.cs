@@ -12,7 +12,7 @@ namespace LorraTix.Components
 	/// Window showing one checksheet photo at a time. The zoom level is shared with script both
 	/// ways through setZoom and SetZoomLevel.
 	/// </summary>
-	public class ImageViewer : ComponentBase
+	public class ImageViewer : ComponentBase, IDisposable
 	{
 		[Inject] private IJSRuntime JSRuntime { get; set; } = null!;
 
@@ -173,6 +173,7 @@ namespace LorraTix.Components
 			_imageSource = $"data:image/png;base64,{_imageSource}";
 		}
 		private bool _isJsLoaded = false;
+		private DotNetObjectReference<ImageViewer>? _dotNetRef;
 
 		protected override async Task OnAfterRenderAsync(bool firstRender)
 		{
@@ -182,7 +183,8 @@ namespace LorraTix.Components
 				// before initializeImageViewer is called by name.
 				await JSRuntime.InvokeAsync<IJSObjectReference>("import", "./Components/ImageViewer.razor.js");
 				// The object reference lets script call SetZoomLevel on this instance.
-				await JSRuntime.InvokeVoidAsync("imageViewer.initializeImageViewer", DotNetObjectReference.Create(this));
+				_dotNetRef = DotNetObjectReference.Create(this);
+				await JSRuntime.InvokeVoidAsync("imageViewer.initializeImageViewer", _dotNetRef);
 				_isJsLoaded = true;
 			}
 		}
@@ -206,5 +208,7 @@ namespace LorraTix.Components
 			_zoomLevel = zoom;
 			StateHasChanged();
 		}
+
+		public void Dispose() => _dotNetRef?.Dispose();
 	}
 }

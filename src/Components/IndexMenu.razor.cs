@@ -219,10 +219,20 @@ namespace LorraTix.Components
                 StateHasChanged();
             });
             
-            await Task.Run(() =>
+            try
             {
-               return WorkpackMergeService.CompareWorkpacksAsync(SelectedCatalogId, selectedCatalogId, progress);
-            });
+                await Task.Run(() =>
+                {
+                   return WorkpackMergeService.CompareWorkpacksAsync(SelectedCatalogId, selectedCatalogId, progress);
+                });
+            }
+            catch (Exception e)
+            {
+                IsLoading = false;
+                await InvokeAsync(StateHasChanged);
+                await backupDialog.AlertAsync($"Could not compare the workpacks:\n{e.Message}", "Merge failed", MobileDialog.DialogStatus.Failed);
+                return;
+            }
             
             IsLoading = false;
             Navigation.NavigateTo("/merge");
@@ -230,7 +240,7 @@ namespace LorraTix.Components
 
         private async Task<Catalog> CreateCatalog(Guid catalogId)
         {
-            var db = await DbFactory.CreateDbContextAsync();
+            await using var db = await DbFactory.CreateDbContextAsync();
 
             db.ChangeTracker.LazyLoadingEnabled = false;
             

@@ -6,6 +6,7 @@ using LorraTix.Components.Workpacks;
 using LorraTix.Host;
 using LorraTix.Inspection.Manager.Data;
 using LorraTix.Inspection.Manager.IO;
+using LorraTix.Utilities.IO;
 using LorraTix.Pages;
 using LorraTix.Services.Navigation;
 using LorraTix.Services.Workpack;
@@ -111,6 +112,46 @@ public class WorkpackJobsTests(AppFixture app) : IClassFixture<AppFixture>
     }
 
     [Fact]
+    public async Task MergeSelector_ReopenedForAnotherWorkpack_HasNoRowSelected_AndAFailedCompareIsShown()
+    {
+        var first = await app.ImportAsync(app.Package("Hull A.iwp", new TestWorkpack.Sheet(6001, "Completed")));
+        var second = await app.ImportAsync(app.Package("Hull B.iwp", new TestWorkpack.Sheet(6001, "Completed")));
+        using var ui = app.Ui();
+        var menu = ui.Render<TelerikRootComponent>(root => root.AddChildContent<IndexMenu>(p => p.Add(m => m.SelectedCatalogId, first)));
+        menu.FindAll("button").Single(b => b.TextContent.Trim() == "Merge").Click();
+        menu.WaitForAssertion(() => menu.FindAll("td").Single(td => td.TextContent == "Hull B").Click(), Wait);
+        menu.FindAll("button").Single(b => b.TextContent.Trim() == "Cancel").Click();
+
+        menu.FindComponent<IndexMenu>().Render(p => p.Add(m => m.SelectedCatalogId, second));
+        menu.FindAll("button").Single(b => b.TextContent.Trim() == "Merge").Click();
+        menu.WaitForAssertion(() => Assert.Contains(menu.FindAll("td"), td => td.TextContent == "Hull A"), Wait);
+        Assert.True(menu.FindAll("button").Single(b => b.TextContent.Trim() == "Start merge").HasAttribute("disabled"));
+
+        await File.WriteAllTextAsync(Paths.BuMapEq(first), "{}");
+        menu.FindAll("td").Single(td => td.TextContent == "Hull A").DoubleClick();
+        menu.WaitForAssertion(() => Assert.Contains("Merge failed", menu.Markup), Wait);
+        Assert.Empty(menu.FindAll(".k-loader-container"));
+    }
+
+    [Fact]
+    public async Task CompletionChart_SwitchedWhileTheFirstWorkpackLoads_ShowsOnlyTheSecond()
+    {
+        var first = await app.ImportAsync(app.Package("Quay A.iwp", new(7001, "Completed"), new(7002, "Not Started"), new(7003, "In Progress")));
+        var second = await app.ImportAsync(app.Package("Quay B.iwp", new TestWorkpack.Sheet(7101, "Completed")));
+        var factory = new GatedFactory(app.App.Services.GetRequiredService<IDbContextFactory<InspectionContext>>());
+        using var ui = app.Ui();
+        ui.Services.AddSingleton<IDbContextFactory<InspectionContext>>(factory);
+        var chart = ui.Render<CompletionStatusComponent>(p => p.Add(c => c.CatalogId, first));
+        chart.Render(p => p.Add(c => c.CatalogId, second));
+
+        factory.Gates[1].SetResult();
+        factory.Gates[0].SetResult();
+
+        chart.WaitForAssertion(() => Assert.Equal(3, chart.FindAll(".k-chart-legend li").Count), Wait);
+        Assert.Contains("Total Checksheets 1", chart.Markup);
+    }
+
+    [Fact]
     public async Task SelectAndRemove_ShowTheProjectAndChart_ThenDeleteTheRowsAndFolder()
     {
         var id = await app.ImportAsync(app.Package("Yard.iwp", new(3001, "Completed"), new(3002, "Not Started")));
@@ -211,6 +252,22 @@ public class WorkpackJobsTests(AppFixture app) : IClassFixture<AppFixture>
         using var socket = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
         socket.Start();
         return ((IPEndPoint)socket.LocalEndpoint).Port;
+    }
+
+    /// <summary>Hands out each context only once the test has opened that call's gate.</summary>
+    private sealed class GatedFactory(IDbContextFactory<InspectionContext> inner) : IDbContextFactory<InspectionContext>
+    {
+        public List<TaskCompletionSource> Gates { get; } = [];
+
+        public InspectionContext CreateDbContext() => inner.CreateDbContext();
+
+        public async Task<InspectionContext> CreateDbContextAsync(CancellationToken cancellationToken = default)
+        {
+            var gate = new TaskCompletionSource();
+            Gates.Add(gate);
+            await gate.Task;
+            return inner.CreateDbContext();
+        }
     }
 
     /// <summary>Opens a conflict from its row and presses a button of one side.</summary>

@@ -88,6 +88,47 @@ public class WorkpackPageTests : IDisposable
         page.WaitForAssertion(() => Assert.True(page.FindAll("button").Single(b => b.TextContent.Trim() == "Delete").HasAttribute("disabled")), TimeSpan.FromSeconds(10));
     }
 
+    [Theory]
+    [InlineData(1, "#documents-grid-root")]
+    [InlineData(2, "#associated-devices-grid-root")]
+    public void SelectionOnAnEarlierPage_StaysWithThePage_WhenTheGridLoadsAndTicksTheNextPage(int tab, string grid)
+    {
+        using (var db = NewContext())
+        {
+            for (var i = 0; i < 55; i++)
+            {
+                db.Documents.Add(new Document { Id = $"d{i}", WorkpackId = _catalogId, Filename = "d.pdf", Description = "Sheet", NoIssued = $"N-{i:00}" });
+                db.AssociatedDevices.Add(new AssociatedDevice { Certificate = $"C-{i:00}", CatalogId = _catalogId });
+            }
+            db.SaveChanges();
+        }
+        var state = _app.Services.GetRequiredService<InspectionStateService>();
+        int Selected() => tab == 1 ? state.SelectedDocumentIdsForFilter?.Count ?? 0 : state.SelectedAssociatedDeviceKeysForFilter?.Count ?? 0;
+        var page = RenderPage();
+        page.WaitForAssertion(() => Assert.Contains("P-101", page.Markup), TimeSpan.FromSeconds(10));
+
+        page.FindAll("[data-tutorial='view-tabs'] button")[tab].Click();
+        page.WaitForAssertion(() => page.Find($"{grid} tbody input[type=checkbox]").Change(true), TimeSpan.FromSeconds(10));
+        page.FindAll($"{grid} button").Single(b => b.TextContent.Contains("Next")).Click();
+        page.WaitForAssertion(() => Assert.StartsWith("51", page.Find($"{grid} .k-pager-info").TextContent), TimeSpan.FromSeconds(10));
+        Assert.Equal(1, Selected());
+        page.Find($"{grid} tbody input[type=checkbox]").Change(true);
+        Assert.Equal(2, Selected());
+    }
+
+    [Fact]
+    public void AnotherCatalog_InTheSamePage_StartsWithNoSelectedChecksheets()
+    {
+        var page = RenderPage();
+        page.WaitForAssertion(() => Assert.Contains("P-101", page.Markup), TimeSpan.FromSeconds(10));
+        page.Find("#checksheets-grid-root tbody input[type=checkbox]").Change(true);
+        page.WaitForAssertion(() => Assert.Contains("Show Selected (1)", page.Markup), TimeSpan.FromSeconds(10));
+
+        page.FindComponent<WorkpackPage>().Render(p => p.Add(x => x.CatalogId, Guid.NewGuid()));
+
+        page.WaitForAssertion(() => Assert.Contains("Show Selected (0)", page.Markup), TimeSpan.FromSeconds(10));
+    }
+
     private IRenderedComponent<CascadingValue<DialogService>> RenderPage() =>
         _context.Render<CascadingValue<DialogService>>(p => p
             .Add(c => c.Value, _app.Services.GetRequiredService<DialogService>())

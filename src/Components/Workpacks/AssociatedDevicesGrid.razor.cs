@@ -333,22 +333,24 @@ namespace LorraTix.Components.Workpacks
         }
 
         /// <summary>
-        /// The grid's SelectedItems is replaced with only the rows on the loaded page whose keys
-        /// are in the key set. Keys for rows off the page stay in _selectedDeviceKeys, so the
-        /// parent is told about the visible slice, not the whole key set.
+        /// The selected rows on the loaded page replace their earlier instances in the selection,
+        /// so the grid shows them ticked. Devices selected off the page are kept, so the parent is
+        /// told about the whole key set, not the visible slice.
         /// </summary>
         private async Task RestoreSelectionForCurrentPage()
         {
-            // Build the visible selection slice from the cumulative keys
-            var visibleSelection = GridData
+            // Build the selection from the cumulative keys, preferring the loaded page's rows
+            var selection = GridData
+                .Concat(_selectedDevices)
                 .Where(d => _selectedDeviceKeys.Contains((d.Certificate, d.CatalogId)))
+                .DistinctBy(d => (d.Certificate, d.CatalogId))
                 .ToList();
 
             // Only update if different to avoid redundant change events
-            if (!_selectedDevices.SequenceEqual(visibleSelection))
+            if (!_selectedDevices.SequenceEqual(selection))
             {
-                _selectedDevices = visibleSelection;
-                await SelectedDevicesChanged.InvokeAsync(visibleSelection);
+                _selectedDevices = selection;
+                await SelectedDevicesChanged.InvokeAsync(selection);
                 StateHasChanged();
             }
         }
@@ -380,8 +382,12 @@ namespace LorraTix.Components.Workpacks
 				_selectedDeviceKeys.Add(k);
 			}
 
-            // The local selection and the parent both get the grid's list, not the cumulative key
-            // set.
+            // The local selection and the parent both get the grid's list plus the devices still
+            // selected off the page.
+            selectedList = selectedList.Concat(_selectedDevices)
+                .Where(d => _selectedDeviceKeys.Contains((d.Certificate, d.CatalogId)))
+                .DistinctBy(d => (d.Certificate, d.CatalogId))
+                .ToList();
             _selectedDevices = selectedList;
             await SelectedDevicesChanged.InvokeAsync(selectedList);
             StateHasChanged();

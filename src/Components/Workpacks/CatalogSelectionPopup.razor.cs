@@ -212,6 +212,8 @@ namespace LorraTix.Components.Workpacks
 				.ToListAsync();
 
 			Catalogs = catalogResult;
+			// A row selected earlier stays selected only while it is still listed.
+			_selectedCatalog = Catalogs.FirstOrDefault(c => c.Id == _selectedCatalog?.Id);
 		}
 
 		private async Task SelectCatalog(GridRowClickEventArgs args)

@@ -531,7 +531,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
     {
         if (firstRender)
         {
-            WeakReferenceMessenger.Default.Register<PhotoTakenMessage>(this, UpdatePhotoStatus);
+            WeakReferenceMessenger.Default.Register<PhotoTakenMessage>(this, (recipient, message) => InvokeAsync(() => UpdatePhotoStatus(recipient, message)));
             // The module reference is not kept. The calls below resolve injectButtons and the
             // other functions by global name, so the module has to make them reachable on window.
             await JS.InvokeAsync<IJSObjectReference>("import", "./Components/Workpacks/ChecksheetsGrid.razor.js");
@@ -610,13 +610,15 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
 
         // Reset selection when the catalog changes (user switches to another packlist)
         var catalogChanged = _lastCatalogId != Guid.Empty && _lastCatalogId != CatalogId;
-        // On a catalog change, the stored selection and the grid's selected entities are reset and
-        // the parent is told the list is empty.
+        // On a catalog change, the stored selection, the selected ids and the grid's selected
+        // entities are reset and the parent is told the list is empty.
         if (catalogChanged)
         {
             InspectionStateService.SelectedChecksheetIds = null;
             InspectionStateService.CatalogIdForSelectedChecksheetIds = null;
             _selectedChecksheets = [];
+            _selectedChecksheetIds = [];
+            _isAllSelected = false;
             await SelectedChecksheetsChanged.InvokeAsync(new List<Checksheet>());
         }
 
@@ -1434,8 +1436,8 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
         // This fixes stale Photos collection / selection mismatch while keeping cards updated correctly.
         var cs = GridData.FirstOrDefault(ics => ics.Id == checksheetId);
         // The cache entry is set or added for this id even when the row is not on the page, so
-        // later GetPhotoCount calls read the fresh count. This handler may run off the renderer,
-        // hence InvokeAsync at the end.
+        // later GetPhotoCount calls read the fresh count. The Register call hands the message to
+        // this method on the renderer's dispatcher, where the grid's other uses of Db run too.
         var count = Db.Photos.OfType<ChecksheetPhoto>().AsNoTracking().Count(p => p.ChecksheetId == checksheetId);
 
         // Update the badge cache with fresh DB count

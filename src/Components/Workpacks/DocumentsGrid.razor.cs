@@ -34,8 +34,8 @@ namespace LorraTix.Components.Workpacks
         public List<string> DocTypes { get; set; } = new List<string>();
         public string DocType { get; set; }
         /// <summary>
-        /// Cross-page selection is kept as ids. _selectedDocuments only ever holds Document
-        /// instances from the page currently loaded.
+        /// Cross-page selection is kept as ids. _selectedDocuments holds a Document for each of
+        /// them, the instance from the loaded page where there is one.
         /// </summary>
         private HashSet<string> _selectedDocumentIds = new HashSet<string>();
         private readonly DocumentEqualityComparer _documentComparer = new DocumentEqualityComparer();
@@ -158,12 +158,12 @@ namespace LorraTix.Components.Workpacks
 
             if (SelectedDocuments?.Any() == true)
             {
-                // Only ids are taken from the parameter. Matching Document rows are attached
-                // later, in RestoreSelectionForCurrentPage, once a page is loaded.
+                // The parameter's documents stand for their ids until a page is loaded, when
+                // RestoreSelectionForCurrentPage puts the loaded rows in their place.
                 _selectedDocumentIds = SelectedDocuments.Select(d => d.Id).ToHashSet();
             }
 
-            _selectedDocuments = new List<Document>();
+            _selectedDocuments = SelectedDocuments?.ToList() ?? new List<Document>();
         }
         protected override async Task OnParametersSetAsync()
         {
@@ -286,16 +286,17 @@ namespace LorraTix.Components.Workpacks
         private async Task RestoreSelectionForCurrentPage()
         {
             // Every read loads new Document instances, so selection is rebuilt by matching the
-            // kept ids against the fresh rows.
-            var selectedCurrentPage = GridData.Where(d => _selectedDocumentIds.Contains(d.Id)).ToList();
+            // kept ids against the fresh rows, keeping the documents selected on other pages.
+            var selection = GridData.Concat(_selectedDocuments)
+                .Where(d => _selectedDocumentIds.Contains(d.Id)).DistinctBy(d => d.Id).ToList();
             var previousSelection = _selectedDocuments?.Select(d => d.Id).ToHashSet() ?? new HashSet<string>();
-            _selectedDocuments = selectedCurrentPage;
-            var currentSelection = selectedCurrentPage.Select(d => d.Id).ToHashSet();
-            // The parent is notified only when the page's selected id set differs. An unchanged
-            // set, such as a scroll that keeps the same selected rows, raises no callback.
+            _selectedDocuments = selection;
+            var currentSelection = selection.Select(d => d.Id).ToHashSet();
+            // The parent is notified only when the selected id set differs. An unchanged set, such
+            // as a scroll to another page, raises no callback.
             if (!previousSelection.SetEquals(currentSelection))
             {
-                await SelectedDocumentsChanged.InvokeAsync(selectedCurrentPage);
+                await SelectedDocumentsChanged.InvokeAsync(selection);
             }
 
             StateHasChanged();
@@ -310,6 +311,8 @@ namespace LorraTix.Components.Workpacks
             // ids {A,B,C}, page {B,C,D}, grid reports {C,D}, which gives {A,C,D}.
             _selectedDocumentIds.RemoveWhere(id => currentlyVisibleIds.Contains(id) && !currentlySelectedIds.Contains(id));
             _selectedDocumentIds.UnionWith(currentlySelectedIds);
+            newSelection = newSelection.Concat(_selectedDocuments)
+                .Where(d => _selectedDocumentIds.Contains(d.Id)).DistinctBy(d => d.Id).ToList();
             _selectedDocuments = newSelection;
             await SelectedDocumentsChanged.InvokeAsync(newSelection);
             StateHasChanged();

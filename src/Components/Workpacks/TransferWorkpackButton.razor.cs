@@ -161,7 +161,7 @@ public class TransferWorkpackButton : ComponentBase
 
     private async Task Transfer_OnClicked()
     {
-        await DbFactory.CreateDbContextAsync();
+        await using var db = await DbFactory.CreateDbContextAsync();
 
         if (SelectedChecksheets is null || !SelectedChecksheets.Any())
         {
@@ -286,7 +286,7 @@ public class TransferWorkpackButton : ComponentBase
                 stream.Seek(0, SeekOrigin.Begin);
             }
 
-            var context = await DbFactory.CreateDbContextAsync();
+            await using var context = await DbFactory.CreateDbContextAsync();
 
             var catalog = context.Catalogs.AsNoTracking().First(cat => cat.Id == CatalogId);
 
@@ -407,7 +407,7 @@ public class TransferWorkpackButton : ComponentBase
 
     private async Task UpdateChecksheetsTransferStatus(bool isTransferred)
     {
-        var context = await DbFactory.CreateDbContextAsync();
+        await using var context = await DbFactory.CreateDbContextAsync();
 
         // Attach happens before the flag is set, so the change tracker snapshots the old value and
         // SaveChanges sees the modification. Setting the flag first would snapshot the new value
