@@ -116,6 +116,59 @@ public class ChecksheetPageTests : IDisposable
         Assert.True(File.Exists(Path.Combine(Paths.Documents(_catalogId), "loop drawing.pdf")));
     }
 
+    [Fact]
+    public async Task Job10_SignAsInANestedSection_ReachesTheFormsSignHandler()
+    {
+        _context.Services.AddFallbackServiceProvider(_app.Services);
+        _context.JSInterop.Mode = JSRuntimeMode.Loose;
+        var inspector = new Inspector { Name = "Jane", Signature = "data:image/png;base64,AAAA" };
+        _app.Services.GetRequiredService<SignatureService>().Set(inspector);
+        var signed = new List<Inspector>();
+        var section = new ChecksheetSection { Name = "Witnesses", FieldName = "witnesses", Fields = [], Sections =
+            [new ChecksheetSection { Name = "Site", FieldName = "site", Sections = [],
+                Fields = [new DataField { ItemNo = 1, FieldName = "witness", Name = "Witness", InputType = InputType.Signature, Value = "" }] }] };
+        var checksheet = await OpenAsync();
+
+        var cut = _context.Render<TelerikRootComponent>(root => root.AddChildContent<ChecksheetSectionComponent>(p => p
+            .Add(x => x.Section, section)
+            .Add(x => x.Checksheet, checksheet)
+            .Add(x => x.OnSign, signed.Add)));
+        await cut.FindAll("button").Single(b => b.TextContent.Contains("Sign as")).ClickAsync(new());
+
+        Assert.Same(inspector, Assert.Single(signed));
+    }
+
+    [Fact]
+    public async Task Job9_DeviceSelector_DisposesTheContextOfItsCatalogLoad()
+    {
+        var contexts = new System.Collections.Concurrent.ConcurrentQueue<InspectionContext>();
+        var factory = _app.Services.GetRequiredService<IDbContextFactory<InspectionContext>>();
+        _context.Services.AddSingleton<IDbContextFactory<InspectionContext>>(new RecordingFactory(factory, contexts));
+        _context.Services.AddFallbackServiceProvider(_app.Services);
+        _context.JSInterop.Mode = JSRuntimeMode.Loose;
+        var checksheet = await OpenAsync();
+
+        _context.Render<TelerikRootComponent>(root => root.AddChildContent<AssociatedDevicesSelector>(p => p
+            .Add(x => x.Checksheet, checksheet)));
+
+        static bool Disposed(InspectionContext db)
+        {
+            try { _ = db.Model; return false; }
+            catch (ObjectDisposedException) { return true; }
+        }
+        Assert.True(SpinWait.SpinUntil(() => !contexts.IsEmpty && contexts.All(Disposed), TimeSpan.FromSeconds(5)));
+    }
+
+    private sealed class RecordingFactory(IDbContextFactory<InspectionContext> inner, System.Collections.Concurrent.ConcurrentQueue<InspectionContext> created) : IDbContextFactory<InspectionContext>
+    {
+        public InspectionContext CreateDbContext()
+        {
+            var db = inner.CreateDbContext();
+            created.Enqueue(db);
+            return db;
+        }
+    }
+
     [Theory]
     [InlineData("D", new[] { "d" }, new[] { 101, 103 })]
     [InlineData("V", new[] { "d" }, new[] { 101 })]

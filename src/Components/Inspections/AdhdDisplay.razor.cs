@@ -43,7 +43,7 @@ public partial class AdhdDisplay : ComponentBase
 
     public async Task OnEditAsync()
     {
-        var dbContext = await DbFactory.CreateDbContextAsync();
+        await using var dbContext = await DbFactory.CreateDbContextAsync();
         Adhd.IsRemoved = !Adhd.IsRemoved;
         // The factory context starts empty, so Update attaches Adhd and marks every column
         // modified; the whole row is written, not just IsRemoved.

@@ -219,14 +219,15 @@ public class AssociatedDevicesSelector : ComponentBase
             _scrollToIdModule = await JS.InvokeAsync<IJSObjectReference>("import", "./js/scrollToId.js");
         }
         
-        // This runs after every render, not only the first. The new list is assigned without
-        // requesting a render, so the grid shows it on the next render.
-        var context = await DbFactory.CreateDbContextAsync();
+        // This runs after every render, not only the first. Only the first load requests a
+        // render; later loads show on the next render.
+        await using var context = await DbFactory.CreateDbContextAsync();
         var catalogDevices = await context.AssociatedDevices
             .Where(eq => eq.CatalogId == Checksheet.Catalog.Id)
             .ToListAsync();
             
         CatalogDevices = catalogDevices;
+        if (firstRender) StateHasChanged();
         await base.OnAfterRenderAsync(firstRender);
     }
 
@@ -299,7 +300,7 @@ public class AssociatedDevicesSelector : ComponentBase
 
             if (confirm)
             {
-                var context = await DbFactory.CreateDbContextAsync();
+                await using var context = await DbFactory.CreateDbContextAsync();
                 _newDevice.CatalogId = Checksheet.Catalog.Id;
                 // The stored certificate is only trimmed, not normalized. The duplicate check
                 // above still compares normalized forms.

@@ -25,7 +25,7 @@ namespace LorraTix.Components.Inspections;
 /// unsign dialog. After every sign, unsign or review change, OnLockStateChanged tells the parent to
 /// refresh.
 /// </summary>
-public class ChecksheetForm : ComponentBase
+public class ChecksheetForm : ComponentBase, IDisposable
 {
     [Inject]
     private ChecksheetAuditorService Auditor { get; set; } = null!;
@@ -252,7 +252,8 @@ public class ChecksheetForm : ComponentBase
             }
 
             // Check if a photo was taken, if not send an alert.
-            var photoCount = this.Db.Photos.AsNoTracking().Count(photo => ((ChecksheetPhoto)photo).ChecksheetId == this.Checksheet.Id);
+            using var db = this.Db;
+            var photoCount = db.Photos.AsNoTracking().Count(photo => ((ChecksheetPhoto)photo).ChecksheetId == this.Checksheet.Id);
             // A fresh no-tracking context counts the photos stored in the database, so a photo
             // that only exists in memory is not counted.
             if (photoCount == 0)

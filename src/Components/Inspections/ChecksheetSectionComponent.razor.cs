@@ -236,6 +236,7 @@ namespace LorraTix.Components.Inspections
                     builder.AddComponentParameter(53, "Layer", Layer + 1);
                     builder.AddComponentParameter(54, "IsLocked", IsLocked);
                     builder.AddComponentParameter(55, "HistoryButtonClicked", EventCallback.Factory.Create<InspectionHistoryData>(this, HistoryButtonClicked));
+                    builder.AddComponentParameter(56, "OnSign", EventCallback.Factory.Create<Inspector>(this, OnSign));
                     builder.CloseComponent();
                 }
             }

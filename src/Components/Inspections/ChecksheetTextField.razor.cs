@@ -45,7 +45,7 @@ namespace LorraTix.Components.Inspections
             // order.
             builder.OpenElement(6, "input");
             builder.AddAttribute(7, "class", "form-control tw-text-xs sm:tw-text-base");
-            builder.AddAttribute(8, "id", inputId);
+            builder.AddAttribute(8, "id", inputId + "_initial");
             builder.AddAttribute(9, "tabindex", "-1");
             builder.AddAttribute(10, "readonly");
             builder.AddAttribute(11, "value", BindConverter.FormatValue(Data.InitialValue));

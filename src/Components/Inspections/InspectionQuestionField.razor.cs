@@ -22,7 +22,7 @@ namespace LorraTix.Components.Inspections
     /// dropdown, the comment input, a History button beside each of those three answers when it
     /// differs from its last history entry, and a defect display when a defect matches this item.
     /// </summary>
-    public class InspectionQuestionField : ComponentBase
+    public class InspectionQuestionField : ComponentBase, IAsyncDisposable
     {
         [Parameter]
         public DataField Data { get; set; }
@@ -237,6 +237,14 @@ namespace LorraTix.Components.Inspections
         {
             var dimensions = await _getWindowSizeModule.InvokeAsync<WindowDimensions>("getWindowSize");
             return dimensions.Width;
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            if (_getWindowSizeModule != null)
+            {
+                await _getWindowSizeModule.DisposeAsync();
+            }
         }
 
         private void OnSizeAllocated(object recipient, OnSizeAllocatedMessage message)

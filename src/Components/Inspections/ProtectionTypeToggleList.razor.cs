@@ -69,9 +69,9 @@ public class ProtectionTypeToggleList : ComponentBase
                 // The for-loop variable is shared by every iteration. Copying it gives each click
                 // handler and label its own index instead of the value i has after the loop.
                 var index = i;
-                // Only a type named exactly "i" on simple equipment gets the tooltip. Every other
+                // Only the intrinsic type's button on simple equipment gets the tooltip. Every other
                 // button gets an empty title.
-                var isRequired = ProtectionTypes[index] == "i" && IsSimple;
+                var isRequired = index == IProtectionTypeIndex && IsSimple;
 
                 builder.OpenComponent<TelerikToggleButton>(9);
                 builder.AddComponentParameter(10, "Selected", SelectedOptions[index]);

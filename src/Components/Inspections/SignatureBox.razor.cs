@@ -159,9 +159,9 @@ public class SignatureBox : ComponentBase
     /// <summary>
     /// Passes whatever SignatureService holds at click time, not the name shown on the button.
     /// </summary>
-    private void SignWithSavedDetails()
+    private Task SignWithSavedDetails()
     {
-        OnSign.InvokeAsync(LoadInspectorDetails());
+        return OnSign.InvokeAsync(LoadInspectorDetails());
     }
 
     private async Task CreateNewSignature(Microsoft.AspNetCore.Components.Web.MouseEventArgs obj)
