@@ -830,8 +830,8 @@ public class ChecksheetPage : ComponentBase, IDisposable
             try
             {
                 // Stops the timer loop and waits at most 10 seconds for the running loop to
-                // finish. Only then does the final save run, so it does not overlap with a timed
-                // save of the same checksheet.
+                // finish. Only then does the final save run; a loop still saving after that holds
+                // the save semaphore, so the final save waits for it and does not overlap.
                 autoSaveManager.StopAutoSave();
                 if (_autoSaveTask != null && !_autoSaveTask.IsCompleted)
                 {
@@ -843,6 +843,9 @@ public class ChecksheetPage : ComponentBase, IDisposable
                     {
                     }
                     catch (ObjectDisposedException)
+                    {
+                    }
+                    catch (TimeoutException)
                     {
                     }
                 }

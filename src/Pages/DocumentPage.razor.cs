@@ -222,7 +222,7 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
                 content.OpenElement(0, "span");
                 content.AddAttribute(1, "class", "tw-flex tw-items-center");
                 content.AddAttribute(2, CssScope);
-                RenderIcon(content, 3, "FontIcon.Trash", "tw-mr-1");
+                RenderIcon(content, 3, FontIcon.Trash, "tw-mr-1");
                 content.AddMarkupContent(7, $"<span {CssScope}>Delete</span>");
                 content.CloseElement();
             }));
@@ -238,7 +238,7 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
         builder.AddAttribute(2, CssScope);
 
         if (showLeftArrow)
-            RenderIcon(builder, 3, "FontIcon.ArrowLeft", "tw-mr-1");
+            RenderIcon(builder, 3, FontIcon.ArrowLeft, "tw-mr-1");
 
         builder.OpenElement(7, "span");
         builder.AddAttribute(8, "class", "tw-truncate");
@@ -247,22 +247,21 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
         builder.CloseElement();
 
         if (showRightArrow)
-            RenderIcon(builder, 11, "FontIcon.ArrowRight", "tw-ml-1");
+            RenderIcon(builder, 11, FontIcon.ArrowRight, "tw-ml-1");
 
         builder.CloseElement();
     }
 
     /// <summary>
-    /// Uses sequence numbers from sequence to sequence + 3. Callers must leave four numbers free,
+    /// Uses sequence numbers from sequence to sequence + 2. Callers must leave these numbers free,
     /// as the 3 to 6 and 11 to 14 ranges do.
     /// </summary>
-    private static void RenderIcon(RenderTreeBuilder builder, int sequence, string icon, string cssClass)
+    private static void RenderIcon(RenderTreeBuilder builder, int sequence, FontIcon icon, string cssClass)
     {
-        builder.OpenElement(sequence, "TelerikIcon");
-        builder.AddAttribute(sequence + 1, "Icon", icon);
-        builder.AddAttribute(sequence + 2, "Class", cssClass);
-        builder.AddAttribute(sequence + 3, CssScope);
-        builder.CloseElement();
+        builder.OpenComponent<TelerikFontIcon>(sequence);
+        builder.AddComponentParameter(sequence + 1, "Icon", (FontIcon?)icon);
+        builder.AddComponentParameter(sequence + 2, "Class", cssClass);
+        builder.CloseComponent();
     }
 
     // Zoom toolbar and zoomable image
@@ -507,6 +506,7 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
     // Called when the page initializes and when the displayed document changes
     private async Task LoadDocumentAsync()
     {
+        var document = DisplayedDocument;
         if (DisplayedDocument is null)
         {
             // Clear, placeholder
@@ -537,6 +537,8 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
         
         // Load bytes and determine whether this is an image
         var bytes = await File.ReadAllBytesAsync(docPath);
+        // Another document chosen while this one was read has its own load; this one is dropped.
+        if (!ReferenceEquals(document, DisplayedDocument)) return;
         _docSource = bytes;
 
         var ext = Path.GetExtension(docPath).ToLowerInvariant();

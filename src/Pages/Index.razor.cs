@@ -251,7 +251,6 @@ public class Index : ComponentBase, IDisposable
 
     protected override void OnInitialized()
     {
-        ReloadCatalogAsync();
         Navigation = NavManager; 
         
         WindowsManagementService.AssignNavigationManager(NavManager);
@@ -263,6 +262,8 @@ public class Index : ComponentBase, IDisposable
     protected override async Task OnInitializedAsync()
     {
         await base.OnInitializedAsync();
+        // Awaited first, so the list is loaded before the preload and selection below use it.
+        await ReloadCatalogAsync();
         
         // Pre-load the example workpack
         if (await ExampleWorkpackPreloadService.PreloadExampleWorkpackAsync())
@@ -404,7 +405,7 @@ public class Index : ComponentBase, IDisposable
 
     private async Task DownloadFileAsync(string fileUrl, string filePath)
     {
-        var httpClient = new HttpClient();
+        using var httpClient = new HttpClient();
         HttpResponseMessage response;
 
         try
@@ -566,7 +567,7 @@ public class Index : ComponentBase, IDisposable
                 
                 LoadingText = "Refreshing data...";
                 await InvokeAsync(StateHasChanged);
-                await Task.Run(async () => await ReloadCatalogAsync());
+                await InvokeAsync(ReloadCatalogAsync);
 
                 // The warning flag is consumed only after every file has loaded and the list has
                 // been refreshed.

@@ -403,6 +403,8 @@ public class MergeWorkpackPage : ComponentBase
 		finally
 		{
 			IsLoading = false;
+			// Also when started from OnInitializedAsync, where no event handler renders afterwards.
+			await InvokeAsync(StateHasChanged);
 		}
 	}
 

@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.JSInterop;
+using Sentry;
 namespace LorraTix.Pages;
 using LorraTix.Services.Navigation;
 using Telerik.Blazor;
@@ -145,9 +146,9 @@ public class PhotosPage : ComponentBase
             builder.AddMarkupContent(62, "<canvas class=\"zoom-canvas\" style=\"position: absolute; inset: 0; width: 100%; height: 100%; pointer-events: auto; touch-action: none; background-color: transparent; z-index: 2;\" b-3o1wfwilwo></canvas>\r\n                    ");
             builder.OpenElement(63, "img");
             builder.AddAttribute(64, "class", "zoomable-image");
-            // Only reached once PhotoCache has an entry. LoadImages caches in list order, so index
-            // 0 is the first one cached.
-            builder.AddAttribute(65, "src", PhotoCache[Checksheet.Photos[PhotoIndex]]);
+            // Only reached once PhotoCache has an entry. The selected photo may not be cached yet
+            // (after a delete, or when its file could not be read); its src is then left out.
+            builder.AddAttribute(65, "src", PhotoCache.GetValueOrDefault(Checksheet.Photos[PhotoIndex]));
             builder.AddAttribute(66, "alt", "Photograph");
             builder.AddAttribute(67, "draggable", "false");
             builder.AddAttribute(68, "style", "display: block; touch-action: none; user-select: none; -webkit-user-drag: none; -webkit-user-select: none; pointer-events: none; z-index: 1;");
@@ -193,9 +194,18 @@ public class PhotosPage : ComponentBase
     {
         // A load still running for the previous checksheet fills its own cache, not the new one.
         var photoCache = PhotoCache;
-        foreach (var photo in Checksheet.Photos)
+        // A copy, because DeletePhoto can remove from the list meanwhile; a deleted photo is
+        // skipped, and a file that cannot be read leaves out only its own thumbnail.
+        foreach (var photo in Checksheet.Photos.ToList())
         {
-            var imgString = await GetImageBaseString(photo);
+            if (!Checksheet.Photos.Contains(photo)) continue;
+            string imgString;
+            try { imgString = await GetImageBaseString(photo); }
+            catch (Exception ex)
+            {
+                SentrySdk.CaptureException(ex);
+                continue;
+            }
             photoCache.Add(photo, imgString);
             // LoadImages runs outside a render event, so the re-render is requested through
             // InvokeAsync.
@@ -211,7 +221,7 @@ public class PhotosPage : ComponentBase
         var imgPath = PathService.GetPhotoPath(WorkpackId, photo);
         var imgBytes = await File.ReadAllBytesAsync(imgPath);
         var imgString = Convert.ToBase64String(imgBytes);
-        return "data:image/" + Path.GetExtension(photo.Filename) + ";base64," + imgString;
+        return "data:image/" + Path.GetExtension(photo.Filename).TrimStart('.') + ";base64," + imgString;
     }
 
     private void ShowCurrentPhoto(Photo photo)

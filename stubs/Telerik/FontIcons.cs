@@ -23,8 +23,9 @@ namespace Telerik.Blazor.Components
     public class TelerikFontIcon : ComponentBase
     {
         [Parameter] public FontIcon? Icon { get; set; }
+        [Parameter] public string? Class { get; set; }
 
-        protected override void BuildRenderTree(RenderTreeBuilder builder) => Icons.Render(builder, 0, Icon, "");
+        protected override void BuildRenderTree(RenderTreeBuilder builder) => Icons.Render(builder, 0, Icon, Class ?? "");
     }
 
     internal static class Icons

@@ -9,6 +9,7 @@ using LorraTix.Inspection.Manager.Models.Workpack.ADHD;
 using LorraTix.Inspection.Manager.Models.Workpack.Data;
 using LorraTix.Inspection.Manager.Models.Workpack.Misc;
 using LorraTix.Models.UI;
+using LorraTix.Services.UI;
 using LorraTix.Services.Workpack;
 using LorraTix.Utilities.IO;
 using LorraTix.Utilities.Workpack;
@@ -114,6 +115,32 @@ public class ChecksheetPageTests : IDisposable
         var document = Assert.Single(ReadBack().Documents!);
         Assert.Equal(("loop drawing.pdf", "external_doc", _catalogId), (document.Filename, document.Type, document.WorkpackId));
         Assert.True(File.Exists(Path.Combine(Paths.Documents(_catalogId), "loop drawing.pdf")));
+    }
+
+    [Fact]
+    public async Task Job9_LeavingWhileATimedSaveIsHeldUp_StillDetachesTheChecksheet()
+    {
+        _context.Services.AddScoped<WindowSizeService>();
+        _context.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
+        _context.JSInterop.Mode = JSRuntimeMode.Loose;
+        _context.JSInterop.SetupModule("./js/getWindowSize.js").Setup<WindowDimensions>("getWindowSize").SetResult(new() { Width = 1200, Height = 800 });
+        var checksheet = await OpenAsync();
+        var saves = Get<ChecksheetSyncManager>().SaveSemaphore;
+        _context.Render<TelerikRootComponent>(root => root.AddChildContent<Pages.ChecksheetPage>(p => p.Add(x => x.ChecksheetId, _checksheetId)));
+
+        // Another save holds the semaphore past the first timed save (after 10 s) and past the
+        // 10 s the page waits for that save once it is left.
+        await saves.WaitAsync();
+        await Task.Delay(TimeSpan.FromSeconds(11));
+        await _context.DisposeComponentsAsync();
+        await Task.Delay(TimeSpan.FromSeconds(11));
+        saves.Release();
+
+        await Task.Delay(TimeSpan.FromSeconds(2));
+        await saves.WaitAsync();
+        var state = Get<ChecksheetStateManager>().Context.Entry(checksheet).State;
+        saves.Release();
+        Assert.Equal(EntityState.Detached, state);
     }
 
     [Theory]

@@ -125,6 +125,35 @@ public class PhotosAndDocumentsTests : IDisposable
         Assert.True(File.Exists(pathService.GetPhotoPath(_catalogId, photos[1])));
     }
 
+    [Fact]
+    public void PhotosPage_LoadsEveryReadablePhoto_WhileTheFirstIsDeletedBeforeTheNextIsShown()
+    {
+        StartApp();
+        Seed(ChecksheetStatus.InProgress);
+        var pathService = _app.Services.GetRequiredService<IPathService>();
+        var photos = Enumerable.Range(0, 6).Select(i => new ChecksheetPhoto
+        {
+            Id = Guid.NewGuid(), WorkpackId = _catalogId, ChecksheetId = _checksheet.Id, Filename = $"p{i}.jpg", TakenDt = DateTime.Now.AddMinutes(i)
+        }).ToList();
+        using (var db = NewContext())
+        {
+            db.Photos.AddRange(photos);
+            db.SaveChanges();
+        }
+        // The second photo's file is missing.
+        photos.Where((_, i) => i != 1).ToList().ForEach(photo => File.WriteAllBytes(pathService.GetPhotoPath(_catalogId, photo), [1, 2, 3]));
+
+        var page = Render<PhotosPage>(p => p.Add(x => x.WorkpackId, _catalogId).Add(x => x.ChecksheetId, _checksheet.Id));
+        page.WaitForElement("img.demo", TimeSpan.FromSeconds(10));
+        page.FindAll("button").Single(b => b.InnerHtml.Contains("k-i-trash")).Click();
+        ClickOk(page);
+
+        page.WaitForAssertion(() => Assert.Equal(4, page.FindAll("img.demo").Count), TimeSpan.FromSeconds(10));
+        Assert.StartsWith("data:image/jpg;base64,", page.Find("img.demo").GetAttribute("src"));
+        // The missing photo is now the selected one: the viewer shows no image for it.
+        Assert.False(page.Find("img.zoomable-image").HasAttribute("src"));
+    }
+
     [Theory]
     [InlineData(ChecksheetStatus.InProgress, true)]
     [InlineData(ChecksheetStatus.Completed, false)]
@@ -150,8 +179,10 @@ public class PhotosAndDocumentsTests : IDisposable
         var page = Render<DocumentPage>(p => p.Add(x => x.WorkpackId, _catalogId).Add(x => x.DocumentId, "att_1"));
 
         page.WaitForAssertion(() => Assert.Contains("AT-1", page.Find("h1").TextContent), TimeSpan.FromSeconds(10));
-        var buttons = page.FindAll("button").Select(b => b.TextContent.Trim()).ToList();
+        var buttons = page.FindAll("button .tw-truncate").Select(b => b.TextContent.Trim()).ToList();
         Assert.Contains("LD-1", buttons);
+        // The toggle between the two documents shows both arrows, and Delete its icon.
+        Assert.Equal(2, page.FindAll("button .k-i-arrow-left, button .k-i-arrow-right").Count);
         Assert.DoesNotContain("LD-2", buttons);
         Assert.DoesNotContain("XX-9", buttons);
         Assert.Equal(!deletable, DeleteButton(page).HasAttribute("disabled"));
@@ -173,8 +204,48 @@ public class PhotosAndDocumentsTests : IDisposable
         Assert.False(File.Exists(file));
     }
 
+    [Fact]
+    public void DocumentPage_ADocumentReadSlowlyDoesNotReplaceTheOneChosenMeanwhile()
+    {
+        StartApp();
+        Seed(ChecksheetStatus.InProgress);
+        var slow = new Document { Id = "601", WorkpackId = _catalogId, Type = "Drawing", NoIssued = "LD-6", Filename = "large.pdf" };
+        var image = new Document { Id = "602", WorkpackId = _catalogId, Type = "Drawing", NoIssued = "PH-6", Filename = "photo.png" };
+        using (var db = NewContext())
+        {
+            db.Documents.AddRange(slow, image);
+            db.SaveChanges();
+        }
+        var pathService = _app.Services.GetRequiredService<IPathService>();
+        var slowFile = pathService.GetDocumentPath(_catalogId, slow);
+        Directory.CreateDirectory(Path.GetDirectoryName(slowFile)!);
+        File.WriteAllBytes(pathService.GetDocumentPath(_catalogId, image), [1, 2, 3]);
+        // A pipe stands for a large file: its content arrives only when the test writes it.
+        System.Diagnostics.Process.Start("mkfifo", slowFile).WaitForExit();
+        var written = new ManualResetEventSlim();
+        var writer = Task.Run(() =>
+        {
+            using var pipe = new FileStream(slowFile, FileMode.Open, FileAccess.Write);
+            written.Wait();
+            pipe.Write("%PDF-1.4"u8);
+        });
+
+        _context.Services.GetRequiredService<NavigationManager>().NavigateTo($"/document/{_catalogId}/601?filters=601,602");
+        var page = Render<DocumentPage>(p => p.Add(x => x.WorkpackId, _catalogId).Add(x => x.DocumentId, "601"));
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Contains("PH-6")).Click(), TimeSpan.FromSeconds(10));
+        page.WaitForElement("img.zoomable-image", TimeSpan.FromSeconds(10));
+        var component = page.FindComponent<DocumentPage>();
+        var renders = component.RenderCount;
+        written.Set();
+        writer.Wait();
+
+        component.WaitForState(() => component.RenderCount > renders, TimeSpan.FromSeconds(10));
+        Assert.Contains("PH-6", page.Find("h1").TextContent);
+        Assert.Equal("data:image/png;base64,AQID", page.Find("img.zoomable-image").GetAttribute("src"));
+    }
+
     private static AngleSharp.Dom.IElement DeleteButton(IRenderedComponent<CascadingValue<DialogService>> page) =>
-        page.FindAll("button").Single(b => b.TextContent.Trim() == "Delete");
+        page.FindAll("button").Single(b => b.TextContent.Trim().EndsWith("Delete") && b.QuerySelector(".k-i-trash") is not null);
 
     /// <summary>Confirms the dialog the page opened (it shows once the page's handler has run).</summary>
     private static void ClickOk(IRenderedComponent<CascadingValue<DialogService>> page) =>

@@ -111,6 +111,28 @@ public class WorkpackJobsTests(AppFixture app) : IClassFixture<AppFixture>
     }
 
     [Fact]
+    public async Task Merge_WithoutConflicts_AsksForAName_AndAFailedMergeClearsTheLoader()
+    {
+        var first = await app.ImportAsync(app.Package("Quay A.iwp", new TestWorkpack.Sheet(6001, "Completed")));
+        await app.ImportAsync(app.Package("Quay B.iwp", new TestWorkpack.Sheet(6002, "Completed")));
+        // Without its IQS file the first workpack cannot be merged.
+        File.Delete(Path.Combine(FileSystem.AppDataDirectory, "Workpacks", first.ToString(), "iqs.json"));
+        using var ui = app.Ui();
+        var menu = ui.Render<TelerikRootComponent>(root => root.AddChildContent<IndexMenu>(p => p.Add(m => m.SelectedCatalogId, first)));
+        menu.FindAll("button").Single(b => b.TextContent.Trim() == "Merge").Click();
+        menu.WaitForAssertion(() => menu.FindAll("td").Single(td => td.TextContent == "Quay B").DoubleClick(), Wait);
+        menu.WaitForAssertion(() => Assert.EndsWith("/merge", ui.Services.GetRequiredService<NavigationManager>().Uri), Wait);
+
+        var page = ui.Render<TelerikRootComponent>(root => root.AddChildContent<MergeWorkpackPage>());
+        page.WaitForAssertion(() => Assert.Contains("No conflicts, enter a name", page.Markup), Wait);
+        page.FindAll(".k-dialog-actions button").Single(b => b.TextContent.Trim() == "OK").Click();
+        page.WaitForAssertion(() => Assert.Contains("An error occurred during merging", page.Markup), Wait);
+        page.FindAll(".k-dialog-actions button").Single(b => b.TextContent.Trim() == "OK").Click();
+
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".k-loader-container")), Wait);
+    }
+
+    [Fact]
     public async Task SelectAndRemove_ShowTheProjectAndChart_ThenDeleteTheRowsAndFolder()
     {
         var id = await app.ImportAsync(app.Package("Yard.iwp", new(3001, "Completed"), new(3002, "Not Started")));
