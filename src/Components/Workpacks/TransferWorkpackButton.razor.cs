@@ -294,7 +294,7 @@ public class TransferWorkpackButton : ComponentBase
             await InvokeAsync(StateHasChanged);
 
             var fileSaverResult = await FileSaver.Default.SaveAsync(
-                $"transfer_{catalog.Name}_{DateTime.Now:yyyyMMdd_hhmmss}.iwt",
+                $"transfer_{catalog.Name}_{DateTime.Now:yyyyMMdd_HHmmss}.iwt",
                 stream,
                 cancellationToken
             );
