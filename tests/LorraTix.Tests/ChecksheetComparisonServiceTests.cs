@@ -32,7 +32,7 @@ public class ChecksheetComparisonServiceTests
 
         Assert.Equal(
             ["7/107 NotResolved/NotResolved", "8/- Unchanged/Remove", "0/0 NotResolved/NotResolved", "-/9 Remove/Unchanged", "-/0 Remove/Unchanged"],
-            options.Select(o => $"{o.Checksheet1?.DossierId.ToString() ?? "-"}/{o.Checksheet2?.DossierId.ToString() ?? "-"} {o.Checksheet1ResolveAction}/{o.Checksheet2ResolveAction}"));
+            options.Select(Describe));
     }
 
     [Theory]
@@ -43,8 +43,11 @@ public class ChecksheetComparisonServiceTests
         var options = Compare([Sheet(dossier1, ChecksheetStatus.Completed, "Zone 1", "b-1")], [Sheet(dossier2, ChecksheetStatus.Completed, "Zone 1", "b-1")]);
 
         Assert.Equal([option1, option2],
-            options.Select(o => $"{o.Checksheet1?.DossierId.ToString() ?? "-"}/{o.Checksheet2?.DossierId.ToString() ?? "-"} {o.Checksheet1ResolveAction}/{o.Checksheet2ResolveAction}"));
+            options.Select(Describe));
     }
+
+    private static string Describe(ChecksheetResolveOption o) =>
+        $"{o.Checksheet1?.DossierId.ToString() ?? "-"}/{o.Checksheet2?.DossierId.ToString() ?? "-"} {o.Checksheet1ResolveAction}/{o.Checksheet2ResolveAction}";
 
     private static List<ChecksheetResolveOption> Compare(List<Checksheet> sheets1, List<Checksheet> sheets2, params BuMapEntry[] buMap) =>
         new ChecksheetComparisonService().CompareCatalogs(new Catalog { Checksheets = sheets1 }, new Catalog { Checksheets = sheets2 },

@@ -103,9 +103,7 @@ public class PhotosAndDocumentsTests : IDisposable
     public async Task PhotosWindow_AskedForAgainBeforeItsPageStarts_OrClosedBeforeThat_ShowsTheLatestUrl(bool closedFirst)
     {
         Essentials.Install(Directory.CreateTempSubdirectory("lorratix-windows").FullName, new ConsoleInput());
-        // The window's web view finds the app's files through the test host's static web assets manifest.
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "LorraTix.Host.staticwebassets.runtime.json"),
-            Path.Combine(AppContext.BaseDirectory, $"{System.Reflection.Assembly.GetEntryAssembly()!.GetName().Name}.staticwebassets.runtime.json"), true);
+        StartTests.UseHostWebAssets();
         var ui = new UiDispatcher();
         DispatcherProvider.SetCurrent(ui);
         var navigation = _context.Services.GetRequiredService<NavigationManager>();

@@ -12,10 +12,7 @@ public class StartTests
     public async Task Start_AsTheHostRunsIt_MigratesTheDatabaseAndServesTheFirstWindow()
     {
         var data = Directory.CreateTempSubdirectory("lorratix-start").FullName;
-        // The web view finds the app's files through the static web assets manifest of the program
-        // that runs it; here that program is the test host.
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "LorraTix.Host.staticwebassets.runtime.json"),
-            Path.Combine(AppContext.BaseDirectory, $"{System.Reflection.Assembly.GetEntryAssembly()!.GetName().Name}.staticwebassets.runtime.json"), true);
+        UseHostWebAssets();
         Essentials.Install(data, new ConsoleInput());
         var ui = new UiDispatcher();
         DispatcherProvider.SetCurrent(ui);
@@ -55,4 +52,12 @@ public class StartTests
             ui.Quit();
         }
     }
+
+    /// <summary>
+    /// The web view finds the app's files through the static web assets manifest of the program
+    /// that runs it; here that program is the test host.
+    /// </summary>
+    internal static void UseHostWebAssets() =>
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "LorraTix.Host.staticwebassets.runtime.json"),
+            Path.Combine(AppContext.BaseDirectory, $"{System.Reflection.Assembly.GetEntryAssembly()!.GetName().Name}.staticwebassets.runtime.json"), true);
 }

@@ -340,11 +340,7 @@ namespace LorraTix.Components.Workpacks
         private async Task RestoreSelectionForCurrentPage()
         {
             // Build the selection from the cumulative keys, preferring the loaded page's rows
-            var selection = GridData
-                .Concat(_selectedDevices)
-                .Where(d => _selectedDeviceKeys.Contains((d.Certificate, d.CatalogId)))
-                .DistinctBy(d => (d.Certificate, d.CatalogId))
-                .ToList();
+            var selection = KeptSelection(GridData);
 
             // Only update if different to avoid redundant change events
             if (!_selectedDevices.SequenceEqual(selection))
@@ -384,14 +380,21 @@ namespace LorraTix.Components.Workpacks
 
             // The local selection and the parent both get the grid's list plus the devices still
             // selected off the page.
-            selectedList = selectedList.Concat(_selectedDevices)
-                .Where(d => _selectedDeviceKeys.Contains((d.Certificate, d.CatalogId)))
-                .DistinctBy(d => (d.Certificate, d.CatalogId))
-                .ToList();
+            selectedList = KeptSelection(selectedList);
             _selectedDevices = selectedList;
             await SelectedDevicesChanged.InvokeAsync(selectedList);
             StateHasChanged();
         }
+
+        /// <summary>
+        /// The devices of the kept keys: the given rows first, then those selected on other pages,
+        /// one per key.
+        /// </summary>
+        private List<AssociatedDevice> KeptSelection(IEnumerable<AssociatedDevice> rows) =>
+            rows.Concat(_selectedDevices)
+                .Where(d => _selectedDeviceKeys.Contains((d.Certificate, d.CatalogId)))
+                .DistinctBy(d => (d.Certificate, d.CatalogId))
+                .ToList();
         #endregion
 
         #region Window Handling

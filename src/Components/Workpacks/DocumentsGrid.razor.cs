@@ -287,8 +287,7 @@ namespace LorraTix.Components.Workpacks
         {
             // Every read loads new Document instances, so selection is rebuilt by matching the
             // kept ids against the fresh rows, keeping the documents selected on other pages.
-            var selection = GridData.Concat(_selectedDocuments)
-                .Where(d => _selectedDocumentIds.Contains(d.Id)).DistinctBy(d => d.Id).ToList();
+            var selection = KeptSelection(GridData);
             var previousSelection = _selectedDocuments?.Select(d => d.Id).ToHashSet() ?? new HashSet<string>();
             _selectedDocuments = selection;
             var currentSelection = selection.Select(d => d.Id).ToHashSet();
@@ -311,12 +310,17 @@ namespace LorraTix.Components.Workpacks
             // ids {A,B,C}, page {B,C,D}, grid reports {C,D}, which gives {A,C,D}.
             _selectedDocumentIds.RemoveWhere(id => currentlyVisibleIds.Contains(id) && !currentlySelectedIds.Contains(id));
             _selectedDocumentIds.UnionWith(currentlySelectedIds);
-            newSelection = newSelection.Concat(_selectedDocuments)
-                .Where(d => _selectedDocumentIds.Contains(d.Id)).DistinctBy(d => d.Id).ToList();
+            newSelection = KeptSelection(newSelection);
             _selectedDocuments = newSelection;
             await SelectedDocumentsChanged.InvokeAsync(newSelection);
             StateHasChanged();
         }
+        /// <summary>
+        /// The documents of the kept ids: the given rows first, then those selected on other
+        /// pages, one per id.
+        /// </summary>
+        private List<Document> KeptSelection(IEnumerable<Document> rows) =>
+            rows.Concat(_selectedDocuments).Where(d => _selectedDocumentIds.Contains(d.Id)).DistinctBy(d => d.Id).ToList();
         private void HandleResize(bool isWideWindow, WindowDimensions dimensions)
         {
             IsWideWindow = isWideWindow;

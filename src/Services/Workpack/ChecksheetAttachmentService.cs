@@ -111,9 +111,9 @@ public class ChecksheetAttachmentService
 
             // Validates the processed output, not the source, because every fallback in
             // ResizeImage copies the raw source bytes.
-            if (!await _fileValidationService.IsValidPdfOrImageAsync(tempPath) || await _fileValidationService.GetFileTypeAsync(tempPath) == "PDF")
+            var fileType = await _fileValidationService.GetFileTypeAsync(tempPath);
+            if (fileType is not ("JPEG" or "PNG" or "GIF"))
             {
-                var fileType = await _fileValidationService.GetFileTypeAsync(tempPath);
                 return AttachmentResult.Error($"The file appears to be a '{fileType}' file, which is not supported. Only image files (JPEG, PNG, GIF) are allowed.", "Invalid file type");
             }
 
