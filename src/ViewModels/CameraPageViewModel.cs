@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Maui.Core.Primitives;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using LorraTix.Constants;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 
@@ -369,13 +370,13 @@ public partial class CameraPageViewModel : ObservableObject
 
     // ===== Flash Indicator (overlay icon / label / color) =====
     public string FlashModeIcon => IsTorchMode
-        ? "\uf8b8"                      // Torch
+        ? FA.Flashlight                 // Torch
         : FlashMode switch
         {
-            CameraFlashMode.Off => "\ue0b8",
-            CameraFlashMode.Auto => "\uf0e7",
-            CameraFlashMode.On => "\uf0e7",
-            _ => "\ue0b8"
+            CameraFlashMode.Off => FA.BoltSlash,
+            CameraFlashMode.Auto => FA.Bolt,
+            CameraFlashMode.On => FA.Bolt,
+            _ => FA.BoltSlash
         };
 
     public string FlashModeLabel => IsTorchMode
