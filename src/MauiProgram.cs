@@ -1,5 +1,6 @@
 using CommunityToolkit.Maui;
 using Camera.MAUI;
+using LorraTix.Constants;
 using LorraTix.Inspection;
 using LorraTix.Inspection.Manager.IO;
 using LorraTix.ViewModels;
@@ -31,8 +32,8 @@ public static class MauiProgram
             .ConfigureFonts(fonts =>
             {
                 fonts.AddFont("OpenSans-Regular.ttf", "OpenSansRegular");
-                fonts.AddFont("fa-solid-900.ttf", "FASolid");
-                fonts.AddFont("fa-regular-400.ttf", "FARegular");
+                fonts.AddFont("fa-solid-900.ttf", FA.Solid);
+                fonts.AddFont("fa-regular-400.ttf", FA.Regular);
             });
 
         builder.Services.AddMauiBlazorWebView();
