@@ -95,7 +95,7 @@ public static class MauiProgram
         services.AddSingleton<AppSaveService>();
         // Singleton: all ProSync Open State is kept in memory once, so it can be shared between DataSessions.
         services.AddSingleton<ChecksheetSyncManager>();
-        // Scoped: per-Blazor-circuit selection state for ChecksheetOverview (Mode B tree persistence)
+        // Scoped: per-Blazor-circuit selection state for ChecksheetOverview (tree persistence)
         services.AddScoped<ChecksheetStateManager>();
         // Scoped: per-Blazor-circuit; ChecksheetOverview type binds to one circuit.
         services.AddScoped<ChecksheetSaveManager>();
