@@ -356,7 +356,7 @@ public static class GridFilterUtility
         var lastFiltersList = lastFilters.ToList();
         // A null current list is treated as empty, so going from an empty list to null reports no
         // change.
-        var currentFiltersList = (currentFilters != null ? currentFilters.ToList() : null) ?? new List<IFilterDescriptor>();
+        var currentFiltersList = currentFilters?.ToList() ?? new List<IFilterDescriptor>();
             
         // Check if filter count is different
         if (lastFiltersList.Count != currentFiltersList.Count)
