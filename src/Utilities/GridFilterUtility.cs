@@ -412,7 +412,7 @@ public static class GridFilterUtility
                     return false;
                     
                 // Children are compared recursively and by position.
-                return !filters1.Where((t, i) => !AreFiltersEqual(t, filters2[i])).Any();
+                return !filters1.Where((child, i) => !AreFiltersEqual(child, filters2[i])).Any();
                 
             default:
                 // Descriptor types other than these two never compare equal, so such a filter
