@@ -89,15 +89,13 @@ public class NewChecksheetService(IPathService pathService, InspectionContext db
             .Select(a => CreateIqsGroup(a.exrGroup, a.iqsGroup))
             .ToList();
 
-        var iqs = new ChecksheetSection
+        return new ChecksheetSection
         {
             ItemNo = itemNo + 1,
             FieldName = "iqs",
             Name = "Inspection Questions",
             Sections = groups
         };
-
-        return iqs;
     }
 
     private static ChecksheetSection CreateIqsGroup(string groupName, InspectionQuestion[] group)
@@ -110,14 +108,13 @@ public class NewChecksheetService(IPathService pathService, InspectionContext db
             groupLabel = "General";
         }
         
-        var exGroup = new ChecksheetSection
+        return new ChecksheetSection
         {
             ItemNo = group[0].ItemNo,
             Name = groupLabel,
             FieldName = "ex_group_" + groupName,
             Fields = group.Select(CreateIqsField).ToList()
         };
-        return exGroup;
     }
 
     private static DataField CreateIqsField(InspectionQuestion iqs)
@@ -177,11 +174,9 @@ public class NewChecksheetService(IPathService pathService, InspectionContext db
             {
                 var field = section.Fields.First(field => field.FieldName == headerField.FieldName);
 
-                var value = string.IsNullOrWhiteSpace(headerField.Value)
+                field.Value = string.IsNullOrWhiteSpace(headerField.Value)
                     ? headerField.InitialValue
                     : headerField.Value;
-
-                field.Value = value;
             }
         }
 
