@@ -39,13 +39,13 @@ public class NewChecksheetService(IPathService pathService, InspectionContext db
             FieldName = section.FieldName,
             Name = section.Name,
             Sections = section.Sections.Select(CreateSection).ToList(),
-            Fields = section.Fields.Select(CreateFields).ToList(),
+            Fields = section.Fields.Select(CreateField).ToList(),
             IsAdditional = section.IsAdditional,
             InputType = section.InputType
         };
     }
     
-    private static DataField CreateFields(TemplateField field)
+    private static DataField CreateField(TemplateField field)
     {
         return new DataField
         {
@@ -68,7 +68,7 @@ public class NewChecksheetService(IPathService pathService, InspectionContext db
         
         // Questions are ordered by ItemNo before grouping. CreateIqsGroup takes each group's
         // number from its first question, so this order matters.
-        var iqsList = (await db.InspectionQuestions
+        var iqsGroups = (await db.InspectionQuestions
             .AsNoTracking()
             .Where(iqs => iqs.IqsId == catalog.IqsId)
             .OrderBy(iqs => iqs.ItemNo)
@@ -78,15 +78,15 @@ public class NewChecksheetService(IPathService pathService, InspectionContext db
 
         // Each ExGroup key appears once after grouping, so this yields one section per group, in
         // the order the groups were returned.
-        var groups = iqsList.Select(iqs => iqs.Key)
+        var groups = iqsGroups.Select(group => group.Key)
             .Select(exrGroup => new
             {
-                exrGroup, iqsGroup = iqsList
-                    .Where(iqs => iqs.Key == exrGroup)
-                    .SelectMany(iqs => iqs)
+                exrGroup, iqsGroup = iqsGroups
+                    .Where(group => group.Key == exrGroup)
+                    .SelectMany(group => group)
                     .ToArray()
             })
-            .Select(a => CreateIqsGroup(a.exrGroup, a.iqsGroup))
+            .Select(entry => CreateIqsGroup(entry.exrGroup, entry.iqsGroup))
             .ToList();
 
         return new ChecksheetSection
@@ -161,10 +161,10 @@ public class NewChecksheetService(IPathService pathService, InspectionContext db
         var copy = await CreateAsync(data);
         copy.ProtectionType = reference.ProtectionType;
 
-        var values = reference.Sections
+        var headerSections = reference.Sections
             .Where(section => section.FieldName is "equipment_data" or "custom_fields");
 
-        foreach (var headerSection in values)
+        foreach (var headerSection in headerSections)
         {
             // Sections are matched by ItemNo and fields by FieldName. First throws
             // InvalidOperationException if the new template lacks a match.
@@ -187,9 +187,9 @@ public class NewChecksheetService(IPathService pathService, InspectionContext db
     {
         var sections = await CreateHeaderAsync(workpackId);
 
-        var proceed = sections.Any(s => s.FieldName == "assoc_eq");
+        var hasAssociatedEquipment = sections.Any(s => s.FieldName == "assoc_eq");
         
-        if (!proceed)
+        if (!hasAssociatedEquipment)
         {
             sections.Add(InspectionBuilder.CreateAssociatedEquipment(sections.Count));
         }
