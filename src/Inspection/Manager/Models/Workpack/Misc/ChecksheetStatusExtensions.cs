@@ -26,13 +26,13 @@ public static class ChecksheetStatusExtensions
     {
         return currentStatus switch
         {
-            ChecksheetStatus.NotStarted => Misc.ChecksheetStatus.InProgress,
-            ChecksheetStatus.InProgress => Misc.ChecksheetStatus.Completed,
-            ChecksheetStatus.Completed => Misc.ChecksheetStatus.ReviewInProgress,
-            ChecksheetStatus.ReviewInProgress => Misc.ChecksheetStatus.ReviewCompleted,
-            ChecksheetStatus.ReviewCompleted => Misc.ChecksheetStatus.ApprovalInProgress,
-            ChecksheetStatus.ApprovalInProgress => Misc.ChecksheetStatus.ApprovalCompleted,
-            _ => Misc.ChecksheetStatus.NotStarted
+            ChecksheetStatus.NotStarted => ChecksheetStatus.InProgress,
+            ChecksheetStatus.InProgress => ChecksheetStatus.Completed,
+            ChecksheetStatus.Completed => ChecksheetStatus.ReviewInProgress,
+            ChecksheetStatus.ReviewInProgress => ChecksheetStatus.ReviewCompleted,
+            ChecksheetStatus.ReviewCompleted => ChecksheetStatus.ApprovalInProgress,
+            ChecksheetStatus.ApprovalInProgress => ChecksheetStatus.ApprovalCompleted,
+            _ => ChecksheetStatus.NotStarted
         };
     }
 
@@ -44,13 +44,13 @@ public static class ChecksheetStatusExtensions
     {
         return currentStatus switch
         {
-            ChecksheetStatus.NotStarted => Misc.ChecksheetStatus.Completed,
-            ChecksheetStatus.InProgress => Misc.ChecksheetStatus.Completed,
-            ChecksheetStatus.Completed => Misc.ChecksheetStatus.ReviewCompleted,
-            ChecksheetStatus.ReviewInProgress => Misc.ChecksheetStatus.ReviewCompleted,
-            ChecksheetStatus.ReviewCompleted => Misc.ChecksheetStatus.ApprovalCompleted,
-            ChecksheetStatus.ApprovalInProgress => Misc.ChecksheetStatus.ApprovalCompleted,
-            _ => Misc.ChecksheetStatus.Completed
+            ChecksheetStatus.NotStarted => ChecksheetStatus.Completed,
+            ChecksheetStatus.InProgress => ChecksheetStatus.Completed,
+            ChecksheetStatus.Completed => ChecksheetStatus.ReviewCompleted,
+            ChecksheetStatus.ReviewInProgress => ChecksheetStatus.ReviewCompleted,
+            ChecksheetStatus.ReviewCompleted => ChecksheetStatus.ApprovalCompleted,
+            ChecksheetStatus.ApprovalInProgress => ChecksheetStatus.ApprovalCompleted,
+            _ => ChecksheetStatus.Completed
         };
     }
 
@@ -62,11 +62,11 @@ public static class ChecksheetStatusExtensions
     {
         return currentStatus switch
         {
-            ChecksheetStatus.ApprovalCompleted => Misc.ChecksheetStatus.ReviewCompleted,
-            ChecksheetStatus.ApprovalInProgress => Misc.ChecksheetStatus.ReviewCompleted,
-            ChecksheetStatus.ReviewCompleted => Misc.ChecksheetStatus.Completed,
-            ChecksheetStatus.ReviewInProgress => Misc.ChecksheetStatus.Completed,
-            _ => Misc.ChecksheetStatus.InProgress
+            ChecksheetStatus.ApprovalCompleted => ChecksheetStatus.ReviewCompleted,
+            ChecksheetStatus.ApprovalInProgress => ChecksheetStatus.ReviewCompleted,
+            ChecksheetStatus.ReviewCompleted => ChecksheetStatus.Completed,
+            ChecksheetStatus.ReviewInProgress => ChecksheetStatus.Completed,
+            _ => ChecksheetStatus.InProgress
         };
     }
 
@@ -77,13 +77,13 @@ public static class ChecksheetStatusExtensions
     {
         return currentStatus switch
         {
-            ChecksheetStatus.ApprovalCompleted => Misc.ChecksheetStatus.ApprovalInProgress,
-            ChecksheetStatus.ApprovalInProgress => Misc.ChecksheetStatus.ReviewCompleted,
-            ChecksheetStatus.ReviewCompleted => Misc.ChecksheetStatus.ReviewInProgress,
-            ChecksheetStatus.ReviewInProgress => Misc.ChecksheetStatus.Completed,
-            ChecksheetStatus.Completed => Misc.ChecksheetStatus.InProgress,
-            ChecksheetStatus.InProgress => Misc.ChecksheetStatus.NotStarted,
-            _ => Misc.ChecksheetStatus.ApprovalCompleted
+            ChecksheetStatus.ApprovalCompleted => ChecksheetStatus.ApprovalInProgress,
+            ChecksheetStatus.ApprovalInProgress => ChecksheetStatus.ReviewCompleted,
+            ChecksheetStatus.ReviewCompleted => ChecksheetStatus.ReviewInProgress,
+            ChecksheetStatus.ReviewInProgress => ChecksheetStatus.Completed,
+            ChecksheetStatus.Completed => ChecksheetStatus.InProgress,
+            ChecksheetStatus.InProgress => ChecksheetStatus.NotStarted,
+            _ => ChecksheetStatus.ApprovalCompleted
         };
     }
 
@@ -93,18 +93,18 @@ public static class ChecksheetStatusExtensions
     /// </summary>
     public static bool IsInspecting(this ChecksheetStatus status)
     {
-        return status == Misc.ChecksheetStatus.NotStarted || status == Misc.ChecksheetStatus.InProgress;
+        return status == ChecksheetStatus.NotStarted || status == ChecksheetStatus.InProgress;
     }
 
     public static bool IsCompleted(this ChecksheetStatus status)
     {
-        return status == Misc.ChecksheetStatus.Completed || 
-               status == Misc.ChecksheetStatus.ReviewCompleted ||
+        return status == ChecksheetStatus.Completed || 
+               status == ChecksheetStatus.ReviewCompleted ||
                status == ChecksheetStatus.ApprovalCompleted;
     }
 
     public static bool IsInReview(this ChecksheetStatus status)
     {
-        return status == Misc.ChecksheetStatus.ReviewInProgress || status == Misc.ChecksheetStatus.ApprovalInProgress;
+        return status == ChecksheetStatus.ReviewInProgress || status == ChecksheetStatus.ApprovalInProgress;
     }
 }
