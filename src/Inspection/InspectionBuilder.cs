@@ -92,7 +92,7 @@ public static class InspectionBuilder
             // key. If that key is missing here, the lookup throws KeyNotFoundException.
             var role = string.IsNullOrWhiteSpace(value.CustomRoleLabel) || value.CustomRoleLabel == "none"
                 ? DefaultSignatureFields[key].CustomRoleLabel
-                : value.CustomRoleLabel!;
+                : value.CustomRoleLabel;
 
             // Fields are numbered from zero in the order the dictionary enumerates them.
             signOff.Fields.Add(new DataField
