@@ -63,7 +63,7 @@ public partial class LoadOldWorkpackService : LoadWorkpackService
         catalog.Name = name;
         catalog.WorkpackPath = path;
         // The converted catalog carries version 6, though the v4 source had no version.
-        catalog.Version = 6;
+        catalog.Version = Catalog.CurrentVersion;
 
         // Points every checksheet and its photos at the new catalog id.
         catalog.Checksheets.ForEach(ics => ics.WorkpackId = id);

@@ -211,7 +211,7 @@ public class WorkpackMergeService
             Id = Guid.NewGuid(),
             Name = name,
             IqsId = catalog1.IqsId,
-            Version = 6,
+            Version = Catalog.CurrentVersion,
             MetaData = new Metadata
             {
                 CreatedBy = "MergeFunction",
