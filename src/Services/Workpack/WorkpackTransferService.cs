@@ -137,7 +137,7 @@ public class WorkpackTransferService
             try
             {
                 var total = 0;
-                using var ms = new MemoryStream(Math.Min(maxBytes, 64 * 1024));
+                using var ms = new MemoryStream(maxBytes);
                 while (total < maxBytes)
                 {
                     // The pool may hand out a buffer larger than 4096, so the last read is
