@@ -92,12 +92,12 @@ public class ExampleWorkpackPreloadService
         {
             // Check if an example workpack already exists in database (by name)
             await using var context = _contextFactory.CreateDbContext();
-            var existingExampleWorkpack = await context.Catalogs
+            var exampleWorkpackExists = await context.Catalogs
                 .AnyAsync(c => c.Name == ExampleWorkpackName);
             
             // A catalog already named like the tutorial sets the marker without importing a second
             // copy.
-            if (existingExampleWorkpack)
+            if (exampleWorkpackExists)
             {
                 await MarkExampleWorkpackAsPreloadedAsync();
                 return false; // Already exists, but mark as completed for future runs
