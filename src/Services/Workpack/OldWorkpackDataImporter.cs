@@ -69,9 +69,9 @@ namespace LorraTix.Services.Workpack
             try
             {
                 var json = await File.ReadAllTextAsync(Path.Combine(path, "assoc_eq.json"));
-                var devicesJson = JsonSerializer.Deserialize<List<AssociatedDevice>>(json);
+                var devices = JsonSerializer.Deserialize<List<AssociatedDevice>>(json);
                 
-                if (devicesJson == null || devicesJson.Count == 0) return;
+                if (devices == null || devices.Count == 0) return;
                 
                 var existingNormalizedCerts = await GetExistingNormalizedCertificatesAsync(db, catalogId);
                 // Get all tracked entities that we've already added to context (from checksheet imports)
@@ -82,7 +82,7 @@ namespace LorraTix.Services.Workpack
                 
                 // Use the helper method to filter out equipment that already exists
                 var devicesToAdd = FilterNewAssociatedEquipment(
-                    devicesJson, catalogId, existingNormalizedCerts, trackedNormalizedCerts, processedNormalizedCerts);
+                    devices, catalogId, existingNormalizedCerts, trackedNormalizedCerts, processedNormalizedCerts);
                 
                 // Add new devices
                 if (devicesToAdd.Count > 0)
