@@ -36,10 +36,10 @@ public class GenerateWorkpackService(InspectionContext db) : ILoadWorkpackServic
         return catalog;
     }
 
-    private IEnumerable<Checksheet> GenerateChecksheets(int i)
+    private IEnumerable<Checksheet> GenerateChecksheets(int count)
     {
-        var list = new Checksheet[i];
-        for (var counter = 0; counter < i; counter++)
+        var checksheets = new Checksheet[count];
+        for (var counter = 0; counter < count; counter++)
         {
             var cs = new Checksheet
             {
@@ -47,15 +47,15 @@ public class GenerateWorkpackService(InspectionContext db) : ILoadWorkpackServic
                 TagNo = $"Tag {counter}",
                 Description = $"This is a Lorem Ipsum... description for Tag {counter}",
                 Area = "Sample Area 1",
-                Location = $"Somewhere in the factory {i}"
+                Location = $"Somewhere in the factory {count}"
             };
 
             cs.Sections.AddRange(GenerateChecksheetSections(3));
 
-            list[counter] = cs;
+            checksheets[counter] = cs;
         }
 
-        return list;
+        return checksheets;
     }
 
     private static IEnumerable<ChecksheetSection> GenerateChecksheetSections(int sectionsToGenerate)
@@ -118,10 +118,10 @@ public class GenerateWorkpackService(InspectionContext db) : ILoadWorkpackServic
         return list;
     }
 
-    private static DataField[] GenerateCheckItems(int i, int group)
+    private static DataField[] GenerateCheckItems(int count, int group)
     {
-        var fields = new DataField[i];
-        for (var j = 0; j < i; j++)
+        var fields = new DataField[count];
+        for (var j = 0; j < count; j++)
             fields[j] = new DataField
             {
                 Name = $"Inspection question {(group + 1) * (j + 1)}",
@@ -134,11 +134,11 @@ public class GenerateWorkpackService(InspectionContext db) : ILoadWorkpackServic
         return fields;
     }
 
-    private static IEnumerable<string> GenerateCommentDropdowns(int i)
+    private static IEnumerable<string> GenerateCommentDropdowns(int count)
     {
-        var strings = new string[i];
+        var strings = new string[count];
 
-        for (var j = 0; j < i; j++)
+        for (var j = 0; j < count; j++)
             strings[j] = $"Comment {j}";
 
         return strings;
