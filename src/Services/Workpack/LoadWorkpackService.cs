@@ -17,7 +17,7 @@ public class LoadWorkpackService(InspectionContext db, IKeepAwakeService keepAwa
     protected readonly InspectionContext Db = db;
     protected readonly IKeepAwakeService KeepAwake = keepAwake;
 
-    /// <inheritdoc cref="LoadWorkpack.LoadWp" />
+    /// <inheritdoc />
     public virtual async Task<Catalog> LoadAsync(Guid id, string name, string path)
     {
         // Disposed when the method returns, so the device stays awake for the whole load,
