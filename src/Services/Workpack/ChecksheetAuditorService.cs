@@ -122,7 +122,7 @@ namespace LorraTix.Services.Workpack
                 // Existing review fields are locked and renamed by position: index 0 is the
                 // reviewer comment, 1 the approver comment, and any later field a generic review
                 // comment.
-                for (int i = 0; i < reviewSection!.Fields.Count; i++)
+                for (int i = 0; i < reviewSection.Fields.Count; i++)
                 {
                     DataField? dataField = reviewSection.Fields[i];
                     dataField.Editable = false;
