@@ -26,7 +26,7 @@ public class QrCodeScannerService(IServiceProvider services)
             if (WindowsVersionHelper.IsWindows10OrOlder)
             {
                 var cameraPage = new LegacyCameraBarcodeReaderPage();
-                cameraPage.OnQrCodeScanned += ret => tcs.TrySetResult(ret);
+                cameraPage.OnQrCodeScanned += qrCode => tcs.TrySetResult(qrCode);
 
                 // Push the barcode reader page.
                 await Application.Current!.MainPage!.Navigation.PushAsync(cameraPage);
@@ -34,7 +34,7 @@ public class QrCodeScannerService(IServiceProvider services)
             else
             {
                 var cameraPage = services.GetRequiredService<CameraBarcodeReaderPage>();
-                cameraPage.OnQrCodeScanned += ret => tcs.TrySetResult(ret);
+                cameraPage.OnQrCodeScanned += qrCode => tcs.TrySetResult(qrCode);
 
                 // Push the barcode reader page.
                 await Application.Current!.MainPage!.Navigation.PushAsync(cameraPage);

@@ -79,9 +79,9 @@ public class VirtualWindowsManagementService(IServiceProvider serviceProvider) :
         }
         else
         {
-            var cameraPage2 = serviceProvider.GetService<CameraPage>()!;
-            cameraPage2.AttachChecksheet(checksheet);
-            cameraPage = cameraPage2;
+            var page = serviceProvider.GetService<CameraPage>()!;
+            page.AttachChecksheet(checksheet);
+            cameraPage = page;
         }
 
         MainThread.BeginInvokeOnMainThread(async () =>
