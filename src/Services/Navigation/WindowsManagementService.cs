@@ -123,7 +123,7 @@ public class WindowsManagementService : IWindowsManagementService
         {
             var legacy = _serviceProvider.GetService<Legacy.LegacyCameraPage>();
             legacy.AttachChecksheet(checksheet);
-            cameraPage = (ContentPage)legacy;
+            cameraPage = legacy;
         }
         else
         {
@@ -132,7 +132,7 @@ public class WindowsManagementService : IWindowsManagementService
             cameraPage = cam;
         }
 
-        Window win = new Window((Page)cameraPage);
+        Window win = new Window(cameraPage);
 
         // Runs when the camera window is closed. The identity check leaves the field alone if
         // CloseCamera already cleared it, so the page may see Dispose twice.
