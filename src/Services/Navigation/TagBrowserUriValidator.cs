@@ -82,9 +82,7 @@ public class TagBrowserUriValidator
                 var path = uri.AbsolutePath;
                 // Only requires a dot somewhere in the path, e.g. "/bucket/pack.zip" passes while
                 // "/bucket/" fails.
-                bool isValid = !string.IsNullOrEmpty(path) && path.Contains('.');
-
-                return isValid;
+                return !string.IsNullOrEmpty(path) && path.Contains('.');
             }
 
             // For regular URLs, use the full validation including pre-signed URL parameters
