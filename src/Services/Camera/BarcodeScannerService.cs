@@ -34,10 +34,9 @@ public class BarcodeScannerService : IBarcodeScannerService, IDisposable
             // Picks the smallest resolution with width 1280 or more. From 640x480, 1280x720 and
             // 1920x1080 it picks 1280x720. If none is wide enough, it takes the list's last entry
             // as given.
-            var res = resolutions
+            view.ImageCaptureResolution = resolutions
                 .OrderBy(r => r.Width * r.Height)
                 .FirstOrDefault(r => r.Width >= 1280, resolutions.Last());
-            view.ImageCaptureResolution = res;
         }
         // The scan loop gets frames only while a view is attached.
         FrameProvider = CaptureFrameAsync;
