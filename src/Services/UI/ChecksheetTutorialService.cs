@@ -2,8 +2,6 @@ using System.Collections.Generic;
 
 namespace LorraTix.Services.UI
 {
-    using System.Collections.Generic;
-
     /// <summary>
     /// Tutorial content provider for checksheet inspection operations
     /// </summary>

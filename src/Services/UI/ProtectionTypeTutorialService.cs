@@ -3,9 +3,6 @@ using System.Collections.Generic;
 
 namespace LorraTix.Services.UI
 {
-    using System;
-    using System.Collections.Generic;
-
     /// <summary>
     /// Tutorial content provider for protection type selection operations
     /// </summary>
