@@ -16,7 +16,7 @@ public class NavigationService
     {
         // Only the first manager is attached; later calls return early, so the handler is never
         // subscribed twice.
-        if (NavigationManager != null!)
+        if (NavigationManager != null)
         {
             return;
         }
