@@ -82,7 +82,9 @@ public class TagBrowserUriValidator
                 var path = uri.AbsolutePath;
                 // Only requires a dot somewhere in the path, e.g. "/bucket/pack.zip" passes while
                 // "/bucket/" fails.
-                return !string.IsNullOrEmpty(path) && path.Contains('.');
+                bool isValid = !string.IsNullOrEmpty(path) && path.Contains('.');
+
+                return isValid;
             }
 
             // For regular URLs, use the full validation including pre-signed URL parameters
