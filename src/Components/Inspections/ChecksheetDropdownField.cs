@@ -27,68 +27,68 @@ public class ChecksheetDropdownField : ComponentBase, IDisposable
     [Parameter]
     public EventCallback<InspectionHistoryData> HistoryButtonClicked { get; set; } = default!;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         var fieldId = $"icsField{Data.ItemNo}";
         // "Y" (V4 packages) and "1" (the value the dropdown stores) show as "Yes"; anything else,
         // null included, as "No".
         var initialText = Data.InitialValue is "Y" or "1" ? "Yes" : "No";
 
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", $"mb-3 col-12 col-md-6 col-lg-{Data.ColSpan}");
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", $"mb-3 col-12 col-md-6 col-lg-{Data.ColSpan}");
 
-        __builder.OpenElement(2, "label");
-        __builder.AddAttribute(3, "for", fieldId);
-        __builder.AddAttribute(4, "class", "form-label");
-        __builder.AddContent(5, Data.Name);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(6, "\r\n    ");
+        builder.OpenElement(2, "label");
+        builder.AddAttribute(3, "for", fieldId);
+        builder.AddAttribute(4, "class", "form-label");
+        builder.AddContent(5, Data.Name);
+        builder.CloseElement();
+        builder.AddMarkupContent(6, "\r\n    ");
 
-        __builder.OpenElement(7, "input");
-        __builder.AddAttribute(8, "class", "form-control");
-        __builder.AddAttribute(9, "id", fieldId);
-        __builder.AddAttribute(10, "tabindex", "-1");
-        __builder.AddAttribute(11, "value", initialText);
-        __builder.AddAttribute(12, "readonly");
-        __builder.CloseElement();
-        __builder.AddMarkupContent(13, "\r\n    ");
+        builder.OpenElement(7, "input");
+        builder.AddAttribute(8, "class", "form-control");
+        builder.AddAttribute(9, "id", fieldId);
+        builder.AddAttribute(10, "tabindex", "-1");
+        builder.AddAttribute(11, "value", initialText);
+        builder.AddAttribute(12, "readonly");
+        builder.CloseElement();
+        builder.AddMarkupContent(13, "\r\n    ");
 
-        __builder.OpenElement(14, "div");
-        __builder.AddAttribute(15, "class", "input-group");
+        builder.OpenElement(14, "div");
+        builder.AddAttribute(15, "class", "input-group");
 
-        __builder.OpenElement(16, "select");
-        __builder.AddAttribute(17, "class", $"form-control {GetIsChangedClass()}");
-        __builder.AddAttribute(18, "id", fieldId);
-        __builder.AddAttribute(19, "value", Data.Value);
-        __builder.AddAttribute(20, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnDropdownChanged));
-        __builder.AddAttribute(21, "disabled", "disabled");
-        __builder.AddAttribute(22, "readonly");
+        builder.OpenElement(16, "select");
+        builder.AddAttribute(17, "class", $"form-control {GetIsChangedClass()}");
+        builder.AddAttribute(18, "id", fieldId);
+        builder.AddAttribute(19, "value", Data.Value);
+        builder.AddAttribute(20, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnDropdownChanged));
+        builder.AddAttribute(21, "disabled", "disabled");
+        builder.AddAttribute(22, "readonly");
 
-        __builder.OpenElement(23, "option");
-        __builder.AddAttribute(24, "value", "1");
-        __builder.AddContent(25, "Yes");
-        __builder.CloseElement();
-        __builder.AddMarkupContent(26, "\r\n            ");
-        __builder.OpenElement(27, "option");
-        __builder.AddAttribute(28, "value", "0");
-        __builder.AddContent(29, "No");
-        __builder.CloseElement();
+        builder.OpenElement(23, "option");
+        builder.AddAttribute(24, "value", "1");
+        builder.AddContent(25, "Yes");
+        builder.CloseElement();
+        builder.AddMarkupContent(26, "\r\n            ");
+        builder.OpenElement(27, "option");
+        builder.AddAttribute(28, "value", "0");
+        builder.AddContent(29, "No");
+        builder.CloseElement();
 
-        __builder.CloseElement();
+        builder.CloseElement();
 
         // The history button appears only when the review changed the value.
         if (IsChangedInReview())
         {
-            __builder.OpenElement(30, "button");
-            __builder.AddAttribute(31, "class", "btn btn-outline-secondary");
-            __builder.AddAttribute(32, "type", "button");
-            __builder.AddAttribute(33, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ShowHistory));
-            __builder.AddContent(34, "History");
-            __builder.CloseElement();
+            builder.OpenElement(30, "button");
+            builder.AddAttribute(31, "class", "btn btn-outline-secondary");
+            builder.AddAttribute(32, "type", "button");
+            builder.AddAttribute(33, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ShowHistory));
+            builder.AddContent(34, "History");
+            builder.CloseElement();
         }
 
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
     }
 
     protected override void OnInitialized()
