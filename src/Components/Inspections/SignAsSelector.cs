@@ -127,7 +127,7 @@ namespace LorraTix.Components.Inspections
             Close(LoadInspectorDetails());
         }
 
-        private async Task CreateNewSignature(Microsoft.AspNetCore.Components.Web.MouseEventArgs obj)
+        private async Task CreateNewSignature(Microsoft.AspNetCore.Components.Web.MouseEventArgs args)
         {
             var result = await DialogService.OpenAsync<Inspector>(typeof(SignaturePopup));
 

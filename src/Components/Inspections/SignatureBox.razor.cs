@@ -164,7 +164,7 @@ public class SignatureBox : ComponentBase
         return OnSign.InvokeAsync(LoadInspectorDetails());
     }
 
-    private async Task CreateNewSignature(Microsoft.AspNetCore.Components.Web.MouseEventArgs obj)
+    private async Task CreateNewSignature(Microsoft.AspNetCore.Components.Web.MouseEventArgs args)
     {
         var result = await DialogService.OpenAsync<Inspector>(typeof(SignaturePopup));
 
