@@ -75,7 +75,7 @@ public class ChecksheetForm : ComponentBase, IDisposable
             builder.AddAttribute(8, "class", "tw-flex tw-flex-col sm:tw-flex-row tw-gap-2 tw-w-full sm:tw-w-auto");
 
             builder.OpenComponent<TelerikButton>(9);
-            builder.AddComponentParameter(10, "Icon", (object)(FontIcon)138);
+            builder.AddComponentParameter(10, "Icon", (FontIcon)138);
             builder.AddComponentParameter(11, "Class", "tw-flex-1 sm:tw-flex-none");
             builder.AddComponentParameter(12, "ThemeColor", "primary");
             builder.AddComponentParameter(13, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { IsUnsignWindowVisible = true; }));
@@ -87,7 +87,7 @@ public class ChecksheetForm : ComponentBase, IDisposable
             if (SignatureCount() < 3)
             {
                 builder.OpenComponent<TelerikButton>(16);
-                builder.AddComponentParameter(17, "Icon", (object)(FontIcon)138);
+                builder.AddComponentParameter(17, "Icon", (FontIcon)138);
                 builder.AddComponentParameter(18, "Class", "tw-flex-1 sm:tw-flex-none");
                 builder.AddComponentParameter(19, "ThemeColor", "primary");
                 builder.AddComponentParameter(20, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CreateReview));
@@ -113,7 +113,7 @@ public class ChecksheetForm : ComponentBase, IDisposable
             builder.AddAttribute(29, "class", "tw-flex tw-w-full sm:tw-w-auto");
 
             builder.OpenComponent<TelerikButton>(30);
-            builder.AddComponentParameter(31, "Icon", (object)(FontIcon)138);
+            builder.AddComponentParameter(31, "Icon", (FontIcon)138);
             builder.AddComponentParameter(32, "Class", "tw-flex-1 sm:tw-flex-none");
             builder.AddComponentParameter(33, "ThemeColor", "error");
             builder.AddComponentParameter(34, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, RemoveReview));

@@ -66,7 +66,7 @@ namespace LorraTix.Components.Inspections
                 content.AddAttribute(17, "ChildContent", (RenderFragment)(stack =>
                 {
                     stack.OpenComponent<TelerikButton>(18);
-                    stack.AddComponentParameter(19, "Icon", (object)SavedSignatureIcon);
+                    stack.AddComponentParameter(19, "Icon", SavedSignatureIcon);
                     stack.AddComponentParameter(20, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, SignWithSavedDetails));
                     stack.AddComponentParameter(21, "Enabled", _isSignatureSet);
                     stack.AddAttribute(22, "ChildContent", (RenderFragment)(button =>

@@ -62,7 +62,7 @@ public class SignatureBox : ComponentBase
             builder.AddAttribute(6, "id", "icsField" + Data.ItemNo.ToString());
             builder.AddAttribute(7, "class", "form-control");
             // The stored update time is shown converted to the device's local time.
-            builder.AddAttribute(8, "value", (object)Data.LastUpdate?.ToLocalTime());
+            builder.AddAttribute(8, "value", Data.LastUpdate?.ToLocalTime());
             builder.AddAttribute(9, "readonly");
             builder.CloseElement();
 
@@ -88,7 +88,7 @@ public class SignatureBox : ComponentBase
             builder.AddAttribute(21, "ChildContent", (RenderFragment)(stack =>
             {
                 stack.OpenComponent<TelerikButton>(22);
-                stack.AddComponentParameter(23, "Icon", (object)SavedSignatureIcon);
+                stack.AddComponentParameter(23, "Icon", SavedSignatureIcon);
                 stack.AddComponentParameter(24, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, SignWithSavedDetails));
                 stack.AddComponentParameter(25, "Enabled", _isSignatureSet);
                 stack.AddAttribute(26, "ChildContent", (RenderFragment)(button =>
