@@ -166,7 +166,7 @@ public class ChecksheetForm : ComponentBase, IDisposable
 
         builder.AddMarkupContent(54, "\r\n\r\n");
         builder.OpenComponent<InspectionHistoryView>(55);
-        builder.AddComponentParameter(56, "Data", (InspectionHistoryData?)History);
+        builder.AddComponentParameter(56, "Data", History);
         builder.AddComponentParameter(57, "Visible", _isHistoryVisible);
         builder.AddComponentParameter(58, "VisibleChanged", EventCallback.Factory.Create<bool>(this, value => { _isHistoryVisible = value; }));
         builder.CloseComponent();

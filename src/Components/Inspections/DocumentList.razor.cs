@@ -93,7 +93,7 @@ namespace LorraTix.Components.Inspections
 				bindings.OpenComponent<PanelBarBinding>(20);
 				// Level 1 describes the children of each document: their text comes from Name and
 				// their nested items from Sections.
-				bindings.AddComponentParameter(21, "Level", (int?)1);
+				bindings.AddComponentParameter(21, "Level", 1);
 				bindings.AddComponentParameter(22, "TextField", "Name");
 				bindings.AddComponentParameter(23, "ItemsField", "Sections");
 				bindings.CloseComponent();

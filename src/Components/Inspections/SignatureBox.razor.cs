@@ -116,10 +116,10 @@ public class SignatureBox : ComponentBase
         builder.AddComponentParameter(36, "Class", "form-control");
         builder.AddComponentParameter(37, "Width", "300px");
         builder.AddComponentParameter(38, "Height", "200px");
-        builder.AddComponentParameter(39, "PopupScale", (double?)2d);
+        builder.AddComponentParameter(39, "PopupScale", 2d);
         builder.AddComponentParameter(40, "BackgroundColor", "#00000000");
-        builder.AddComponentParameter(41, "StrokeWidth", (double?)2d);
-        builder.AddComponentParameter(42, "Smooth", (bool?)true);
+        builder.AddComponentParameter(41, "StrokeWidth", 2d);
+        builder.AddComponentParameter(42, "Smooth", true);
         // The pad only displays Data.Value. New signatures are drawn in the popup and arrive
         // through OnSign, not by drawing here.
         builder.AddComponentParameter(43, "Enabled", false);
