@@ -153,9 +153,9 @@ public class ChecksheetForm : ComponentBase, IDisposable
                     form.OpenComponent<ChecksheetSectionComponent>(48);
                     form.AddComponentParameter(49, "Section", section);
                     form.AddComponentParameter(50, "Checksheet", Checksheet);
-                    form.AddComponentParameter(51, "OnSign", EventCallback.Factory.Create<Inspector>(this, new Func<Inspector, Task>(SignChecksheet)));
+                    form.AddComponentParameter(51, "OnSign", EventCallback.Factory.Create<Inspector>(this, SignChecksheet));
                     form.AddComponentParameter(52, "IsLocked", Checksheet.IsLocked);
-                    form.AddComponentParameter(53, "HistoryButtonClicked", EventCallback.Factory.Create<InspectionHistoryData>(this, new Action<InspectionHistoryData>(ShowHistory)));
+                    form.AddComponentParameter(53, "HistoryButtonClicked", EventCallback.Factory.Create<InspectionHistoryData>(this, ShowHistory));
                     form.CloseComponent();
                 }
                 form.CloseElement();
