@@ -189,7 +189,7 @@ namespace LorraTix.Components.Inspections
             if (ItemDefect != null)
             {
                 builder.OpenComponent<AdhdDisplay>(94);
-                builder.AddComponentParameter(95, "Adhd", (AdhdDetail)ItemDefect);
+                builder.AddComponentParameter(95, "Adhd", ItemDefect);
                 builder.CloseComponent();
             }
 
