@@ -268,8 +268,7 @@ namespace LorraTix.Components.Inspections
                 return false;
             }
             var lastValue = Data.ValueHistory.Last();
-            var isChanged = Data.Value != lastValue.Value;
-            return isChanged;
+            return Data.Value != lastValue.Value;
         }
 
         private bool IsDropdownChangedInReview()
@@ -279,8 +278,7 @@ namespace LorraTix.Components.Inspections
                 return false;
             }
             var lastValue = Data.DropdownValueHistory.Last();
-            var isChanged = Data.DropdownValue != lastValue.Value;
-            return isChanged;
+            return Data.DropdownValue != lastValue.Value;
         }
 
         private bool IsCommentChangedInReview()
@@ -290,8 +288,7 @@ namespace LorraTix.Components.Inspections
                 return false;
             }
             var lastValue = Data.CommentHistory.Last();
-            var isChanged = Data.Comment != lastValue.Value;
-            return isChanged;
+            return Data.Comment != lastValue.Value;
         }
 
         /// <summary>
