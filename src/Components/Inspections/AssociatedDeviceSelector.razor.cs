@@ -222,11 +222,9 @@ public class AssociatedDevicesSelector : ComponentBase
         // This runs after every render, not only the first. Only the first load requests a
         // render; later loads show on the next render.
         await using var context = await DbFactory.CreateDbContextAsync();
-        var catalogDevices = await context.AssociatedDevices
+        CatalogDevices = await context.AssociatedDevices
             .Where(eq => eq.CatalogId == Checksheet.Catalog.Id)
             .ToListAsync();
-            
-        CatalogDevices = catalogDevices;
         if (firstRender) StateHasChanged();
         await base.OnAfterRenderAsync(firstRender);
     }
