@@ -325,8 +325,7 @@ namespace LorraTix.Components.Inspections
                     // Open() sized the array.
                     if (i < AvailableProtectionTypes.Count && _selectedOptions[i])
                     {
-                        string displayType = FormatProtectionTypeForDisplay(AvailableProtectionTypes[i]);
-                        sel.Add(displayType);
+                        sel.Add(FormatProtectionTypeForDisplay(AvailableProtectionTypes[i]));
                     }
                 }
 
@@ -398,8 +397,7 @@ namespace LorraTix.Components.Inspections
         /// </summary>
         private void ManualInputChanged(object newValue)
         {
-            var value = newValue?.ToString() ?? string.Empty;
-            _manualInputValue = value;
+            _manualInputValue = newValue?.ToString() ?? string.Empty;
             SelectorTitle = string.Empty;
         }
 
@@ -429,8 +427,7 @@ namespace LorraTix.Components.Inspections
             {
                 if (i < AvailableProtectionTypes.Count && _selectedOptions[i])
                 {
-                    string displayType = FormatProtectionTypeForDisplay(AvailableProtectionTypes[i]);
-                    sel.Add(displayType);
+                    sel.Add(FormatProtectionTypeForDisplay(AvailableProtectionTypes[i]));
                 }
             }
 
