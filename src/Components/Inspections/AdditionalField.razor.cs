@@ -138,13 +138,12 @@ public class AdditionalField : ComponentBase
             }
         }
         
-        var historyData = new InspectionHistoryData()
+        // The parent decides how the history is shown.
+        HistoryButtonClicked.InvokeAsync(new InspectionHistoryData()
         {
             Title = Data.Name,
             InitialValue = lastHistoryNonExist,
             History = history
-        };
-        // The parent decides how the history is shown.
-        HistoryButtonClicked.InvokeAsync(historyData);
+        });
     }
 }
