@@ -66,7 +66,7 @@ namespace LorraTix.Components.Inspections
                 content.AddAttribute(17, "ChildContent", (RenderFragment)(stack =>
                 {
                     stack.OpenComponent<TelerikButton>(18);
-                    stack.AddComponentParameter(19, "Icon", (object)SavedSignatureIcon);
+                    stack.AddComponentParameter(19, "Icon", SavedSignatureIcon);
                     stack.AddComponentParameter(20, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, SignWithSavedDetails));
                     stack.AddComponentParameter(21, "Enabled", _isSignatureSet);
                     stack.AddAttribute(22, "ChildContent", (RenderFragment)(button =>
@@ -127,7 +127,7 @@ namespace LorraTix.Components.Inspections
             Close(LoadInspectorDetails());
         }
 
-        private async Task CreateNewSignature(Microsoft.AspNetCore.Components.Web.MouseEventArgs obj)
+        private async Task CreateNewSignature(Microsoft.AspNetCore.Components.Web.MouseEventArgs args)
         {
             var result = await DialogService.OpenAsync<Inspector>(typeof(SignaturePopup));
 

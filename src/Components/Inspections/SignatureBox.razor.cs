@@ -62,7 +62,7 @@ public class SignatureBox : ComponentBase
             builder.AddAttribute(6, "id", "icsField" + Data.ItemNo.ToString());
             builder.AddAttribute(7, "class", "form-control");
             // The stored update time is shown converted to the device's local time.
-            builder.AddAttribute(8, "value", (object)Data.LastUpdate?.ToLocalTime());
+            builder.AddAttribute(8, "value", Data.LastUpdate?.ToLocalTime());
             builder.AddAttribute(9, "readonly");
             builder.CloseElement();
 
@@ -88,7 +88,7 @@ public class SignatureBox : ComponentBase
             builder.AddAttribute(21, "ChildContent", (RenderFragment)(stack =>
             {
                 stack.OpenComponent<TelerikButton>(22);
-                stack.AddComponentParameter(23, "Icon", (object)SavedSignatureIcon);
+                stack.AddComponentParameter(23, "Icon", SavedSignatureIcon);
                 stack.AddComponentParameter(24, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, SignWithSavedDetails));
                 stack.AddComponentParameter(25, "Enabled", _isSignatureSet);
                 stack.AddAttribute(26, "ChildContent", (RenderFragment)(button =>
@@ -116,10 +116,10 @@ public class SignatureBox : ComponentBase
         builder.AddComponentParameter(36, "Class", "form-control");
         builder.AddComponentParameter(37, "Width", "300px");
         builder.AddComponentParameter(38, "Height", "200px");
-        builder.AddComponentParameter(39, "PopupScale", (double?)2d);
+        builder.AddComponentParameter(39, "PopupScale", 2d);
         builder.AddComponentParameter(40, "BackgroundColor", "#00000000");
-        builder.AddComponentParameter(41, "StrokeWidth", (double?)2d);
-        builder.AddComponentParameter(42, "Smooth", (bool?)true);
+        builder.AddComponentParameter(41, "StrokeWidth", 2d);
+        builder.AddComponentParameter(42, "Smooth", true);
         // The pad only displays Data.Value. New signatures are drawn in the popup and arrive
         // through OnSign, not by drawing here.
         builder.AddComponentParameter(43, "Enabled", false);
@@ -164,7 +164,7 @@ public class SignatureBox : ComponentBase
         return OnSign.InvokeAsync(LoadInspectorDetails());
     }
 
-    private async Task CreateNewSignature(Microsoft.AspNetCore.Components.Web.MouseEventArgs obj)
+    private async Task CreateNewSignature(Microsoft.AspNetCore.Components.Web.MouseEventArgs args)
     {
         var result = await DialogService.OpenAsync<Inspector>(typeof(SignaturePopup));
 
