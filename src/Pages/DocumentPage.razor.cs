@@ -408,13 +408,12 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
         // Only documents of this workpack whose Id was listed in the filter are loaded. For
         // example "a, b,,a" becomes the ids a and b. With no filter the list is empty. Ordering by
         // NoIssued fixes the prev/next cycle order.
-        List<Document> docs = await db.Documents
+        Documents = await db.Documents
             .Where(doc => ids.Contains(doc.Id) &&
                           doc.WorkpackId == WorkpackId)
             .OrderBy(doc => doc.NoIssued)
             .ToListAsync();
         
-        Documents = docs;
         // Fall back to the first document when DocumentId is absent or names a document outside
         // the filtered list. When the list is empty this yields null despite the null-forgiving
         // operator, and the placeholder path below runs.

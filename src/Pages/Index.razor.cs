@@ -687,8 +687,7 @@ public class Index : ComponentBase, IDisposable
 
     private async Task ReloadCatalogAsync()
     {
-        var catalogs = await Db.Catalogs.ToArrayAsync();
-        Catalogs = catalogs;
+        Catalogs = await Db.Catalogs.ToArrayAsync();
             
         // Every reload clears the selection; callers that want a row selected must select it again
         // afterwards, as SelectExampleWorkpackAsync does.

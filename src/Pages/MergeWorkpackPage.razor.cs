@@ -413,7 +413,7 @@ public class MergeWorkpackPage : ComponentBase
 	private static void OnStateInitHandler(GridStateEventArgs<MergeEntry> args)
 	{
 		// Rows start grouped by GroupKey, so both checksheets of a conflict appear together.
-		var state = new GridState<MergeEntry>
+		args.GridState = new GridState<MergeEntry>
 		{
 			GroupDescriptors = new List<GroupDescriptor>
 			{
@@ -424,8 +424,6 @@ public class MergeWorkpackPage : ComponentBase
 				}
 			}
 		};
-
-		args.GridState = state;
 	}
 
 	private static void OnRowRenderHandler(GridRowRenderEventArgs args)
