@@ -259,7 +259,7 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
     private static void RenderIcon(RenderTreeBuilder builder, int sequence, FontIcon icon, string cssClass)
     {
         builder.OpenComponent<TelerikFontIcon>(sequence);
-        builder.AddComponentParameter(sequence + 1, "Icon", (FontIcon?)icon);
+        builder.AddComponentParameter(sequence + 1, "Icon", icon);
         builder.AddComponentParameter(sequence + 2, "Class", cssClass);
         builder.CloseComponent();
     }

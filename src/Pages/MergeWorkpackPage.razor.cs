@@ -121,7 +121,7 @@ public class MergeWorkpackPage : ComponentBase
 
 		builder.OpenComponent<AppHeader>(7);
 		builder.AddComponentParameter(8, "Title", "Merge workpacks");
-		builder.AddComponentParameter(9, "LeftButtonIcon", (object)FontIcon.ChevronLeft);
+		builder.AddComponentParameter(9, "LeftButtonIcon", FontIcon.ChevronLeft);
 		builder.AddComponentParameter(10, "OnLeftButtonClicked", EventCallback.Factory.Create<MouseEventArgs>(this, GoBack));
 		builder.CloseComponent();
 
@@ -164,7 +164,7 @@ public class MergeWorkpackPage : ComponentBase
 
 			builder.OpenComponent<TelerikButton>(31);
 			builder.AddComponentParameter(32, "Class", "header-button");
-			builder.AddComponentParameter(33, "Icon", (object)FontIcon.Save);
+			builder.AddComponentParameter(33, "Icon", FontIcon.Save);
 			builder.AddComponentParameter(34, "Title", "Merge");
 			builder.AddComponentParameter(35, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, MergeWorkpacks));
 			builder.AddComponentParameter(36, "ThemeColor", "primary");
@@ -293,7 +293,7 @@ public class MergeWorkpackPage : ComponentBase
 			builder.OpenComponent<TelerikButton>(2);
 			builder.AddComponentParameter(3, "Class", statusClass + " tw-w-4");
 			builder.AddComponentParameter(4, "Size", "sm");
-			builder.AddComponentParameter(5, "Icon", (object)FontIcon.Circle);
+			builder.AddComponentParameter(5, "Icon", FontIcon.Circle);
 			builder.AddComponentParameter(6, "FillMode", "flat");
 			builder.CloseComponent();
 		}
