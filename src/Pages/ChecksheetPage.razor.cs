@@ -550,7 +550,7 @@ public class ChecksheetPage : ComponentBase, IDisposable
             _scrollToIdModule = await JS.InvokeAsync<IJSObjectReference>("import",
                 "./js/scrollToId.js");
 
-            WeakReferenceMessenger.Default.Register<PhotoTakenMessage>(this, (obj, stream) => StateHasChanged());
+            WeakReferenceMessenger.Default.Register<PhotoTakenMessage>(this, (recipient, message) => StateHasChanged());
             WeakReferenceMessenger.Default.Register<OnSizeAllocatedMessage>(this, ResizeTextArea);
             WeakReferenceMessenger.Default.Register<ProtectionTypeChangedMessage>(this, UpdateIqsList);
 
@@ -602,7 +602,7 @@ public class ChecksheetPage : ComponentBase, IDisposable
         }
     }
 
-    private void UpdateIqsList(object obj, ProtectionTypeChangedMessage msg)
+    private void UpdateIqsList(object recipient, ProtectionTypeChangedMessage message)
     {
         StateHasChanged();
     }

@@ -302,7 +302,7 @@ public class Index : ComponentBase, IDisposable
         WeakReferenceMessenger.Default.Send(new WindowStartedMessage(this));
     }
 
-    private async Task ScanForWorkpack_OnClicked(MouseEventArgs obj)
+    private async Task ScanForWorkpack_OnClicked(MouseEventArgs args)
     {
         var result = await QrCodeScannerService.ScanAsync();
         // A null result returns with no message; an empty or whitespace result shows the no-code
@@ -739,11 +739,11 @@ public class Index : ComponentBase, IDisposable
         }
     }
     
-    private void DisableTextWrap(GridCellRenderEventArgs obj)
+    private void DisableTextWrap(GridCellRenderEventArgs args)
     {
         // The leading ! marks the utility as important, so it takes precedence over the grid's own
         // cell styles.
-        obj.Class = "!tw-break-words";
+        args.Class = "!tw-break-words";
     }
 
     private void OnFileActivationReceived(string[] files)
