@@ -34,8 +34,6 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
     [Parameter]
     public Guid WorkpackId { get; set; }
 
-    private Guid _workpackId => WorkpackId;
-
     // ID of the document to display
     [Parameter]
     public string? DocumentId { get; set; }
@@ -659,7 +657,7 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
         {
             // The file is removed before the database rows. A failure in either step ends up in
             // the catch block below.
-            var path = PathService.GetDocumentPath(_workpackId, DisplayedDocument);
+            var path = PathService.GetDocumentPath(WorkpackId, DisplayedDocument);
             if (File.Exists(path))
             {
                 File.Delete(path);
@@ -674,13 +672,13 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
                 // workpack is left alone.
                 var doc = await db.Documents
                     .Include(d => d.Checksheet)
-                    .FirstOrDefaultAsync(d => d.Id == docId && d.WorkpackId == _workpackId);
+                    .FirstOrDefaultAsync(d => d.Id == docId && d.WorkpackId == WorkpackId);
                 if (doc is not null)
                 {
                     // Detach from any checksheets
                     var linkedSheets = await db.Checksheets
                         .Include(c => c.Documents)
-                        .Where(c => c.WorkpackId == _workpackId && c.Documents.Any(d => d.Id == docId))
+                        .Where(c => c.WorkpackId == WorkpackId && c.Documents.Any(d => d.Id == docId))
                         .ToListAsync();
                     // Removing the document from each checksheet's collection lets EF Core drop
                     // the link rows in the same SaveChanges as the Document row.
@@ -708,7 +706,7 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
                 // message goes to every checksheet in the workpack, each one keyed by its own Id.
                 var sheets = await dbw.Checksheets
                     .AsNoTracking()
-                    .Where(c => c.WorkpackId == _workpackId)
+                    .Where(c => c.WorkpackId == WorkpackId)
                     .ToListAsync();
 
                 foreach (var sheet in sheets)
