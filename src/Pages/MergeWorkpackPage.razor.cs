@@ -470,7 +470,7 @@ public class MergeWorkpackPage : ComponentBase
 		StateHasChanged();
 	}
 
-	#region MyRegion
+	#region Services and grid row type
 
 	[Inject]
 	private InspectionContext Db { get; set; } = null!;
