@@ -34,8 +34,6 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
     [Parameter]
     public Guid WorkpackId { get; set; }
 
-    private Guid _workpackId => WorkpackId;
-
     // ID of the document to display
     [Parameter]
     public string? DocumentId { get; set; }
@@ -103,7 +101,7 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
     private bool ShouldShowNavigationButtons => Documents?.Count > 1;
 
     // The control bar is shown when there is navigation or a deletable attachment
-    private bool ShouldShowControlBar => ShouldShowNavigationButtons || DisplayedDocument?.Type == "external_doc";
+    private bool ShouldShowControlBar => ShouldShowNavigationButtons || DisplayedDocument?.Type == DocumentTypes.ExternalDoc;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -206,7 +204,7 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
             }
         }
 
-        if (DisplayedDocument?.Type == "external_doc")
+        if (DisplayedDocument?.Type == DocumentTypes.ExternalDoc)
         {
             builder.OpenComponent<TelerikButton>(18);
             builder.AddComponentParameter(19, "OnClick",
@@ -259,7 +257,7 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
     private static void RenderIcon(RenderTreeBuilder builder, int sequence, FontIcon icon, string cssClass)
     {
         builder.OpenComponent<TelerikFontIcon>(sequence);
-        builder.AddComponentParameter(sequence + 1, "Icon", (FontIcon?)icon);
+        builder.AddComponentParameter(sequence + 1, "Icon", icon);
         builder.AddComponentParameter(sequence + 2, "Class", cssClass);
         builder.CloseComponent();
     }
@@ -408,13 +406,12 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
         // Only documents of this workpack whose Id was listed in the filter are loaded. For
         // example "a, b,,a" becomes the ids a and b. With no filter the list is empty. Ordering by
         // NoIssued fixes the prev/next cycle order.
-        List<Document> docs = await db.Documents
+        Documents = await db.Documents
             .Where(doc => ids.Contains(doc.Id) &&
                           doc.WorkpackId == WorkpackId)
             .OrderBy(doc => doc.NoIssued)
             .ToListAsync();
         
-        Documents = docs;
         // Fall back to the first document when DocumentId is absent or names a document outside
         // the filtered list. When the list is empty this yields null despite the null-forgiving
         // operator, and the placeholder path below runs.
@@ -647,7 +644,7 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
     //   4. update UI and clear viewer
     private async Task DeleteAttachment_OnClick()
     {
-        if (DisplayedDocument?.Type != "external_doc")
+        if (DisplayedDocument?.Type != DocumentTypes.ExternalDoc)
             return;
 
         // Ask the user for confirmation
@@ -660,7 +657,7 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
         {
             // The file is removed before the database rows. A failure in either step ends up in
             // the catch block below.
-            var path = PathService.GetDocumentPath(_workpackId, DisplayedDocument);
+            var path = PathService.GetDocumentPath(WorkpackId, DisplayedDocument);
             if (File.Exists(path))
             {
                 File.Delete(path);
@@ -675,13 +672,13 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
                 // workpack is left alone.
                 var doc = await db.Documents
                     .Include(d => d.Checksheet)
-                    .FirstOrDefaultAsync(d => d.Id == docId && d.WorkpackId == _workpackId);
+                    .FirstOrDefaultAsync(d => d.Id == docId && d.WorkpackId == WorkpackId);
                 if (doc is not null)
                 {
                     // Detach from any checksheets
                     var linkedSheets = await db.Checksheets
                         .Include(c => c.Documents)
-                        .Where(c => c.WorkpackId == _workpackId && c.Documents.Any(d => d.Id == docId))
+                        .Where(c => c.WorkpackId == WorkpackId && c.Documents.Any(d => d.Id == docId))
                         .ToListAsync();
                     // Removing the document from each checksheet's collection lets EF Core drop
                     // the link rows in the same SaveChanges as the Document row.
@@ -709,7 +706,7 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
                 // message goes to every checksheet in the workpack, each one keyed by its own Id.
                 var sheets = await dbw.Checksheets
                     .AsNoTracking()
-                    .Where(c => c.WorkpackId == _workpackId)
+                    .Where(c => c.WorkpackId == WorkpackId)
                     .ToListAsync();
 
                 foreach (var sheet in sheets)
