@@ -656,7 +656,7 @@ public class ChecksheetPage : ComponentBase, IDisposable
 
     private async Task ScrollIfDetailed(string grade)
     {
-        if (grade != InspectionGrade.Detailed || _disposed || _pageJs == null)
+        if (grade != "D" || _disposed || _pageJs == null)
         {
             return;
         }

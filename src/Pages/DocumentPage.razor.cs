@@ -101,7 +101,7 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
     private bool ShouldShowNavigationButtons => Documents?.Count > 1;
 
     // The control bar is shown when there is navigation or a deletable attachment
-    private bool ShouldShowControlBar => ShouldShowNavigationButtons || DisplayedDocument?.Type == DocumentTypes.ExternalDoc;
+    private bool ShouldShowControlBar => ShouldShowNavigationButtons || DisplayedDocument?.Type == "external_doc";
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -204,7 +204,7 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
             }
         }
 
-        if (DisplayedDocument?.Type == DocumentTypes.ExternalDoc)
+        if (DisplayedDocument?.Type == "external_doc")
         {
             builder.OpenComponent<TelerikButton>(18);
             builder.AddComponentParameter(19, "OnClick",
@@ -644,7 +644,7 @@ public class DocumentPage : ComponentBase, IAsyncDisposable
     //   4. update UI and clear viewer
     private async Task DeleteAttachment_OnClick()
     {
-        if (DisplayedDocument?.Type != DocumentTypes.ExternalDoc)
+        if (DisplayedDocument?.Type != "external_doc")
             return;
 
         // Ask the user for confirmation

@@ -30,7 +30,7 @@ namespace LorraTix.Pages;
 public class WorkpackPage : ComponentBase
 {
     private static readonly string[] Views = ["Checksheets", "Documents", "Equipment"];
-    private static readonly string[] Grades = [InspectionGrade.Detailed, InspectionGrade.Close, InspectionGrade.Visual, InspectionGrade.ContinuousSupervision];
+    private static readonly string[] Grades = ["D", "C", "V", "X"];
 
     [Parameter] public Guid CatalogId { get; set; }
 
