@@ -505,7 +505,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
         IsWideWindow = WindowSizeService.IsWideWindow;
 
         // Assigning the static delegates here replaces any set by an earlier instance.
-        StateHasChangedAction = OpenFilterSelectionWindow;
+        ShowStatusFilterAction = OpenFilterSelectionWindow;
         CheckAllAction = CheckAll;
         WindowSizeService.OnResize += HandleResize;
 
@@ -1360,7 +1360,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
     /// initialized finds a null delegate.
     /// </summary>
     [JSInvokable]
-    public static async Task ShowStatusFilter() => await StateHasChangedAction();
+    public static async Task ShowStatusFilter() => await ShowStatusFilterAction();
 
     [JSInvokable]
     public static async Task SelectAllChecksheets(bool isChecked) => await CheckAllAction(isChecked);
@@ -1412,7 +1412,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
 
     private bool SelectedAll { get; set; }
     public string Area { get; set; }
-    private static Func<Task> StateHasChangedAction { get; set; }
+    private static Func<Task> ShowStatusFilterAction { get; set; }
     private static Func<bool, Task> CheckAllAction { get; set; }
 
     // Responsive state
