@@ -360,13 +360,13 @@ namespace LorraTix.Components.Workpacks
                 _lastGridState = currentState;
                 return false;
             }
-            bool hasScrollPositionSet = currentState.Skip != _lastGridState.Skip;
-            bool paginationOrSortingChanged = (AreFilterDescriptorsEqual(currentState.FilterDescriptors, _lastGridState.FilterDescriptors)) &&
+            bool scrollPositionChanged = currentState.Skip != _lastGridState.Skip;
+            bool filtersAndSortingUnchanged = (AreFilterDescriptorsEqual(currentState.FilterDescriptors, _lastGridState.FilterDescriptors)) &&
                                    (AreSortDescriptorsEqual(currentState.SortDescriptors, _lastGridState.SortDescriptors));
 
             _lastGridState = currentState;
 
-            return hasScrollPositionSet && paginationOrSortingChanged;
+            return scrollPositionChanged && filtersAndSortingUnchanged;
         }
         private bool AreFilterDescriptorsEqual(IEnumerable<IFilterDescriptor> current, IEnumerable<IFilterDescriptor> previous)
         {
