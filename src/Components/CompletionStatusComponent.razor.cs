@@ -99,7 +99,7 @@ namespace LorraTix.Components
 			if (data != Data)
 				return;
 			_totalChecksheets = totalChecksheets;
-			var groupedQuery = await query
+			var statusSlices = await query
 				.Where(ics => !ics.IsDeleted && !ics.IsTransferred)
 				.GroupBy(ics => ics.Status)
 				.Select(group => new ModelData
@@ -109,27 +109,27 @@ namespace LorraTix.Components
 					Color = group.Key.GetColorCode()
 				}).ToListAsync();
 
-			data.AddRange(groupedQuery);
+			data.AddRange(statusSlices);
 
 
 			// Counts transferred checksheets whether or not they are also deleted.
-			var transferredQuery = await query
+			var transferredCount = await query
 				.CountAsync(ics => ics.IsTransferred);
 
 			data.Add(new ModelData
 			{
 				Category = "Transferred",
-				Value = transferredQuery,
+				Value = transferredCount,
 				Color = "#b4b4b4"
 			});
 
-			var deletedQuery = await query
+			var deletedCount = await query
 				.CountAsync(ics => ics.IsDeleted);
 
 			data.Add(new ModelData
 			{
 				Category = "Deleted",
-				Value = deletedQuery,
+				Value = deletedCount,
 				Color = "#717171"
 			});
 
