@@ -256,11 +256,11 @@ namespace LorraTix.Components.Workpacks
 			
 			foreach (var descriptor in StatusOrder
 				.Where(status => StatusFilters.ContainsKey(status) && StatusFilters[status])
-				.Select(ChecksheetStatus => new FilterDescriptor
+				.Select(status => new FilterDescriptor
 				{
 					Member = nameof(Checksheet.Status),
 					Operator = FilterOperator.IsEqualTo,
-					Value = ChecksheetStatus,
+					Value = status,
 				})
 			)
 			{
