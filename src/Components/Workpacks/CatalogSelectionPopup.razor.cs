@@ -222,9 +222,9 @@ namespace LorraTix.Components.Workpacks
 			await OnCatalogSelected.InvokeAsync(catalog.Id);
 		}
 
-		private void DisableTextWrap(GridCellRenderEventArgs obj)
+		private void DisableTextWrap(GridCellRenderEventArgs args)
 		{
-			obj.Class = "!tw-break-words";
+			args.Class = "!tw-break-words";
 		}
 	}
 }

@@ -461,11 +461,11 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
                     filterCell.AddComponentParameter(158, "Value", Area);
                     filterCell.AddComponentParameter(159, "Filterable", true);
                     filterCell.AddComponentParameter(160, "FilterOperator", StringFilterOperator.Contains);
-                    filterCell.AddComponentParameter(161, "ValueChanged", EventCallback.Factory.Create<string>(this, async (string val) =>
+                    filterCell.AddComponentParameter(161, "ValueChanged", EventCallback.Factory.Create<string>(this, async (string value) =>
                     {
                         // The value is written into the first child of the cell's composite
                         // descriptor, which is assumed to be a FilterDescriptor.
-                        Area = val;
+                        Area = value;
                         (context.FilterDescriptor.FilterDescriptors[0] as FilterDescriptor)!.Value = Area;
                         // A null or empty choice clears the column filter instead of filtering on
                         // an empty value.

@@ -105,9 +105,9 @@ namespace LorraTix.Components.Workpacks
                     cell.AddAttribute(34, "Value", DocType);
                     cell.AddAttribute(35, "Filterable", true);
                     cell.AddAttribute(36, "FilterOperator", StringFilterOperator.Contains);
-                    cell.AddAttribute(37, "ValueChanged", EventCallback.Factory.Create<string>(this, async (string val) =>
+                    cell.AddAttribute(37, "ValueChanged", EventCallback.Factory.Create<string>(this, async (string value) =>
                     {
-                        DocType = val;
+                        DocType = value;
                         (context.FilterDescriptor.FilterDescriptors[0] as FilterDescriptor).Value = DocType;
                         if (string.IsNullOrEmpty(DocType))
                         {
