@@ -300,7 +300,7 @@ namespace LorraTix.Components
 
         private Checksheet[] GetChecksheets(InspectionContext db)
         {
-            var checksheets = db.Checksheets
+            return db.Checksheets
                 .Include(ics => ics.Photos)
                 .Include(ics => ics.Documents)
                 .Include(ics => ics.Sections.OrderBy(section => section.ItemNo))
@@ -311,8 +311,6 @@ namespace LorraTix.Components
                 .Include(ics => ics.AssociatedDevices)
                 .Where(ics => ics.WorkpackId == SelectedCatalogId)
                 .ToArray();
-
-            return checksheets;
         }
     }
 }

@@ -206,12 +206,11 @@ namespace LorraTix.Components.Workpacks
 
 			// Excluding the current Id keeps a workpack from being offered for merging into
 			// itself.
-			var catalogResult = await db.Catalogs
+			Catalogs = await db.Catalogs
 				.Where(c => c.Project.GroupId == ProjectGroupId &&
 				       c.Id != CurrentCatalogId)
 				.ToListAsync();
 
-			Catalogs = catalogResult;
 			// A row selected earlier stays selected only while it is still listed.
 			_selectedCatalog = Catalogs.FirstOrDefault(c => c.Id == _selectedCatalog?.Id);
 		}

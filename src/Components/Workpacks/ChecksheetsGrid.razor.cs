@@ -986,15 +986,13 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
     /// </summary>
     private async Task LoadDistinctAreasAsync()
     {
-        var list = await Db.Checksheets
+        _allAreas = await Db.Checksheets
             .AsNoTracking()
             .Where(cs => cs.WorkpackId == CatalogId)
             .Select(cs => cs.Area)
             .Distinct()
             .OrderBy(area => area)
             .ToListAsync();
-
-        _allAreas = list;
     }
 
     private async Task OnGridRead(GridReadEventArgs args)
@@ -1273,8 +1271,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
             // The target is centred in a 50-row window. For example, index 130 gives skip 105, so
             // the target is the 26th row. Index 10 gives skip 0. pageSize must match the grid's
             // PageSize of 50.
-            int skip = Math.Max(index - (pageSize / 2), 0);
-            state.Skip = skip;
+            state.Skip = Math.Max(index - (pageSize / 2), 0);
 
             // The state is applied on the renderer's context, because this method may be
             // continuing after awaited database calls.
@@ -1340,8 +1337,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
             // The same centring applies here. For example, index 130 gives Skip 105, and any index
             // below 25 gives 0. Keep this 50 in step with the grid's PageSize.
             int pageSize = 50;
-            int skip = Math.Max(index - (pageSize / 2), 0);
-            state.Skip = skip;
+            state.Skip = Math.Max(index - (pageSize / 2), 0);
         }
         catch (Exception ex)
         {
@@ -1594,10 +1590,9 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
         }
 
 
-        var newState = new GridState<Checksheet>
+        return new GridState<Checksheet>
         {
             FilterDescriptors = new List<IFilterDescriptor> { filterGroup }
         };
-        return newState;
     }
 }

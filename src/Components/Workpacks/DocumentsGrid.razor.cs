@@ -147,14 +147,12 @@ namespace LorraTix.Components.Workpacks
             WindowSizeService.OnResize += HandleResize;
             using var initDb = await DbFactory.CreateDbContextAsync();
             // Types come from the whole work package, independent of the grid's current filters.
-            var validTypes = await initDb.Documents
+            DocTypes = await initDb.Documents
                 .AsNoTracking()
                 .Where(doc => doc.WorkpackId == this.CatalogId)
                 .Select(doc => doc.Type)
                 .Distinct()
                 .ToListAsync();
-
-            DocTypes = validTypes;
 
             if (SelectedDocuments?.Any() == true)
             {

@@ -349,8 +349,7 @@ public class TransferWorkpackButton : ComponentBase
 
         try
         {
-            var fileStream = await Task.Run(async () => await WorkpackTransferSvc.TransferAsync(CatalogId, SelectedChecksheets));
-            stream = fileStream;
+            stream = await Task.Run(async () => await WorkpackTransferSvc.TransferAsync(CatalogId, SelectedChecksheets));
 
             await Task.Run(() =>
             {
