@@ -41,16 +41,16 @@ namespace LorraTix.Components
 				chartBuilder.CloseComponent();
 
 				chartBuilder.OpenComponent<ChartLegend>(6);
-				chartBuilder.AddComponentParameter(7, "Visible", (bool?)true);
-				chartBuilder.AddComponentParameter(8, "Position", (ChartLegendPosition?)ChartLegendPosition.Bottom);
+				chartBuilder.AddComponentParameter(7, "Visible", true);
+				chartBuilder.AddComponentParameter(8, "Position", ChartLegendPosition.Bottom);
 				chartBuilder.CloseComponent();
 
 				chartBuilder.OpenComponent<ChartSeriesItems>(10);
 				chartBuilder.AddAttribute(11, "ChildContent", (RenderFragment)(itemsBuilder =>
 				{
 					itemsBuilder.OpenComponent<ChartSeries>(12);
-					itemsBuilder.AddComponentParameter(13, "Type", (ChartSeriesType?)ChartSeriesType.Donut);
-					itemsBuilder.AddComponentParameter(14, "Data", (IEnumerable<object>)Data);
+					itemsBuilder.AddComponentParameter(13, "Type", ChartSeriesType.Donut);
+					itemsBuilder.AddComponentParameter(14, "Data", Data);
 					itemsBuilder.AddComponentParameter(15, "ColorField", "Color");
 					itemsBuilder.AddComponentParameter(16, "Field", "Value");
 					itemsBuilder.AddComponentParameter(17, "CategoryField", "Category");
@@ -58,7 +58,7 @@ namespace LorraTix.Components
 					itemsBuilder.AddAttribute(19, "ChildContent", (RenderFragment)(seriesBuilder =>
 					{
 						seriesBuilder.OpenComponent<ChartSeriesTooltip>(20);
-						seriesBuilder.AddComponentParameter(21, "Visible", (bool?)true);
+						seriesBuilder.AddComponentParameter(21, "Visible", true);
 						seriesBuilder.AddAttribute(22, "Template", (RenderFragment<ChartSeriesTooltipTemplateContext>)(item => tooltipBuilder =>
 						{
 							tooltipBuilder.AddContent(23, item.FormattedValue);
@@ -66,8 +66,8 @@ namespace LorraTix.Components
 						seriesBuilder.CloseComponent();
 
 						seriesBuilder.OpenComponent<ChartSeriesLabels>(25);
-						seriesBuilder.AddComponentParameter(26, "Position", (ChartSeriesLabelsPosition?)ChartSeriesLabelsPosition.OutsideEnd);
-						seriesBuilder.AddComponentParameter(27, "Visible", (bool?)true);
+						seriesBuilder.AddComponentParameter(26, "Position", ChartSeriesLabelsPosition.OutsideEnd);
+						seriesBuilder.AddComponentParameter(27, "Visible", true);
 						seriesBuilder.AddComponentParameter(28, "Background", "transparent");
 						// This is a client-side chart template, so it reads the serialized
 						// ShortCategory. For example, Transferred with 4 gives "T - 4".

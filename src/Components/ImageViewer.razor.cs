@@ -86,7 +86,7 @@ namespace LorraTix.Components
 				contentBuilder.AddAttribute(24, "class", "tw-flex");
 
 				contentBuilder.OpenComponent<TelerikButton>(25);
-				contentBuilder.AddComponentParameter(26, "Icon", (object)FontIcon.ZoomOut);
+				contentBuilder.AddComponentParameter(26, "Icon", FontIcon.ZoomOut);
 				contentBuilder.AddComponentParameter(27, "ThemeColor", "primary");
 				contentBuilder.AddComponentParameter(28, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ZoomOut));
 				contentBuilder.CloseComponent();
@@ -99,7 +99,7 @@ namespace LorraTix.Components
 				contentBuilder.CloseElement();
 
 				contentBuilder.OpenComponent<TelerikButton>(35);
-				contentBuilder.AddComponentParameter(36, "Icon", (object)FontIcon.ZoomIn);
+				contentBuilder.AddComponentParameter(36, "Icon", FontIcon.ZoomIn);
 				contentBuilder.AddComponentParameter(37, "ThemeColor", "primary");
 				contentBuilder.AddComponentParameter(38, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ZoomIn));
 				contentBuilder.CloseComponent();

@@ -29,7 +29,7 @@ namespace LorraTix.Components.Common
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             builder.OpenComponent<TelerikButton>(0);
-            builder.AddComponentParameter(1, "Icon", (object)(FontIcon)233);
+            builder.AddComponentParameter(1, "Icon", (FontIcon)233);
             builder.AddComponentParameter(2, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, StartTutorial));
             builder.AddComponentParameter(3, "FillMode", "flat");
             builder.AddComponentParameter(4, "ThemeColor", "info");

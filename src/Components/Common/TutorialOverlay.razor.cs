@@ -124,7 +124,7 @@ public class TutorialOverlay : ComponentBase, IDisposable
                     content.OpenElement(61, "div");
                     content.AddAttribute(62, "class", "tw-flex tw-items-center tw-gap-1");
                     content.OpenComponent<Telerik.Blazor.Components.TelerikFontIcon>(63);
-                    content.AddComponentParameter(64, "Icon", (Telerik.FontIcons.FontIcon?)Telerik.FontIcons.FontIcon.ArrowLeft);
+                    content.AddComponentParameter(64, "Icon", Telerik.FontIcons.FontIcon.ArrowLeft);
                     content.CloseComponent();
                     content.AddMarkupContent(65, "\r\n                                    ");
                     content.AddMarkupContent(66, "<span>Previous</span>");
@@ -148,7 +148,7 @@ public class TutorialOverlay : ComponentBase, IDisposable
                     content.CloseElement();
                     content.AddMarkupContent(75, "\r\n                                    ");
                     content.OpenComponent<Telerik.Blazor.Components.TelerikFontIcon>(76);
-                    content.AddComponentParameter(77, "Icon", (Telerik.FontIcons.FontIcon?)Telerik.FontIcons.FontIcon.ArrowRight);
+                    content.AddComponentParameter(77, "Icon", Telerik.FontIcons.FontIcon.ArrowRight);
                     content.CloseComponent();
                     content.CloseElement();
                 }

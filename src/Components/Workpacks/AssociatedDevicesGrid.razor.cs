@@ -123,7 +123,7 @@ namespace LorraTix.Components.Workpacks
             // Each call reuses sequence numbers 10 to 14, so the diff tells columns apart only by
             // their order. Keep the calls in a fixed order.
             columns.OpenComponent<GridColumn>(10);
-            columns.AddComponentParameter(11, "DefaultFilterOperator", (FilterOperator?)FilterOperator.Contains);
+            columns.AddComponentParameter(11, "DefaultFilterOperator", FilterOperator.Contains);
             // The width is read at render time. HandleResize re-renders, which switches all filter
             // columns between auto and their narrow width.
             columns.AddComponentParameter(12, "Width", IsWideWindow ? "auto" : narrowWidth);

@@ -390,7 +390,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
             // Tag No
             columns.OpenComponent<GridColumn>(113);
             columns.AddComponentParameter(114, "Field", "TagNo");
-            columns.AddComponentParameter(115, "DefaultFilterOperator", (FilterOperator?)FilterOperator.Contains);
+            columns.AddComponentParameter(115, "DefaultFilterOperator", FilterOperator.Contains);
             columns.AddComponentParameter(116, "Width", IsAllColumnsVisible ? "200px" : "300px");
             columns.AddAttribute(117, "HeaderTemplate", (RenderFragment)(header =>
             {
@@ -446,7 +446,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
             {
                 optional.OpenComponent<GridColumn>(147);
                 optional.AddComponentParameter(148, "Field", "Description");
-                optional.AddComponentParameter(149, "DefaultFilterOperator", (FilterOperator?)FilterOperator.Contains);
+                optional.AddComponentParameter(149, "DefaultFilterOperator", FilterOperator.Contains);
                 optional.AddComponentParameter(150, "Width", IsWideWindow ? "auto" : "500px");
                 optional.CloseComponent();
 
@@ -484,7 +484,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
 
                 optional.OpenComponent<GridColumn>(163);
                 optional.AddComponentParameter(164, "Field", "Location");
-                optional.AddComponentParameter(165, "DefaultFilterOperator", (FilterOperator?)FilterOperator.Contains);
+                optional.AddComponentParameter(165, "DefaultFilterOperator", FilterOperator.Contains);
                 optional.AddComponentParameter(166, "Width", IsWideWindow ? "auto" : "400px");
                 optional.CloseComponent();
             }));

@@ -123,7 +123,7 @@ namespace LorraTix.Components.Workpacks
                 columns.CloseComponent();
 
                 columns.OpenComponent<GridColumn>(39);
-                columns.AddAttribute(40, "DefaultFilterOperator", (FilterOperator?)FilterOperator.Contains);
+                columns.AddAttribute(40, "DefaultFilterOperator", FilterOperator.Contains);
                 // Widths follow IsWideWindow, which HandleResize updates and then re-renders.
                 columns.AddAttribute(41, "Width", IsWideWindow ? "auto" : "160px");
                 columns.AddAttribute(42, "Field", "NoIssued");
@@ -131,7 +131,7 @@ namespace LorraTix.Components.Workpacks
                 columns.CloseComponent();
 
                 columns.OpenComponent<GridColumn>(45);
-                columns.AddAttribute(46, "DefaultFilterOperator", (FilterOperator?)FilterOperator.Contains);
+                columns.AddAttribute(46, "DefaultFilterOperator", FilterOperator.Contains);
                 columns.AddAttribute(47, "Field", "Description");
                 columns.AddAttribute(48, "Width", IsWideWindow ? "auto" : "400px");
                 columns.CloseComponent();

@@ -123,7 +123,7 @@ public class TransferWorkpackButton : ComponentBase
             content.OpenComponent<TelerikButton>(45);
             content.AddComponentParameter(46, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, UploadByQrCode));
             content.AddComponentParameter(47, "Class", "tw-w-48 tw-h-48 tw-flex tw-flex-col tw-shrink-0");
-            content.AddComponentParameter(48, "Icon", (object)(FontIcon)196);
+            content.AddComponentParameter(48, "Icon", (FontIcon)196);
             content.AddComponentParameter(49, "FillMode", "outline");
             content.AddComponentParameter(50, "ThemeColor", "primary");
             content.AddComponentParameter(51, "ChildContent", (RenderFragment)(label =>
@@ -136,7 +136,7 @@ public class TransferWorkpackButton : ComponentBase
             content.AddComponentParameter(54, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CreateFile));
             content.AddComponentParameter(55, "Class", "tw-w-48 tw-h-48 tw-flex tw-flex-col tw-shrink-0");
             content.AddComponentParameter(56, "FillMode", "outline");
-            content.AddComponentParameter(57, "Icon", (object)(FontIcon)552);
+            content.AddComponentParameter(57, "Icon", (FontIcon)552);
             content.AddComponentParameter(58, "ThemeColor", "base");
             content.AddComponentParameter(59, "ChildContent", (RenderFragment)(label =>
             {
