@@ -209,7 +209,7 @@ namespace LorraTix.Components.Workpacks
         /// </summary>
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            // Phase 1 – add scroll-clamping once when the component first mounts
+            // Add scroll-clamping once when the component first mounts
             if (firstRender)
             {
                 try
@@ -222,9 +222,9 @@ namespace LorraTix.Components.Workpacks
 
                 // The first render only attaches scroll clamping. The grid fix is deferred to the
                 // next render, when rows have been read in.
-                _pendingSafariFix = true;   // Let the next render pass run phase 2
+                _pendingSafariFix = true;   // Let the next render pass run the grid fix
             }
-            // Phase 2 – run only when the fresh data/rows are on the page
+            // Run the grid fix only when the fresh data/rows are on the page
             else if (_pendingSafariFix)
             {
                 try
