@@ -98,7 +98,7 @@ public class TutorialOverlay : ComponentBase, IDisposable
             if (TutorialService.CurrentStep.ShowSkip)
             {
                 builder.OpenComponent<Telerik.Blazor.Components.TelerikButton>(48);
-                builder.AddComponentParameter(49, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new Func<Task>(this.SkipTutorial)));
+                builder.AddComponentParameter(49, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, this.SkipTutorial));
                 builder.AddComponentParameter(50, "FillMode", "flat");
                 builder.AddComponentParameter(51, "Class", "tw-text-gray-500 tw-text-sm tw-self-start sm:tw-self-auto");
                 builder.AddAttribute(52, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder content) => {
@@ -118,7 +118,7 @@ public class TutorialOverlay : ComponentBase, IDisposable
             if (TutorialService.CurrentStep.ShowPrevious)
             {
                 builder.OpenComponent<Telerik.Blazor.Components.TelerikButton>(57);
-                builder.AddComponentParameter(58, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new Func<Task>(this.PreviousStep)));
+                builder.AddComponentParameter(58, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, this.PreviousStep));
                 builder.AddComponentParameter(59, "FillMode", "outline");
                 builder.AddAttribute(60, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder content) => {
                     content.OpenElement(61, "div");
@@ -136,7 +136,7 @@ public class TutorialOverlay : ComponentBase, IDisposable
             if (TutorialService.CurrentStep.ShowNext)
             {
                 builder.OpenComponent<Telerik.Blazor.Components.TelerikButton>(67);
-                builder.AddComponentParameter(68, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new Func<Task>(this.NextStep)));
+                builder.AddComponentParameter(68, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, this.NextStep));
                 builder.AddComponentParameter(69, "ThemeColor", "primary");
                 builder.AddAttribute(70, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder content) => {
                     content.OpenElement(71, "div");
@@ -160,7 +160,7 @@ public class TutorialOverlay : ComponentBase, IDisposable
                 // A step with ShowNext off gets a Get Started button that completes the tutorial
                 // instead of advancing.
                 builder.OpenComponent<Telerik.Blazor.Components.TelerikButton>(78);
-                builder.AddComponentParameter(79, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new Func<Task>(this.CompleteTutorial)));
+                builder.AddComponentParameter(79, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, this.CompleteTutorial));
                 builder.AddComponentParameter(80, "ThemeColor", "success");
                 builder.AddAttribute(81, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder content) => {
                     content.AddMarkupContent(82, "\r\n                                Get Started!\r\n                            ");
