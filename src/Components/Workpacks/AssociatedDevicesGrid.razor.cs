@@ -123,7 +123,7 @@ namespace LorraTix.Components.Workpacks
             // Each call reuses sequence numbers 10 to 14, so the diff tells columns apart only by
             // their order. Keep the calls in a fixed order.
             columns.OpenComponent<GridColumn>(10);
-            columns.AddComponentParameter(11, "DefaultFilterOperator", (FilterOperator?)FilterOperator.Contains);
+            columns.AddComponentParameter(11, "DefaultFilterOperator", FilterOperator.Contains);
             // The width is read at render time. HandleResize re-renders, which switches all filter
             // columns between auto and their narrow width.
             columns.AddComponentParameter(12, "Width", IsWideWindow ? "auto" : narrowWidth);
@@ -209,7 +209,7 @@ namespace LorraTix.Components.Workpacks
         /// </summary>
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            // Phase 1 – add scroll-clamping once when the component first mounts
+            // Add scroll-clamping once when the component first mounts
             if (firstRender)
             {
                 try
@@ -222,9 +222,9 @@ namespace LorraTix.Components.Workpacks
 
                 // The first render only attaches scroll clamping. The grid fix is deferred to the
                 // next render, when rows have been read in.
-                _pendingSafariFix = true;   // Let the next render pass run phase 2
+                _pendingSafariFix = true;   // Let the next render pass run the grid fix
             }
-            // Phase 2 – run only when the fresh data/rows are on the page
+            // Run the grid fix only when the fresh data/rows are on the page
             else if (_pendingSafariFix)
             {
                 try

@@ -206,12 +206,11 @@ namespace LorraTix.Components.Workpacks
 
 			// Excluding the current Id keeps a workpack from being offered for merging into
 			// itself.
-			var catalogResult = await db.Catalogs
+			Catalogs = await db.Catalogs
 				.Where(c => c.Project.GroupId == ProjectGroupId &&
 				       c.Id != CurrentCatalogId)
 				.ToListAsync();
 
-			Catalogs = catalogResult;
 			// A row selected earlier stays selected only while it is still listed.
 			_selectedCatalog = Catalogs.FirstOrDefault(c => c.Id == _selectedCatalog?.Id);
 		}
@@ -222,9 +221,9 @@ namespace LorraTix.Components.Workpacks
 			await OnCatalogSelected.InvokeAsync(catalog.Id);
 		}
 
-		private void DisableTextWrap(GridCellRenderEventArgs obj)
+		private void DisableTextWrap(GridCellRenderEventArgs args)
 		{
-			obj.Class = "!tw-break-words";
+			args.Class = "!tw-break-words";
 		}
 	}
 }

@@ -390,7 +390,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
             // Tag No
             columns.OpenComponent<GridColumn>(113);
             columns.AddComponentParameter(114, "Field", "TagNo");
-            columns.AddComponentParameter(115, "DefaultFilterOperator", (FilterOperator?)FilterOperator.Contains);
+            columns.AddComponentParameter(115, "DefaultFilterOperator", FilterOperator.Contains);
             columns.AddComponentParameter(116, "Width", IsAllColumnsVisible ? "200px" : "300px");
             columns.AddAttribute(117, "HeaderTemplate", (RenderFragment)(header =>
             {
@@ -446,7 +446,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
             {
                 optional.OpenComponent<GridColumn>(147);
                 optional.AddComponentParameter(148, "Field", "Description");
-                optional.AddComponentParameter(149, "DefaultFilterOperator", (FilterOperator?)FilterOperator.Contains);
+                optional.AddComponentParameter(149, "DefaultFilterOperator", FilterOperator.Contains);
                 optional.AddComponentParameter(150, "Width", IsWideWindow ? "auto" : "500px");
                 optional.CloseComponent();
 
@@ -461,11 +461,11 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
                     filterCell.AddComponentParameter(158, "Value", Area);
                     filterCell.AddComponentParameter(159, "Filterable", true);
                     filterCell.AddComponentParameter(160, "FilterOperator", StringFilterOperator.Contains);
-                    filterCell.AddComponentParameter(161, "ValueChanged", EventCallback.Factory.Create<string>(this, async (string val) =>
+                    filterCell.AddComponentParameter(161, "ValueChanged", EventCallback.Factory.Create<string>(this, async (string value) =>
                     {
                         // The value is written into the first child of the cell's composite
                         // descriptor, which is assumed to be a FilterDescriptor.
-                        Area = val;
+                        Area = value;
                         (context.FilterDescriptor.FilterDescriptors[0] as FilterDescriptor)!.Value = Area;
                         // A null or empty choice clears the column filter instead of filtering on
                         // an empty value.
@@ -484,7 +484,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
 
                 optional.OpenComponent<GridColumn>(163);
                 optional.AddComponentParameter(164, "Field", "Location");
-                optional.AddComponentParameter(165, "DefaultFilterOperator", (FilterOperator?)FilterOperator.Contains);
+                optional.AddComponentParameter(165, "DefaultFilterOperator", FilterOperator.Contains);
                 optional.AddComponentParameter(166, "Width", IsWideWindow ? "auto" : "400px");
                 optional.CloseComponent();
             }));
@@ -505,7 +505,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
         IsWideWindow = WindowSizeService.IsWideWindow;
 
         // Assigning the static delegates here replaces any set by an earlier instance.
-        StateHasChangedAction = OpenFilterSelectionWindow;
+        ShowStatusFilterAction = OpenFilterSelectionWindow;
         CheckAllAction = CheckAll;
         WindowSizeService.OnResize += HandleResize;
 
@@ -986,15 +986,13 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
     /// </summary>
     private async Task LoadDistinctAreasAsync()
     {
-        var list = await Db.Checksheets
+        _allAreas = await Db.Checksheets
             .AsNoTracking()
             .Where(cs => cs.WorkpackId == CatalogId)
             .Select(cs => cs.Area)
             .Distinct()
             .OrderBy(area => area)
             .ToListAsync();
-
-        _allAreas = list;
     }
 
     private async Task OnGridRead(GridReadEventArgs args)
@@ -1273,8 +1271,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
             // The target is centred in a 50-row window. For example, index 130 gives skip 105, so
             // the target is the 26th row. Index 10 gives skip 0. pageSize must match the grid's
             // PageSize of 50.
-            int skip = Math.Max(index - (pageSize / 2), 0);
-            state.Skip = skip;
+            state.Skip = Math.Max(index - (pageSize / 2), 0);
 
             // The state is applied on the renderer's context, because this method may be
             // continuing after awaited database calls.
@@ -1340,8 +1337,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
             // The same centring applies here. For example, index 130 gives Skip 105, and any index
             // below 25 gives 0. Keep this 50 in step with the grid's PageSize.
             int pageSize = 50;
-            int skip = Math.Max(index - (pageSize / 2), 0);
-            state.Skip = skip;
+            state.Skip = Math.Max(index - (pageSize / 2), 0);
         }
         catch (Exception ex)
         {
@@ -1360,7 +1356,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
     /// initialized finds a null delegate.
     /// </summary>
     [JSInvokable]
-    public static async Task ShowStatusFilter() => await StateHasChangedAction();
+    public static async Task ShowStatusFilter() => await ShowStatusFilterAction();
 
     [JSInvokable]
     public static async Task SelectAllChecksheets(bool isChecked) => await CheckAllAction(isChecked);
@@ -1412,7 +1408,7 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
 
     private bool SelectedAll { get; set; }
     public string Area { get; set; }
-    private static Func<Task> StateHasChangedAction { get; set; }
+    private static Func<Task> ShowStatusFilterAction { get; set; }
     private static Func<bool, Task> CheckAllAction { get; set; }
 
     // Responsive state
@@ -1594,10 +1590,9 @@ public class ChecksheetsGrid : ComponentBase, IDisposable
         }
 
 
-        var newState = new GridState<Checksheet>
+        return new GridState<Checksheet>
         {
             FilterDescriptors = new List<IFilterDescriptor> { filterGroup }
         };
-        return newState;
     }
 }

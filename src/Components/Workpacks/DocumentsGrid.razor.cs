@@ -105,9 +105,9 @@ namespace LorraTix.Components.Workpacks
                     cell.AddAttribute(34, "Value", DocType);
                     cell.AddAttribute(35, "Filterable", true);
                     cell.AddAttribute(36, "FilterOperator", StringFilterOperator.Contains);
-                    cell.AddAttribute(37, "ValueChanged", EventCallback.Factory.Create<string>(this, async (string val) =>
+                    cell.AddAttribute(37, "ValueChanged", EventCallback.Factory.Create<string>(this, async (string value) =>
                     {
-                        DocType = val;
+                        DocType = value;
                         (context.FilterDescriptor.FilterDescriptors[0] as FilterDescriptor).Value = DocType;
                         if (string.IsNullOrEmpty(DocType))
                         {
@@ -123,7 +123,7 @@ namespace LorraTix.Components.Workpacks
                 columns.CloseComponent();
 
                 columns.OpenComponent<GridColumn>(39);
-                columns.AddAttribute(40, "DefaultFilterOperator", (FilterOperator?)FilterOperator.Contains);
+                columns.AddAttribute(40, "DefaultFilterOperator", FilterOperator.Contains);
                 // Widths follow IsWideWindow, which HandleResize updates and then re-renders.
                 columns.AddAttribute(41, "Width", IsWideWindow ? "auto" : "160px");
                 columns.AddAttribute(42, "Field", "NoIssued");
@@ -131,7 +131,7 @@ namespace LorraTix.Components.Workpacks
                 columns.CloseComponent();
 
                 columns.OpenComponent<GridColumn>(45);
-                columns.AddAttribute(46, "DefaultFilterOperator", (FilterOperator?)FilterOperator.Contains);
+                columns.AddAttribute(46, "DefaultFilterOperator", FilterOperator.Contains);
                 columns.AddAttribute(47, "Field", "Description");
                 columns.AddAttribute(48, "Width", IsWideWindow ? "auto" : "400px");
                 columns.CloseComponent();
@@ -147,14 +147,12 @@ namespace LorraTix.Components.Workpacks
             WindowSizeService.OnResize += HandleResize;
             using var initDb = await DbFactory.CreateDbContextAsync();
             // Types come from the whole work package, independent of the grid's current filters.
-            var validTypes = await initDb.Documents
+            DocTypes = await initDb.Documents
                 .AsNoTracking()
                 .Where(doc => doc.WorkpackId == this.CatalogId)
                 .Select(doc => doc.Type)
                 .Distinct()
                 .ToListAsync();
-
-            DocTypes = validTypes;
 
             if (SelectedDocuments?.Any() == true)
             {
@@ -360,13 +358,13 @@ namespace LorraTix.Components.Workpacks
                 _lastGridState = currentState;
                 return false;
             }
-            bool hasScrollPositionSet = currentState.Skip != _lastGridState.Skip;
-            bool paginationOrSortingChanged = (AreFilterDescriptorsEqual(currentState.FilterDescriptors, _lastGridState.FilterDescriptors)) &&
+            bool scrollPositionChanged = currentState.Skip != _lastGridState.Skip;
+            bool filtersAndSortingUnchanged = (AreFilterDescriptorsEqual(currentState.FilterDescriptors, _lastGridState.FilterDescriptors)) &&
                                    (AreSortDescriptorsEqual(currentState.SortDescriptors, _lastGridState.SortDescriptors));
 
             _lastGridState = currentState;
 
-            return hasScrollPositionSet && paginationOrSortingChanged;
+            return scrollPositionChanged && filtersAndSortingUnchanged;
         }
         private bool AreFilterDescriptorsEqual(IEnumerable<IFilterDescriptor> current, IEnumerable<IFilterDescriptor> previous)
         {
