@@ -161,8 +161,6 @@ public class TransferWorkpackButton : ComponentBase
 
     private async Task Transfer_OnClicked()
     {
-        await using var db = await DbFactory.CreateDbContextAsync();
-
         if (SelectedChecksheets is null || !SelectedChecksheets.Any())
         {
             await Dialogs.AlertAsync("Please select at least 1 checksheet to transfer.", "No checksheet selected");
