@@ -91,12 +91,7 @@ public class WorkpackJobsTests(AppFixture app) : IClassFixture<AppFixture>
         var first = await app.ImportAsync(app.Package("Deck A.iwp", new(2001, "Completed"), new(2002, "Completed")));
         await app.ImportAsync(app.Package("Deck B.iwp", new(2001, "Completed"), new(2002, "Completed", "Zone 2")));
         using var ui = app.Ui();
-        var menu = ui.Render<TelerikRootComponent>(root => root.AddChildContent<IndexMenu>(p => p.Add(m => m.SelectedCatalogId, first)));
-        menu.FindAll("button").Single(b => b.TextContent.Trim() == "Merge").Click();
-        menu.WaitForAssertion(() => menu.FindAll("td").Single(td => td.TextContent == "Deck B").DoubleClick(), Wait);
-        menu.WaitForAssertion(() => Assert.EndsWith("/merge", ui.Services.GetRequiredService<NavigationManager>().Uri), Wait);
-
-        var page = ui.Render<TelerikRootComponent>(root => root.AddChildContent<MergeWorkpackPage>());
+        var page = OpenMergePage(ui, first, "Deck B");
         Assert.Contains("GroupKey: JB-2002", page.Markup);
         Resolve(page, "Zone 2", "Keep both and make this blank checksheet", 1);
         Resolve(page, "JB-2001", "Use This and Remove Checksheet 2", 0);
@@ -164,12 +159,7 @@ public class WorkpackJobsTests(AppFixture app) : IClassFixture<AppFixture>
         // Without its IQS file the first workpack cannot be merged.
         File.Delete(Path.Combine(FileSystem.AppDataDirectory, "Workpacks", first.ToString(), "iqs.json"));
         using var ui = app.Ui();
-        var menu = ui.Render<TelerikRootComponent>(root => root.AddChildContent<IndexMenu>(p => p.Add(m => m.SelectedCatalogId, first)));
-        menu.FindAll("button").Single(b => b.TextContent.Trim() == "Merge").Click();
-        menu.WaitForAssertion(() => menu.FindAll("td").Single(td => td.TextContent == "Berth B").DoubleClick(), Wait);
-        menu.WaitForAssertion(() => Assert.EndsWith("/merge", ui.Services.GetRequiredService<NavigationManager>().Uri), Wait);
-
-        var page = ui.Render<TelerikRootComponent>(root => root.AddChildContent<MergeWorkpackPage>());
+        var page = OpenMergePage(ui, first, "Berth B");
         page.WaitForAssertion(() => Assert.Contains("No conflicts, enter a name", page.Markup), Wait);
         page.FindAll(".k-dialog-actions button").Single(b => b.TextContent.Trim() == "OK").Click();
         page.WaitForAssertion(() => Assert.Contains("An error occurred during merging", page.Markup), Wait);
@@ -315,6 +305,16 @@ public class WorkpackJobsTests(AppFixture app) : IClassFixture<AppFixture>
             await gate.Task;
             return inner.CreateDbContext();
         }
+    }
+
+    /// <summary>Picks the partner in the menu's merge selector and renders the merge page it leads to.</summary>
+    private static IRenderedComponent<TelerikRootComponent> OpenMergePage(BunitContext ui, Guid first, string partner)
+    {
+        var menu = ui.Render<TelerikRootComponent>(root => root.AddChildContent<IndexMenu>(p => p.Add(m => m.SelectedCatalogId, first)));
+        menu.FindAll("button").Single(b => b.TextContent.Trim() == "Merge").Click();
+        menu.WaitForAssertion(() => menu.FindAll("td").Single(td => td.TextContent == partner).DoubleClick(), Wait);
+        menu.WaitForAssertion(() => Assert.EndsWith("/merge", ui.Services.GetRequiredService<NavigationManager>().Uri), Wait);
+        return ui.Render<TelerikRootComponent>(root => root.AddChildContent<MergeWorkpackPage>());
     }
 
     /// <summary>Opens a conflict from its row and presses a button of one side.</summary>
